@@ -1,0 +1,11 @@
+namespace TELDEVIA.PDM.DataStore
+{
+    public interface IPdmInstance
+    {
+        void SetName(string name);
+        string GetName();
+        string GetOriginalName();
+        TransformationMatrix GetTrafoMatrix();
+        IPdmRel GetReferenceRelation();
+    }
+}

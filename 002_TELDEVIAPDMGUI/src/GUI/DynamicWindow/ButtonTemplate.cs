@@ -1,0 +1,7 @@
+namespace TELDEVIA.PDM.GUI {
+	public struct ButtonTemplate {
+		public string Identifier;
+		public bool? IsDefault;
+		public bool? IsCancel;
+	}
+}
