@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.Text;
 using System.Xml.Linq;
-using TELDEVIA.PDM.DataStore.DataFactory;
 
 namespace TELDEVIA.PDM.DataStore.CacheImpl
 {

@@ -1466,7 +1466,7 @@ namespace TELDEVIA.PDM.DataStore
         {
             get
             {
-                return _correspondingPdmObject.GetLeftRelationsDict().Count > 0;
+                return _correspondingPdmObject.GetLeftRelationsDict("").Count > 0;
             }
         }
 

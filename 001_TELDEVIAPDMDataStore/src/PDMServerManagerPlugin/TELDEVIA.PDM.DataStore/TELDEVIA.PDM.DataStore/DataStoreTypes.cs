@@ -12,7 +12,8 @@ namespace TELDEVIA.PDM.DataStore
         DownloadNotPossible = 2,
         DownloadAfterUserDecision = 3,
         Downloaded = 4,
-        WrongApplication = 5
+        WrongApplication = 5,
+        LOADED, WSOUTDATED, NXDATAMISSING, FAILED, WSAHEAD
     }
 
     /// <summary>
@@ -23,7 +24,9 @@ namespace TELDEVIA.PDM.DataStore
         Current, // always want the newest version
         AsSaved, // in the current CAD version
         Released, // in the latest released version
-        asOpenedinCAD // in the version that a CAD structure refers to
+        asOpenedinCAD, // in the version that a CAD structure refers to
+        DYNAMIC = Current, STATIC = AsSaved, RELEASED = Released, NONE = asOpenedinCAD,
+        ConfiguredRevision = asOpenedinCAD, ConstObjectsOnly = asOpenedinCAD, ExpandAttributesOnly = asOpenedinCAD
     }
 
     /// <summary>
@@ -32,7 +35,8 @@ namespace TELDEVIA.PDM.DataStore
     public enum FormAttributeMode
     {
         Output,
-        Update
+        Update,
+        ReadOnly = Output
     }
 
     /// <summary>
@@ -43,7 +47,8 @@ namespace TELDEVIA.PDM.DataStore
         PartAttribute = 0,
         InstanceAttribute = 1,
         OccurrenceAttribute = 2,
-        ReferenceSetAttribute = 3
+        ReferenceSetAttribute = 3,
+        UDF_NX = PartAttribute, UDF_NXINST = InstanceAttribute, UDF_NXOCC = OccurrenceAttribute
     }
 
     /// <summary>
@@ -55,7 +60,8 @@ namespace TELDEVIA.PDM.DataStore
         None,
         CadToPdm,
         PdmToCad,
-        Both
+        Both,
+        NoSetting
     }
 
     /// <summary>
@@ -64,6 +70,7 @@ namespace TELDEVIA.PDM.DataStore
     public enum UnitSystem
     {
         Millimeter,
-        Inches
+        Inches,
+        Metric = Millimeter, Imperial = Inches, Millimeters
     }
 }

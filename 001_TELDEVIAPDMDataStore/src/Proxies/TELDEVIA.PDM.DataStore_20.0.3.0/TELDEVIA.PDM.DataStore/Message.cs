@@ -7,6 +7,7 @@ namespace TELDEVIA.PDM.DataStore
 {
     public class Message
     {
+        public enum MessageLevel { Info = 1 }
         public static DelimitedListTraceListener TS_Listener;
         public static void Initialize(string LogFileNameWithoutFileSuffix = "")
         {

@@ -20,9 +20,9 @@ namespace TELDEVIA.PDM.DataStore
 
         public InstanceComparisonInfo InstCompOtherRel { get; set; } = new InstanceComparisonInfo();
 
-        public Relation(IPdmRel pdmRelation)
+        public Relation(IPdmRel pdmRelEntry)
         {
-            CorrespondingPdmRelation = pdmRelation;
+            CorrespondingPdmRelation = pdmRelEntry;
             Item leftItem = new Item(default, default, default, CorrespondingPdmRelation.GetLeftObject());
             Item rightItem = new Item(default, default, default, CorrespondingPdmRelation.GetRightObject(ExpandMode.asOpenedinCAD));
             InitFromLeftAndRightItem(leftItem, rightItem);
