@@ -74,12 +74,216 @@
 // FILES: PUT /files/<name> stores an upload (bound to a generation by create/checkIn); GET /files/<name>?obid=X =
 //   the file of that generation; without obid = the file of the current generation naming it, else the upload.
 //   No session is needed for files.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+
 namespace PdmServer
 {
     public static class Program
     {
         public static void Main(string[] args)
         {
+            if (args.Length < 2)
+            {
+                Console.WriteLine("usage: PdmServer <url> <vault-dir> [<data-file>]");
+                return;
+            }
+            var server = new Server();
+            server.Start(args[0], args[1], args.Length > 2 ? args[2] : null);
+            Console.WriteLine("PDM server replacement listening on " + args[0] + " (Ctrl+C to stop)");
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            stop.WaitOne();
+            server.Stop();
         }
+    }
+
+    public partial class Server
+    {
+        #region Answer
+
+        // one answer: the <function> element, counts of done and refused items
+        private class Answer
+        {
+            public readonly XElement F;
+            public int Ok, Refused;
+            public bool Failed;
+            public readonly List<string> Files = new List<string>();
+            private readonly Server _s;
+            private readonly HashSet<string> _seen = new HashSet<string>();
+
+            public Answer(Server s, string name)
+            {
+                _s = s;
+                F = new XElement("function", new XAttribute("name", name));
+            }
+
+            public void Obj(Obj o, string supersedes = null)
+            {
+                if (o != null && _seen.Add(o.Obid))
+                {
+                    F.Add(_s.ObjXml(o, supersedes));
+                }
+            }
+
+            public void Rel(Rel r, Obj right, string mode = null, string supersedes = null)
+            {
+                Obj(_s._objs[r.Left]);
+                Obj(right);
+                if (_seen.Add("r" + r.Obid))
+                {
+                    F.Add(_s.RelXml(r, right, mode, supersedes));
+                }
+            }
+
+            public void Msg(string type, Obj o, string key, string text)
+            {
+                Refused += type == "Error" ? 1 : 0;
+                F.Add(new XElement("message", new XAttribute("type", type), new XAttribute("obid", o?.Obid ?? ""),
+                    new XAttribute("item_number", o?.Number ?? ""), new XAttribute("key", key ?? ""), text));
+            }
+
+            public void Fail(string text, string key = "")
+            {
+                Failed = true;
+                Msg("Error", null, key, text);
+            }
+
+            public XElement Done()
+            {
+                if (Files.Any(f => f != ""))
+                {
+                    F.Add(new XElement("filesToDelete", string.Join(";", Files.Where(f => f != "").Distinct())));
+                }
+                string status = Failed || (Refused > 0 && Ok == 0) ? "Failed" : Refused > 0 ? "Warning" : "Succeeded";
+                F.Add(new XAttribute("status", status));
+                return new XElement("pwbResponse", F);
+            }
+        }
+
+        #endregion
+
+        #region HTTP
+
+        private HttpListener _listener;
+        private Thread _thread;
+        private readonly object _lock = new object();
+
+        public void Start(string url, string vaultDir, string dataFile)
+        {
+            _vault = Path.GetFullPath(vaultDir);
+            Directory.CreateDirectory(_vault);
+            if (!string.IsNullOrEmpty(dataFile))
+            {
+                LoadData(dataFile);
+            }
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
+            _listener.Start();
+            _thread = new Thread(Loop) { IsBackground = true, Name = "PdmServer" };
+            _thread.Start();
+        }
+
+        public void Stop()
+        {
+            _listener?.Close();
+            _thread?.Join(2000);
+        }
+
+        private void Loop()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try
+                {
+                    ctx = _listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                try
+                {
+                    lock (_lock)
+                    {
+                        Handle(ctx);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Send(ctx, 500, Encoding.UTF8.GetBytes(ex.Message), "text/plain");
+                }
+            }
+        }
+
+        private static void Send(HttpListenerContext ctx, int status, byte[] body, string type)
+        {
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = type;
+            ctx.Response.ContentLength64 = body.Length;
+            ctx.Response.OutputStream.Write(body, 0, body.Length);
+            ctx.Response.Close();
+        }
+
+        private void Handle(HttpListenerContext ctx)
+        {
+            var req = ctx.Request;
+            string path = req.Url.AbsolutePath;
+            if (path.StartsWith("/files/"))
+            {
+                string name = Path.GetFileName(Uri.UnescapeDataString(path.Substring(7)));
+                if (req.HttpMethod == "PUT")
+                {
+                    using (var f = File.Create(Path.Combine(_vault, name)))
+                    {
+                        req.InputStream.CopyTo(f);
+                    }
+                    Send(ctx, 200, new byte[0], "text/plain");
+                    return;
+                }
+                string file = FileFor(name, req.QueryString["obid"]);
+                Send(ctx, file == null ? 404 : 200, file == null ? new byte[0] : File.ReadAllBytes(file), "application/octet-stream");
+                return;
+            }
+            string body;
+            using (var r = new StreamReader(req.InputStream, Encoding.UTF8))
+            {
+                body = r.ReadToEnd();
+            }
+            XElement answer;
+            try
+            {
+                answer = Execute(XElement.Parse(body));
+            }
+            catch (System.Xml.XmlException ex)
+            {
+                var a = new Answer(this, "unknown");
+                a.Fail("bad request: " + ex.Message);
+                answer = a.Done();
+            }
+            Send(ctx, 200, Encoding.UTF8.GetBytes(new XDocument(new XDeclaration("1.0", "utf-8", null), answer).Declaration + "\n" + answer),
+                "text/xml; charset=utf-8");
+        }
+
+        private string FileFor(string name, string obid)
+        {
+            if (!string.IsNullOrEmpty(obid))
+            {
+                return _objs.TryGetValue(obid, out var o) && Path.GetFileName(o.File) == name && File.Exists(o.File) ? o.File : null;
+            }
+            var cur = _objs.Values.Where(o => Path.GetFileName(o.File) == name && File.Exists(o.File) && IsCurrent(o))
+                .OrderBy(o => o.Modified).LastOrDefault();
+            string upload = Path.Combine(_vault, name);
+            return cur?.File ?? (File.Exists(upload) ? upload : null);
+        }
+
+        #endregion
     }
 }
