@@ -649,7 +649,8 @@ namespace PdmServer
                 var pick = g.FirstOrDefault(d => cls != "" && !Is(d, "Class", "") && ClassMatches(cls, (string)d.Attribute("Class")))
                     ?? g.FirstOrDefault(d => Is(d, "Class", "")) ?? g.First();
                 var copy = new XElement(pick);
-                foreach (var fa in copy.Elements("FormAttribute").Where(f => string.IsNullOrEmpty((string)f.Attribute("Value"))))
+                bool own = Is(pick, "Class", "") || ClassMatches(cls, (string)pick.Attribute("Class"));
+                foreach (var fa in copy.Elements("FormAttribute").Where(f => own && string.IsNullOrEmpty((string)f.Attribute("Value"))))
                 {
                     fa.SetAttributeValue("Value", Get(values, (string)fa.Attribute("Name") ?? "", ""));
                 }
