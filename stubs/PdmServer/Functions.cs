@@ -111,6 +111,12 @@ namespace PdmServer
             return false;
         }
 
+        // refuses an item claimed by another user
+        private static bool ByOther(Answer a, Session s, Obj x)
+        {
+            return x.LockedBy != "" && x.LockedBy != s.User.Name && !Refuse(a, x, "FileIsAlreadyLocked", "claimed by " + x.LockedBy);
+        }
+
         private static XElement SessionXml(Session s)
         {
             return new XElement("session", new XAttribute("id", s.Id), new XAttribute("user", s.User.Name), new XAttribute("userId", s.User.Id),
@@ -258,9 +264,9 @@ namespace PdmServer
 
         private bool Unclaim(Answer a, Session s, Obj x)
         {
-            if (x.LockedBy != "" && x.LockedBy != s.User.Name)
+            if (ByOther(a, s, x))
             {
-                return Refuse(a, x, "FileIsAlreadyLocked", "claimed by " + x.LockedBy);
+                return false;
             }
             x.LockedBy = "";
             a.Obj(x);
@@ -304,9 +310,9 @@ namespace PdmServer
         private bool DeleteGens(Answer a, Session s, Obj x, List<Obj> gens)
         {
             var cur = Current(x.ConfigId);
-            if (cur.LockedBy != "" && cur.LockedBy != s.User.Name)
+            if (ByOther(a, s, cur))
             {
-                return Refuse(a, x, "FileIsAlreadyLocked", "claimed by " + cur.LockedBy);
+                return false;
             }
             foreach (var g in gens)
             {
@@ -513,9 +519,9 @@ namespace PdmServer
         private bool UpdateAttributes(Answer a, Session s, Obj x, (Dictionary<string, string>, Dictionary<string, string>) node)
         {
             var (attrs, info) = node;
-            if (x.LockedBy != "" && x.LockedBy != s.User.Name)
+            if (ByOther(a, s, x))
             {
-                return Refuse(a, x, "FileIsAlreadyLocked", "claimed by " + x.LockedBy);
+                return false;
             }
             if (x.Released)
             {
@@ -557,9 +563,9 @@ namespace PdmServer
             {
                 return Refuse(a, cad, "NoPart", "no Part is related to this CAD document");
             }
-            if (part.LockedBy != "" && part.LockedBy != s.User.Name)
+            if (ByOther(a, s, part))
             {
-                return Refuse(a, part, "FileIsAlreadyLocked", "claimed by " + part.LockedBy);
+                return false;
             }
             var want = new Dictionary<string, (Obj Part, List<(string Name, string[] M)> Inst)>();
             foreach (var r in _rels.Values.Where(r => r.Left == cad.Obid && ClassMatches(r.Class, "/CAD Structure/Structure")))
@@ -665,9 +671,9 @@ namespace PdmServer
 
         private bool Custom(Answer a, Session s, Obj x, XElement method, Dictionary<string, string> attrs)
         {
-            if (x.LockedBy != "" && x.LockedBy != s.User.Name)
+            if (ByOther(a, s, x))
             {
-                return Refuse(a, x, "FileIsAlreadyLocked", "claimed by " + x.LockedBy);
+                return false;
             }
             var saved = new Dictionary<string, string>(x.Attrs, StringComparer.OrdinalIgnoreCase);
             foreach (var set in method.Elements("set").Where(e => !ComputedAttrs.Contains((string)e.Attribute("name"))))

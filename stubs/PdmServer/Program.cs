@@ -1,79 +1,66 @@
 // Replaces the PDM Workbench server (the PWB service in front of Aras Innovator) for development and tests.
-//
-// Start: dotnet run --project stubs/PdmServer -- <url> <vault-dir> [<data-file>]   (in-process: new Server().Start(...))
+// Start: dotnet run --project stubs/PdmServer -- <url> <vault-dir> [<data-file>]; in-process: new Server().Start(..).
 // Wire as WIRE.md; the details it leaves open:
 //
-// DATA FILE (read at start; all parts optional):
-//   <pdmData>
-//     <database name="InnovatorSolutions"/>
-//     <user name="jdoe" password="pw" id="F00D..." autonameRule="NX-#####"/>   id optional (32 hex made); rule optional
-//     <o> <a name="Class">/CAD/Mechanical/Part</a> <a name="item_number">100-0001</a> <a name="native_file">..</a>
-//         <a name="state">Released</a> <a name="generation">2</a> <a name="locked_by">jdoe</a> <a name="x">..</a>
-//         <a name="PwbInfo"><v name="K">V</v></a> </o>
-//       One <o> = one generation; OBID optional. Same Class root (/CAD, /Part) + item_number = same item (config);
-//       the highest generation is current. state defaults to Preliminary, major_rev to A, locked_by = user name.
-//     <r> <a name="Class">/CAD Structure/Structure</a> <a name="Left">100-0100</a> <a name="Right">100-0001</a>
-//         <instance name="BRACKET_1" matrix="1 0 0 0  0 1 0 0  0 0 1 0  100.5 0 20 1"/> </r>
-//       Left/Right = OBID or item_number (newest generation); the relation hangs on that Left generation and records
-//       that Right generation as "as saved". matrix: 16 values, row by row (row 4 = translation); default identity.
-//     <file item="100-0001" name="100-0001.prt" src="relative/path">or the content as text / CDATA</file>
-//       attaches the file to the newest generation of that item (native_file set when missing).
-//     <Dialog Name=".." Key="Primary" Class="/CAD" Form="Register"> <FormAttribute .../> </Dialog>   (wire shape)
-//     <method name="PwbPromoteWithComment" action="promote|claim|unclaim|revise|"> <set name="description">{comment}</set>
-//       </method>  custom server method: for each <o> sent, sets the attributes ({x} = value of a:x of the sent <o>),
-//       then runs the action with the rules of that function.  <dialogMethod name="PwbGetDynDialog"/> = dyn-dialog
-//       function name (default PwbGetDynDialog).
-//   </pdmData>
+// DATA FILE (all parts optional; sample-data.xml):
+//   <pdmData> <database name="Db"/> <user name="jdoe" password="pw" id="32 hex, optional" autonameRule="NX-#####"/>
+//   <o> a/v as on the wire: Class, item_number, native_file, state, generation, locked_by (user name), any attribute,
+//     PwbInfo </o>  one <o> = one generation, OBID optional; same Class root (/CAD, /Part) + item_number = same
+//     item (config id); the highest generation is current. Defaults: state Preliminary, major_rev A.
+//   <r> a: Class, Left, Right (OBID or item_number), <instance name="X_1" matrix="16 values row by row, row 4 =
+//     translation; default identity"/> </r>  hangs on that Left generation, records that Right generation as saved.
+//   <file item="100-0001" name="optional" src="path relative to the data file">or the content as text</file>
+//     = the file of the newest generation (CAD item preferred).
+//   <Dialog Name Key Class Form> FormAttribute/DataSourceEntry as on the wire </Dialog>
+//   <method name="PwbPromoteWithComment" action="promote|claim|unclaim|revise"><set name="attr">{comment}</set></method>
+//     custom method: per <o> sent, sets the attributes ({x} = a:x of the sent <o>), then the action (its rules).
+//   <dialogMethod name="PwbGetDynDialog"/> name of the dyn-dialog function (this is the default). </pdmData>
 //
-// ANSWERS: every answer is <pwbResponse><function name=.. status=..>. status: Failed when a request-level error
-//   (not logged in, unknown function/OBID, bad login) or every item was refused; Warning when some were refused;
-//   else Succeeded. Refusal: <message type="Error" obid item_number key>text</message>; keys: FileIsAlreadyLocked,
-//   FileIsAlreadyLockedByUser, FileIsAlreadyReleased, FileToLock, NotLoggedIn, NotCurrent, NotReleased, ItemExists.
-// <o> always carries: OBID, Class, classification (Class without its first segment), config_id, item_number,
-//   keyed_name, generation, major_rev, state, is_current, is_released (1/0), locked_by_id (user id or empty),
-//   modified_on (yyyy-MM-ddTHH:mm:ss UTC), native_file, + stored attributes; PwbInfo: PwbClass, CadPartNumber
-//   (CAD: native_file without extension, else item_number), CadFileName (native_file if a file is on the server,
-//   else empty), PwbFileChecksum (MD5 uppercase hex, no dashes; only with a file), PwbIsCheckedOutBy (user name or
-//   empty), PwbVersion (= generation), PwbLastUpdate (= modified_on), + stored PwbInfo. Attributes the client
-//   sends with these names are ignored (computed), except item_number/native_file.
-// <r> carries: OBID, Class, classification (last class segment), Left, Right, LeftIdName, RightIdName, Class1,
-//   Class2; PwbInfo: PwbClass, PwbAsSavedId, PwbExpandMode (expand answers only), and when it has instances
-//   CadInstanceNames, OrigCadInstanceNames (= names) and the 16 CadMatrixRC lists. Every answer that holds an <r>
-//   also holds both its <o>s. Relations belong to the Left generation; a new generation copies them (new OBIDs).
+// ANSWERS: status Failed = request error (not logged in, bad login, unknown function) or every item refused;
+//   Warning = some refused; else Succeeded. Refused item: <message type="Error" obid item_number key>, not in the
+//   <o>s. Keys: FileIsAlreadyLocked, FileIsAlreadyLockedByUser, FileIsAlreadyReleased, FileToLock, NotCurrent,
+//   NotReleased, NotFound, ItemExists, NoItemNumber, NoClass, NoPart, NoDialog, LoginFailed, NotLoggedIn.
+// <o>: OBID, Class, classification (Class less its first segment), config_id, keyed_name, generation, major_rev,
+//   state, is_current, is_released (1/0), locked_by_id (user id or ""), modified_on (yyyy-MM-ddTHH:mm:ss UTC),
+//   item_number, native_file, stored attributes; PwbInfo: PwbClass, CadPartNumber (CAD: native_file less extension,
+//   else item_number), CadFileName (native_file when its file is on the server, else ""), PwbIsCheckedOutBy (user
+//   name or ""), PwbVersion (= generation), PwbLastUpdate, PwbFileChecksum (only with a file: MD5 uppercase hex,
+//   no dashes), stored PwbInfo. Those names are computed: sent values are ignored (item_number: create/update only).
+// <r>: OBID, Class, classification (last segment), Left, Right, LeftIdName, RightIdName, Class1, Class2; PwbInfo:
+//   PwbClass, PwbAsSavedId, PwbExpandMode (expand only), with instances CadInstanceNames, OrigCadInstanceNames
+//   (= names), 16 CadMatrixRC. An answer with an <r> holds both its <o>s. Relations hang on the Left generation;
+//   a new generation copies them (new OBIDs, PwbSupersedes = old relation OBID in check-in answers).
 //
-// FUNCTIONS (session attribute required except getDatabases/login):
-//   login: params user, password, database -> <session id user userId database autonameRule/>.
-//   query: one <o>: Class (prefix match), other a = patterns with * (case-insensitive, empty = ignored, names match
-//     attributes and PwbInfo case-insensitively); current generations only unless a generation criterion is given.
-//   expand: params expandMode (default Current), relationClass (';'-list, default /CAD Structure/Structure; a class
-//     matches itself, its sub classes, leading '/' ignored), direction (default LeftToRight), depth (default 1).
-//     RightToLeft: relations whose Right is the node's item; Left must be current (Current), the newest released
-//     (Released), or have recorded the node as saved (AsSaved).
-//   claim/unclaim/promote/revise: only the current generation (else NotCurrent). promote: Preliminary -> In Review
-//     -> Released. revise: new generation, major_rev +1, state Preliminary, not claimed, PwbSupersedes = old OBID.
-//   delete / deleteNewestGeneration: refused when claimed by another user; answer <deleted kind=o|r>, the previous
-//     generation as <o> (newest only), <filesToDelete> native_file.
-//   checkOut: <o> by OBID, or Class + item_number (newest generation; add a:generation for another) -> the <o>s.
-//   create: <o>s with temp OBID ("1",..) + Class + attrs, <r>s with Left/Right = temp keys or OBIDs (+ instances as
-//     PwbInfo CadInstanceNames/CadMatrixRC or <instance> elements). New items: generation 1, state Preliminary,
-//     claimed by the creator; CAD docs without native_file get <item_number>.prt; a file already PUT under that
-//     name is attached. Any existing item_number (same Class root) -> Failed, nothing created.
-//   checkIn: <o>s with OBID (+ changed attributes/PwbInfo; native_file = the file PUT before), <r>s: existing OBID ->
-//     instances replaced (PwbInfo CadInstanceNames + CadMatrixRC) or merged (<cadMatrix>/<cadProperties>, matched
-//     by OrigCadInstanceNames); a:Action=delete removes it; other OBID -> new relation. Needs claimed by the user
-//     (FileToLock / FileIsAlreadyLocked). param newGeneration (default true; false = in place), param unclaim
-//     (default false). New generation keeps the lock, answers PwbSupersedes = old OBID on <o> and its <r>s; the
-//     structure relations of every checked-in item record the children's current generations as "as saved".
-//   updateAttributes: <o>s -> refused when claimed by another user or released. item_number changes all generations.
-//   syncPartBom: <o> CAD doc -> its Part (Part CAD, Left) gets Part BOM relations to the Parts of its CAD children,
-//     with the same instances; others removed (<deleted kind="r">). Answer: Part, child Parts, BOM <r>s.
-//   relateCadToPart: <o> CAD doc + <o> Part (an <o> with unknown OBID is created as in create) -> both + Part CAD <r>.
-//   setConfig: param autonameRule -> <session/>. Autoname: the run of # is a counter, zero padded, first free number.
-//   dyn dialog: <o> with form, key, Class, item attributes -> the <Dialog>s whose Form (or Name) = form, one per Key,
-//     Class matched by prefix, the requested key first; empty FormAttribute Values filled from the <o>/stored item.
-// FILES: PUT /files/<name> stores an upload (bound to a generation by create/checkIn); GET /files/<name>?obid=X =
-//   the file of that generation; without obid = the file of the current generation naming it, else the upload.
-//   No session is needed for files.
+// FUNCTIONS (pwbRequest@session needed except getDatabases, login):
+//   login: params user, password, database (empty = first) -> <session id user userId database autonameRule/>.
+//   query: one <o>: Class = prefix (or * pattern), other a = * patterns on attributes/PwbInfo, case-insensitive,
+//     empty ones ignored; current generations only unless a generation criterion is given.
+//   expand: params expandMode (Current), relationClass (';'-list; a class matches its sub classes; leading '/'
+//     ignored; default /CAD Structure/Structure), direction (LeftToRight), depth (1; -1 all). RightToLeft: Left
+//     must be current (Current), newest released (Released) or have saved the node (AsSaved).
+//   claim: already mine -> <o> + Information message FileIsAlreadyLockedByUser. claim/promote/revise: current
+//     generation only. promote: Preliminary -> In Review -> Released. revise: new generation, major_rev + 1,
+//     Preliminary, unclaimed, PwbSupersedes = old OBID. delete / deleteNewestGeneration (refused only when claimed
+//     by another user): <deleted kind=o|r>, the now current generation as <o>, <filesToDelete>native_file.
+//   checkOut: <o> by OBID, or Class + item_number (+ generation) -> the <o>s.
+//   create: <o>s (temp OBID, Class, attributes) + <r>s (Left/Right temp keys or OBIDs; instances as PwbInfo
+//     lists or <instance>). New: generation 1, claimed by the creator; CAD without native_file gets
+//     <item_number>.prt; a file PUT under native_file is attached. Existing item_number (same root) -> Failed,
+//     nothing created. Autoname: the run of # = first free counter, zero padded (no # = appended).
+//   checkIn: <o>s by OBID (changed attributes/PwbInfo; the file PUT under native_file is attached) + <r>s: known
+//     OBID -> a:Action=delete removes it, PwbInfo lists replace the instances, <cadMatrix>/<cadProperties> merge
+//     them (by OrigCadInstanceNames); unknown OBID -> new relation. Needs the claim (FileToLock /
+//     FileIsAlreadyLocked). params newGeneration (true; false = in place), unclaim (false). Structure of the
+//     checked-in items records the children's current generations as saved. Answer: <o>s (PwbSupersedes) + <r>s.
+//   updateAttributes: refused when claimed by another or released; item_number applies to all generations.
+//   syncPartBom: <o> CAD doc -> its Part (Part CAD Left) gets one Part BOM <r> per child Part (Part CAD of the CAD
+//     children) with their instances, others removed (<deleted kind="r">); child without Part -> Warning.
+//   relateCadToPart: <o> CAD doc + <o> Part (unknown OBID = created as in create) -> both + the Part CAD <r>.
+//   setConfig: param autonameRule -> <session/>.
+//   dyn dialog: <o> form, key, Class or OBID, attributes -> one <Dialog> per Key of that Form (or Name), Class
+//     matched by prefix, requested key first; empty Values of the item's own dialog filled from the item.
+// FILES (no session): PUT /files/<name> = an upload, attached by create/checkIn; GET /files/<name>?obid=X = that
+//   generation's file; without obid = the current generation's file of that name, else the upload; 404.
 using System;
 using System.Collections.Generic;
 using System.IO;
