@@ -49,7 +49,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       /// returns the tags of the existing objects.)
       /// For this reason we create our own cache implementations for NX objects.
       /// </summary>
-      public static IBasePart ToIBasePart(BasePart basePart, bool updateDictionaryEntry = false)
+      public static IBasePart ToIBasePart(this BasePart basePart, bool updateDictionaryEntry = false)
       {
          var key = basePart.Leaf;
          if (!_basePartDict.ContainsKey(key))
@@ -77,7 +77,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
          }
       }
 
-      public static IComponent ToIComponent(Component component, bool updateDictionaryEntry = false)
+      public static IComponent ToIComponent(this Component component, bool updateDictionaryEntry = false)
       {
          var key = component.Tag.ToString();
 
@@ -110,7 +110,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
          return newComp;
       }
 
-      public static IComponentAssembly ToIComponentAssembly(ComponentAssembly compAssy)
+      public static IComponentAssembly ToIComponentAssembly(this ComponentAssembly compAssy)
       {
          var key = compAssy.ToString();
          if (!_compAssyDict.ContainsKey(key))
@@ -146,12 +146,12 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       /// Returns a cad occurrence generated from a reference - that means a cad node which does no exist in NX
       /// </summary>
       /// <param name="compItf">the occurrence containing metadata from a pdm or neutral file</param>
-      public static ICadOccurrenceNode ToICadOccurrenceNode(IComponent compItf)
+      public static ICadOccurrenceNode ToICadOccurrenceNode(this IComponent compItf)
       {
          return new OriginalCadOccurrenceNode(compItf);
       }
 
-      public static ICadOccurrenceNode ToICadOccurrenceNode(Component component)
+      public static ICadOccurrenceNode ToICadOccurrenceNode(this Component component)
       {
          return new OriginalCadOccurrenceNode(ToIComponent(component));
       }
@@ -249,7 +249,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       /// So we use our own cache implementations for NX objects.
       ///</summary>
       ///<param name="comp"> the component</param>
-      public static Tuple<ICadOccurrenceNode, ICadReferenceNode> GetCadOccRefTuple(Component comp)
+      public static Tuple<ICadOccurrenceNode, ICadReferenceNode> GetCadOccRefTuple(this Component comp)
       {
          Tuple<ICadOccurrenceNode, ICadReferenceNode> tupl = null;
          var occ = ToICadOccurrenceNode(comp);
@@ -267,7 +267,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       /// So we use our own cache implementations for NX objects.
       ///</summary>
       ///<param name="basePrtItf"> the base part occurrence</param>
-      public static Tuple<ICadOccurrenceNode, ICadReferenceNode> GetCadOccRefTuple(IBasePart basePrtItf)
+      public static Tuple<ICadOccurrenceNode, ICadReferenceNode> GetCadOccRefTuple(this IBasePart basePrtItf)
       {
          Tuple<ICadOccurrenceNode, ICadReferenceNode> tupl = null;
          var occ = ToICadOccurrenceNode(basePrtItf, false, true);
