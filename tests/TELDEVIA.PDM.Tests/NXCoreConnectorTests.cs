@@ -1,0 +1,179 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using NXOpen;
+using NXOpen.Assemblies;
+using NXOpen.MenuBar;
+using TELDEVIA.PDM.DataStore;
+using TELDEVIA.PDM.DataStore.CacheImpl;
+using TELDEVIA.PDM.NXCoreConnector;
+using TELDEVIA.PDM.NXCoreConnector.CadInfoCache;
+using Xunit;
+
+namespace TELDEVIA.PDM.Tests
+{
+    public class NXCoreConnectorTests : IClassFixture<StartupFixture>
+    {
+        private static readonly Session session = Session.GetSession();
+        private static readonly UI ui = UI.GetUI();
+
+        /// <summary>
+        /// Login accepted without a server; like the BL login it lists the parts in session
+        /// </summary>
+        private static void LogIn()
+        {
+            LoginHandler accept = (sender, args) =>
+            {
+                args.SuccessfullyHandled = true;
+                CachedNxData.UpdatePartsInSessionDictionaries();
+            };
+            Engine.DoLogin += accept;
+            Engine.Login(null, new NXCoreConnectorLoginEventArgs(EventType.Login, new Credentials()));
+            Engine.DoLogin -= accept;
+        }
+
+        private static string NewFolder(string name)
+        {
+            string dir = Path.Combine(Settings.Instance.XmapDir, name + "_" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static Part NewPart(string path)
+        {
+            FileNew fileNew = session.Parts.FileNew();
+            fileNew.NewFileName = path;
+            fileNew.MakeDisplayedPart = true;
+            return (Part)fileNew.Commit();
+        }
+
+        /// <summary>
+        /// Assembly file with one component per child file, all saved; the parts stay open
+        /// </summary>
+        private static Part NewAssembly(string dir, string name, params string[] children)
+        {
+            Part assembly = NewPart(Path.Combine(dir, name + ".prt"));
+            foreach (string child in children)
+            {
+                Part part = NewPart(Path.Combine(dir, child + ".prt"));
+                part.Save(BasePart.SaveComponents.False, BasePart.CloseAfterSave.False);
+                assembly.ComponentAssembly.AddComponent(part, "MODEL", child, new Point3d(), new Matrix3x3 { Xx = 1, Yy = 1, Zz = 1 }, -1, out _);
+            }
+            assembly.Save(BasePart.SaveComponents.False, BasePart.CloseAfterSave.False);
+            return assembly;
+        }
+
+        private static Item PdmItem(string obid, string number, string lockedBy, string state)
+        {
+            XElement Attr(string name, string value) => new XElement("a", new XAttribute("name", name), value);
+            PdmGraphFactory.GetPdmGraph().UpdateFromResponseXml(new XElement("pwbResponse", new XElement("function", new XAttribute("name", "query"), new XAttribute("status", "Succeeded"),
+                new XElement("o", Attr("OBID", obid), Attr("Class", "/CAD/Mechanical/Part"), Attr("item_number", number), Attr("native_file", number + ".prt"),
+                    Attr("is_current", "1"), Attr("locked_by_id", lockedBy), Attr("state", state)))));
+            return new Item(correspondingPdmObject: PdmGraphFactory.GetPdmGraph().GetObjectFromKey(obid));
+        }
+
+        [Fact]
+        public void StartRegistersTheMenuActionsAndThePartCallbacksOnce()
+        {
+            ui.SelectionManager.Select();
+            foreach (string action in new[] { "login", "logout", "query", "showattributes", "openinaras", "createfile", "update", "setsessionconfig",
+                "lock", "unlock", "revise", "promote", "about", "replace", "addcomponent", "syncstructuretopart", "dyndialog" })
+            {
+                Assert.Equal(MenuBarManager.CallbackStatus.Continue, ui.MenuBarManager.Press("BL_" + action));
+            }
+            Assert.Throws<NXException>(() => ui.MenuBarManager.Press("BL_unknown"));
+
+            PartCallbacks.Register();
+            LogIn();
+            int closed = 0;
+            NXCoreConnectorPartClosedEventHandler count = (sender, args) => closed++;
+            Engine.DoNXPartClosed += count;
+            NewPart(Path.Combine(NewFolder("once"), "ONCE1.prt")).Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+            Engine.DoNXPartClosed -= count;
+            Assert.Equal(1, closed);
+        }
+
+        [Fact]
+        public void LicensedButtonIsRefusedWithTheLicenceMessage()
+        {
+            bool opened = false;
+            OpenQueryWindowHandler open = sender => opened = true;
+            Engine.DoOpenQueryWindow += open;
+            ui.NXMessageBox.Show("", NXMessageBox.DialogType.Information, "");
+            ui.MenuBarManager.Press("BL_query", "PDM_WORKBENCH_QUERY");
+            Engine.DoOpenQueryWindow -= open;
+
+            Assert.False(opened);
+            Assert.Equal("PDM Workbench NX: MnWrapper not available.", ui.NXMessageBox.LastMessage);
+        }
+
+        [Fact]
+        public void PartCallbacksKeepTheCadCachesWhileLoggedIn()
+        {
+            LogIn();
+            string dir = NewFolder("callbacks");
+            NewAssembly(dir, "ASM3", "CHILD3").Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+            Assert.False(CachedNxData.IsPartInSession("ASM3"));
+            Assert.False(CachedNxData.IsPartInSession("CHILD3"));
+
+            session.Parts.LoadOptions.ComponentsToLoad = NXOpen.LoadOptions.LoadComponents.All;
+            Part assembly = (Part)session.Parts.Open(Path.Combine(dir, "ASM3.prt"), out _);
+            Assert.True(CachedNxData.IsPartInSession("ASM3"));
+            Assert.True(CachedNxData.IsPartInSession("CHILD3"));
+
+            assembly.SetUserAttribute(new NXObject.AttributeInformation { Title = "MATERIAL", Type = NXObject.AttributeType.String, StringValue = "steel" }, Update.Option.Now);
+            Assert.Equal(PDMBaseObject.ModifyStateType.Modified, CachedNxData.GetRefItfFromItemNumber("ASM3").GetModifyState());
+
+            assembly.AssignPermanentName(Path.Combine(dir, "ASM3B.prt"));
+            Assert.True(CachedNxData.IsPartInSession("ASM3B"));
+
+            assembly.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+            Assert.False(CachedNxData.IsPartInSession("ASM3B"));
+            Assert.False(CachedNxData.IsPartInSession("CHILD3"));
+        }
+
+        [Fact]
+        public void ContextMenuOffersWhatTheLockAndReleaseStateAllow()
+        {
+            LogIn();
+            Part assembly = NewAssembly(NewFolder("context"), "ASM4", "FREE4", "MINE4");
+            CadPdmLinkContainer links = CadPdmLinkContainerFactory.GetCadPdmLinkContainer();
+            links.SetLinkToPdmObject("FREE4", "/CAD", PdmItem("4A000000000000000000000000000001", "FREE4", "", "In Work").CorrespondingPdmObject);
+            links.SetLinkToPdmObject("MINE4", "/CAD", PdmItem("4A000000000000000000000000000002", "MINE4", "USER1", "Released").CorrespondingPdmObject);
+            Component[] components = assembly.ComponentAssembly.RootComponent.GetChildren();
+
+            string[] Entries(Component selected)
+            {
+                ui.SelectionManager.Select(selected);
+                ContextMenu menu = ui.MenuBarManager.OpenContextMenu("Assemblies.Component");
+                ui.SelectionManager.Select();
+                return menu.Submenus.Single(m => m.Name == "PDM Integration").Buttons.Select(b => b.ButtonName).ToArray();
+            }
+            string[] free = Entries(components.Single(c => c.DisplayName == "FREE4"));
+            string[] mine = Entries(components.Single(c => c.DisplayName == "MINE4"));
+            assembly.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+
+            Assert.Subset(free.ToHashSet(), new[] { "PDM_WORKBENCH_LOCK", "PDM_WORKBENCH_LOCK_ALL", "PDM_WORKBENCH_PROMOTE", "PDM_WORKBENCH_DYN_DIALOG_PROMOTE" }.ToHashSet());
+            Assert.DoesNotContain("PDM_WORKBENCH_UNLOCK", free);
+            Assert.DoesNotContain("PDM_WORKBENCH_REVISE", free);
+            Assert.Subset(mine.ToHashSet(), new[] { "PDM_WORKBENCH_UNLOCK", "PDM_WORKBENCH_UNLOCK_ALL" }.ToHashSet());
+            Assert.DoesNotContain("PDM_WORKBENCH_LOCK", mine);
+            Assert.DoesNotContain("PDM_WORKBENCH_DYN_DIALOG_PROMOTE", mine);
+        }
+
+        [Fact]
+        public void ShowInNXOpensTheFileFromTheExchangeFolder()
+        {
+            string number = "SHOW5" + System.Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
+            NewPart(Path.Combine(Settings.Instance.XmapDir, number + ".prt")).Save(BasePart.SaveComponents.False, BasePart.CloseAfterSave.True);
+            Assert.False(NXUtilities.OpenedInNX(number));
+
+            Engine.ShowInNX(null, PdmItem("5A000000000000000000000000000001", number, "", "In Work"));
+            Assert.Equal(number, session.Parts.Display.Leaf);
+
+            MyException missing = Assert.Throws<MyException>(() => Engine.ShowInNX(null, PdmItem("5A000000000000000000000000000002", "MISSING5", "", "In Work")));
+            Assert.Contains("not existing", missing.Message);
+            session.Parts.Display.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+        }
+    }
+}
