@@ -144,7 +144,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
     public class NXCoreConnectorLoginEventArgs : NXCoreConnectorEventArgs
     {
         public Credentials Credentials { get; private set; }
-        public string AutonameRule { get; private set; }
+        public string AutonameRule { get; set; }
 
         public NXCoreConnectorLoginEventArgs(EventType type, Credentials cred, string autonameRule = null)
             : base(type)
