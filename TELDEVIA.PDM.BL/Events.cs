@@ -55,7 +55,10 @@ namespace TELDEVIA.PDM.BL
             Message.Log("Events.Logout -> session " + Backend.Instance.SessionId);
             try
             {
-                Backend.Instance.Execute("logout", null);
+                if (Backend.Instance.SessionId != null)
+                {
+                    Backend.Instance.Execute("logout", null);
+                }
             }
             finally
             {

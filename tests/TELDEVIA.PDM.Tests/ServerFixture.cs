@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Xml.Linq;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.NXCoreConnector;
@@ -11,8 +13,8 @@ namespace TELDEVIA.PDM.Tests
 {
     /// <summary>
     /// Starts the PDM server replacement on a free loopback port, with the users below and the items of every
-    /// ServerData/*.xml (children of their root element, the server's data file shape), and joins the plug-in as
-    /// Starter.Startup does, less GUI.Events.Register.
+    /// ServerData/*.xml (children of their root element, the server's data file shape), points the settings at it
+    /// and joins the plug-in as Starter.Startup does, less GUI.Events.Register.
     /// </summary>
     public class ServerFixture : IDisposable
     {
@@ -51,16 +53,12 @@ namespace TELDEVIA.PDM.Tests
 
             Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", Url);
             Environment.SetEnvironmentVariable("PWB_XMAP_DIR", Path.Combine(RootDir, "xmap"));
-            Message.Initialize(string.Empty);
-            Settings.Instance.LoadSchemaFile();
+            new StartupFixture();
             Settings.Instance.InitializeSettings();
             BL.Backend.GetDatabases();
             if (!_joined)
             {
-                Engine.Initialize();
                 BL.Events.Register();
-                NXCoreConnector.Events.Register();
-                PartCallbacks.Register();
                 _joined = true;
             }
         }
@@ -99,6 +97,23 @@ namespace TELDEVIA.PDM.Tests
         {
             Logout();
             Server.Stop();
+            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", null);
+            Environment.SetEnvironmentVariable("PWB_XMAP_DIR", null);
+            Settings.Instance.InitializeSettings();
+            // other test classes run without a server: take the BL handlers off the Engine events again
+            foreach (FieldInfo field in typeof(Engine).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
+            {
+                Delegate handlers = (Delegate)field.GetValue(null);
+                foreach (Delegate handler in handlers?.GetInvocationList() ?? new Delegate[0])
+                {
+                    if (handler.Method.DeclaringType.Assembly == typeof(BL.Backend).Assembly)
+                    {
+                        handlers = Delegate.Remove(handlers, handler);
+                    }
+                }
+                field.SetValue(null, handlers);
+            }
+            _joined = false;
             try
             {
                 Directory.Delete(RootDir, true);
