@@ -34,7 +34,6 @@ namespace TELDEVIA.PDM.BL
             catch (MyException ex)
             {
                 args.Message = ex.Message;
-                args.Results.Add(new EventResult(credentials.Username, false, ex.Message));
                 throw;
             }
             XElement session = Backend.Instance.LastAnswer.Element("session");
