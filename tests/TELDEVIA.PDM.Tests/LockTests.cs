@@ -1,0 +1,182 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using NXOpen;
+using TELDEVIA.PDM.BL;
+using TELDEVIA.PDM.DataStore;
+using TELDEVIA.PDM.DataStore.CacheImpl;
+using TELDEVIA.PDM.NXCoreConnector;
+using Xunit;
+
+namespace TELDEVIA.PDM.Tests
+{
+    /// <summary>
+    /// Lock, unlock, revise, promote, delete, sync structure to part and relate active file to part through Engine
+    /// </summary>
+    [Collection("Server")]
+    public class LockTests
+    {
+        public LockTests(ServerFixture server)
+        {
+            server.Login();
+        }
+
+        private static Item Find(string itemNumber, string pdmClass = "/CAD/Mechanical/Part")
+        {
+            Item criteria = new Item(null, null, null, null, pdmClass, "*");
+            criteria.SetPdmAttribute("item_number", itemNumber);
+            return Backend.Instance.DoFindItems(criteria).SingleOrDefault();
+        }
+
+        private static NXCoreConnectorEventArgs Args(EventType type, params Item[] items)
+        {
+            return new NXCoreConnectorEventArgs(type, items);
+        }
+
+        [Fact]
+        public void LockAllClaimsTheItemAndItsPdmChildren()
+        {
+            Item assembly = Find("LK-0100");
+            Backend.Instance.Execute("expand", new[] { Backend.ToXml(assembly) }, ("depth", "-1"));
+            NXCoreConnectorEventArgs args = new NXCoreConnectorEventArgs(EventType.Lock, new[] { assembly }, true);
+            Engine.Lock(this, args);
+
+            Assert.True(args.SuccessfullyHandled);
+            Assert.Equal(new[] { "LK-0100", "LK-0101", "LK-0102" }, args.Results.Select(r => r.ItemNumber).OrderBy(n => n));
+            Assert.All(args.Results, r => Assert.True(r.Success));
+            Assert.All(args.Results, r => Assert.Equal(ServerFixture.User, r.Item.GetPwbInfoAttribute("PwbIsCheckedOutBy")));
+            Assert.All(args.Results, r => Assert.NotEqual("", r.Item.GetPdmAttribute("locked_by_id")));
+        }
+
+        [Fact]
+        public void LockOfAnItemClaimedByAnotherUserIsReportedNotTaken()
+        {
+            Item other = Find("LK-0001"), mine = Find("LK-0005");
+            NXCoreConnectorEventArgs args = Args(EventType.Lock, other, mine);
+            Engine.Lock(this, args);
+
+            Assert.False(args.Results[0].Success);
+            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyLocked, args.Results[0].UserMessageKey);
+            Assert.Equal(ServerFixture.OtherUser, other.GetPwbInfoAttribute("PwbIsCheckedOutBy"));
+            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyLockedByUser, args.Results[1].UserMessageKey);
+        }
+
+        [Fact]
+        public void UnlockReleasesTheClaim()
+        {
+            Item item = Find("LK-0002");
+            Engine.Lock(this, Args(EventType.Lock, item));
+            Assert.Equal(ServerFixture.User, item.GetPwbInfoAttribute("PwbIsCheckedOutBy"));
+
+            NXCoreConnectorEventArgs args = Args(EventType.Unlock, item);
+            Engine.Unlock(this, args);
+
+            Assert.True(args.SuccessfullyHandled);
+            Assert.True(args.Results.Single().Success);
+            Assert.Equal("", item.GetPwbInfoAttribute("PwbIsCheckedOutBy"));
+            Assert.Equal("", item.GetPdmAttribute("locked_by_id"));
+        }
+
+        [Fact]
+        public void ReviseMakesANewGenerationOfAReleasedItem()
+        {
+            Item released = Find("LK-0008");
+            NXCoreConnectorEventArgs args = Args(EventType.Revise, released);
+            Engine.Revise(this, args);
+
+            Item revision = args.ResultItems.Single();
+            Assert.True(args.Results[0].Success);
+            Assert.NotEqual(released.OBID, revision.OBID);
+            Assert.Equal("LK-0008", revision.ItemNumber);
+            Assert.Equal("2", revision.Generation);
+            Assert.Equal("Preliminary", revision.GetPdmAttribute("state"));
+        }
+
+        [Fact]
+        public void PromoteAdvancesTheState()
+        {
+            Item item = Find("LK-0004");
+            NXCoreConnectorEventArgs args = Args(EventType.Promote, item);
+            Engine.Promote(this, args);
+
+            Assert.True(args.Results.Single().Success);
+            Assert.Equal("In Review", item.GetPdmAttribute("state"));
+        }
+
+        [Fact]
+        public void PromoteOfALockedOrReleasedItemIsRefusedWithItsReason()
+        {
+            Item locked = Find("LK-0005"), released = Find("LK-0003");
+            NXCoreConnectorEventArgs args = Args(EventType.Promote, locked, released);
+            Engine.Promote(this, args);
+
+            Assert.True(args.SuccessfullyHandled);
+            Assert.All(args.Results, r => Assert.False(r.Success));
+            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyLockedByUser, args.Results[0].UserMessageKey);
+            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyReleased, args.Results[1].UserMessageKey);
+            Assert.Equal("Released", released.GetPdmAttribute("state"));
+        }
+
+        [Fact]
+        public void DeleteRemovesAllOrTheNewestGeneration()
+        {
+            IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
+            Item newest = Find("LK-0006");
+            NXCoreConnectorEventArgs args = Args(EventType.DeleteNewestGeneration);
+            Engine.DeleteNewestVersion(this, new[] { newest }, args);
+
+            Assert.Equal(PDMBaseObject.ServerStateType.Deleted, args.ResultItems.Single().ServerState);
+            Assert.Equal(new[] { newest.OBID }, args.DeletedOBIDs);
+            Assert.Equal("1", Find("LK-0006").Generation);
+
+            args = Args(EventType.Delete);
+            Engine.Delete(this, new[] { Find("LK-0007") }, args);
+
+            Assert.Equal(PDMBaseObject.ServerStateType.Deleted, args.ResultItems.Single().ServerState);
+            Assert.Equal(2, args.DeletedOBIDs.Count);
+            Assert.All(args.DeletedOBIDs, obid => Assert.Null(graph.GetObjectFromKey(obid)));
+            Assert.Null(Find("LK-0007"));
+        }
+
+        [Fact]
+        public void SyncStructureToPartMakesThePartBomMirrorTheCadStructure()
+        {
+            Item assembly = Find("LK-0300"), part = Find("LK-0300", "/Part");
+            NXCoreConnectorEventArgs args = Args(EventType.SyncStructureToPart, assembly);
+            Engine.SyncStructureToPart(this, args);
+
+            Assert.True(args.Results.Single().Success);
+            Backend.Instance.Execute("expand", new[] { Backend.ToXml(part) }, ("relationClass", "Part BOM"));
+            Dictionary<string, Relation> bom = part.GetDirectPdmChildNodes("Part BOM", ExpandMode.Current);
+            Assert.Equal(new[] { "LK-0301", "LK-0302" }, bom.Values.Select(r => r.RightItem.ItemNumber).OrderBy(n => n));
+            Assert.Equal(2, bom.Values.Single(r => r.RightItem.ItemNumber == "LK-0301").GetInstanceCount());
+        }
+
+        [Fact]
+        public void RelateActiveFileToPartCreatesTheNewCadDocumentAndRelatesIt()
+        {
+            FileNew fileNew = Session.GetSession().Parts.FileNew();
+            fileNew.NewFileName = Path.Combine(Settings.Instance.XmapDir, "LK-0201.prt");
+            fileNew.MakeDisplayedPart = true;
+            BasePart part = (BasePart)fileNew.Commit();
+            try
+            {
+                Item cadDocument = NXUtilities.GetDisplayedItemInNX();
+                cadDocument.OperationState = PDMBaseObject.OperationStateType.NEWST;
+                Item partItem = Find("LK-0200", "/Part");
+                NXCoreConnectorRelateActiveFileToPartEventArgs args = new NXCoreConnectorRelateActiveFileToPartEventArgs(
+                    EventType.RelateActiveFileToPart, partItem, cadDocument, new List<string> { "Creating new CAD and relating it to the Part" });
+                Engine.RelateActiveFileToPart(this, args);
+
+                Assert.True(args.Results.Single().Success);
+                Assert.Equal(PDMBaseObject.ServerStateType.Existing, cadDocument.ServerState);
+                Assert.Equal(cadDocument.OBID, Find("LK-0201").OBID);
+                Assert.Equal("LK-0201", partItem.CorrespondingCADDocument().ItemNumber);
+            }
+            finally
+            {
+                part.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+            }
+        }
+    }
+}
