@@ -12,6 +12,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Input;
 using System.ComponentModel;
 using TELDEVIA.PDM.BL;
+using CacheImpl = TELDEVIA.PDM.DataStore.CacheImpl;
 
 namespace TELDEVIA.PDM.GUI
 {
@@ -2091,13 +2092,13 @@ namespace TELDEVIA.PDM.GUI
 
             foreach (Item assyItem in assyList)
             {
-                this.AddChildItemToSetForDeletion(root, assyToDelete, includedIds, assyItem);
+                AddChildItemToSetForDeletion(root, assyToDelete, includedIds, assyItem);
                 this.AddChildNodesForDeletion(assyItem, ref assyToDelete, ref compToDelete, includedIds);
             }
 
             foreach (Item compItem in compList)
             {
-                this.AddChildItemToSetForDeletion(root, compToDelete, includedIds, compItem);
+                AddChildItemToSetForDeletion(root, compToDelete, includedIds, compItem);
             }
         }
 

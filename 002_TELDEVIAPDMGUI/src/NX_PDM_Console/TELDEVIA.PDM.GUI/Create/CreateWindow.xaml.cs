@@ -12,6 +12,7 @@ using System.Windows.Input;
 using TELDEVIA.PDM.BL;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.NXCoreConnector;
+using CadInfoCache = TELDEVIA.PDM.NXCoreConnector.CadInfoCache;
 
 namespace TELDEVIA.PDM.GUI
 {

@@ -1,0 +1,250 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Xml.Linq;
+using TELDEVIA.PDM.BL;
+using TELDEVIA.PDM.DataStore;
+using TELDEVIA.PDM.GUI.DynamicWindow;
+using TELDEVIA.PDM.NXCoreConnector;
+
+namespace TELDEVIA.PDM.GUI
+{
+    /// <summary>
+    /// Opens the windows behind the NX menu buttons; one instance (the one GUI.Events creates)
+    /// </summary>
+    public class Toolbar
+    {
+        #region private members
+        private static Toolbar instance;
+        private QueryWindow queryWindow;
+        private string queryPurposePart;
+        #endregion
+
+        public Toolbar()
+        {
+            instance = this;
+        }
+
+        public static Toolbar Instance
+        {
+            get { return instance ?? new Toolbar(); }
+        }
+
+        #region query window
+        public void ShowQueryWindow()
+        {
+            ShowQueryWindow(null, 0, null);
+        }
+
+        public void ShowReplaceWindow()
+        {
+            ShowQueryWindow("Replace", 0, null);
+        }
+
+        public void ShowAddComponentWindow()
+        {
+            ShowQueryWindow("AddComponent", 0, null);
+        }
+
+        /// <summary>
+        /// The query window as a modal picker of an existing Part; returns the chosen one or null
+        /// </summary>
+        public Item ShowExistingComponentWindow()
+        {
+            QueryWindow window = GetQueryWindow(null);
+            window.Hide();
+            window.PartItemToLink = null;
+            window.SetExistingComponentPurpose(true);
+            window.ShowDialog();
+            window.SetExistingComponentPurpose(false);
+            return window.PartItemToLink;
+        }
+
+        private void ShowQueryWindow(string purpose, int tag, Item father)
+        {
+            if (purpose != null)
+            {
+                List<Item> items = new List<Item>();
+                List<int> tags = NXUtilities.GetSelectedPartInstancesFromNX(items);
+                if (tags.Count == 0 || items.Count == 0)
+                {
+                    throw new MyException("Please select a component in NX first.");
+                }
+                tag = tags[0];
+                father = items[0];
+            }
+            QueryWindow window = GetQueryWindow(purpose == null ? null : father.ItemNumber);
+            window.SetReplacePurpose(purpose == "Replace", tag, father);
+            window.SetAddComponentPurpose(purpose == "AddComponent", tag, father);
+            window.Show();
+            window.Activate();
+        }
+
+        private QueryWindow GetQueryWindow(string purposePart)
+        {
+            if (queryWindow == null || queryWindow.IsClosed())
+            {
+                queryWindow = new QueryWindow();
+            }
+            queryWindow.SetExistingComponentPurpose(false);
+            queryPurposePart = purposePart;
+            return queryWindow;
+        }
+        #endregion
+
+        #region create and update
+        public void ShowCreateWindow()
+        {
+            new CreateWindow().ShowDialog();
+        }
+
+        public void ShowUpdateWindow()
+        {
+            Item item = NXUtilities.GetDisplayedItemInNX();
+            if (item == null)
+            {
+                throw new MyException("No part is displayed in NX.");
+            }
+            new CreateWindow(item).ShowDialog();
+        }
+        #endregion
+
+        #region attributes and results
+        public void ShowAttributesWindow()
+        {
+            List<Item> selected = NXUtilities.GetSelectedItemsFromNX();
+            if (selected.Count == 0)
+            {
+                throw new MyException("Please select a PDM part in NX first.");
+            }
+            List<UserDefindedAttributes> partAttributes = new List<UserDefindedAttributes>();
+            List<UserDefindedAttributes> instanceAttributes = new List<UserDefindedAttributes>();
+            List<UserDefindedAttributes> occurrenceAttributes = new List<UserDefindedAttributes>();
+            NXUtilities.GetUserDefindedAttributesFromSelectedPart(partAttributes, instanceAttributes, occurrenceAttributes);
+            new ShowAttributesWindow(NXUtilities.GetNXAttributesFromSelectedPart(), partAttributes, instanceAttributes, occurrenceAttributes, selected[0]).ShowDialog();
+        }
+
+        public void ShowResultWindow(List<Result> results)
+        {
+            new ResultWindow(results).ShowDialog();
+        }
+
+        public void ShowAboutWindow()
+        {
+            MessageWindow.ShowMessageBox("TELDEVIA PDM Workbench for NX\nVersion " + Assembly.GetExecutingAssembly().GetName().Version);
+        }
+        #endregion
+
+        #region dynamic input windows
+        public void ShowLoginWindow()
+        {
+            new DynamicInputWindow(OkCancelButtons(), "Login", Login) { Title = "Login" }.ShowDialog();
+        }
+
+        public void ShowSetConfigWindow()
+        {
+            new DynamicInputWindow(OkCancelButtons(), "SetSessionConfig", SetConfig) { Title = "Session Configuration" }.ShowDialog();
+        }
+
+        public void ShowDynDialogWindow(NXCoreConnectorEventArgs args)
+        {
+            NXCoreConnectorGetDynDialogEventArgs dialogArgs = (NXCoreConnectorGetDynDialogEventArgs)args;
+            Item correspondingItem = dialogArgs.InputItems != null && dialogArgs.InputItems.Count > 0 ? dialogArgs.InputItems[0] : null;
+            new DynamicInputWindow(OkCancelButtons(), dialogArgs.DialogName, dialogArgs.FormAttributes, dialogArgs.DialogItem, correspondingItem, dialogArgs.MenEntry, dialogArgs.Form, RunServerMethod).ShowDialog();
+        }
+
+        private static List<ButtonTemplate> OkCancelButtons()
+        {
+            return new List<ButtonTemplate>() { new ButtonTemplate() { Identifier = "OK", IsDefault = true }, new ButtonTemplate() { Identifier = "Cancel", IsCancel = true } };
+        }
+
+        private static string GetValue(IDictionary<FormAttribute, FrameworkElement> dict, string name)
+        {
+            return dict.Keys.FirstOrDefault(attr => name.Equals(attr.Name, StringComparison.InvariantCultureIgnoreCase))?.Value;
+        }
+
+        private void Login(Window sender, IDictionary<FormAttribute, FrameworkElement> dict)
+        {
+            Credentials credentials = new Credentials()
+            {
+                Username = GetValue(dict, "user"),
+                Password = GetValue(dict, "password") ?? "",
+                Database = GetValue(dict, "database"),
+                Server = GetValue(dict, "PWBServerURL") ?? Settings.Instance.Server
+            };
+            NXCoreConnectorLoginEventArgs args = new NXCoreConnectorLoginEventArgs(EventType.Login, credentials, Settings.Instance.AutoNameRule);
+            Engine.Login(sender, args);
+            Engine.UpdateButtonStatus();
+            if (args.SuccessfullyHandled != true)
+            {
+                throw new MyException("Login failed.");
+            }
+        }
+
+        private void SetConfig(Window sender, IDictionary<FormAttribute, FrameworkElement> dict)
+        {
+            Item config = new Item();
+            config.UpdateFromFormAttributes(dict.Keys, false);
+            Settings.Instance.AutoNameRule = GetValue(dict, "pwbAutonameRule") ?? "";
+            Engine.SetConfig(sender, new List<Item>() { config });
+            Engine.UpdateButtonStatus();
+        }
+
+        /// <summary>
+        /// OK of a server dialog: runs the server method of the menu entry on the item, the form values as parameters
+        /// </summary>
+        private void RunServerMethod(Window sender, IDictionary<FormAttribute, FrameworkElement> dict)
+        {
+            DynamicInputWindow window = (DynamicInputWindow)sender;
+            List<XElement> content = new List<XElement>();
+            if (window.CorrespondingItem != null)
+            {
+                content.Add(Backend.ToXml(window.CorrespondingItem));
+            }
+            (string Name, string Value)[] parameters = dict.Keys.Where(attr => attr.Value != null && attr.WidgetType != "Label").Select(attr => (attr.Name, attr.Value)).ToArray();
+            Response response = Backend.Instance.Execute(window.ServerMethodOKAction, content, parameters);
+            queryWindow?.Refresh(this, null);
+            string messages = response.GetPDMMessagesAsString();
+            if (!string.IsNullOrEmpty(messages))
+            {
+                MessageWindow.ShowMessageBox(messages);
+            }
+        }
+        #endregion
+
+        #region session changes
+        /// <summary>
+        /// A part closed in NX: the query window no longer works for a component of it
+        /// </summary>
+        public void NXPartClosed(string closedPart)
+        {
+            if (queryWindow != null && !queryWindow.IsClosed())
+            {
+                if (queryPurposePart != null && queryPurposePart.Equals(closedPart))
+                {
+                    queryWindow.SetReplacePurpose(false, 0, null);
+                    queryWindow.SetAddComponentPurpose(false, 0, null);
+                    queryWindow.Hide();
+                    queryPurposePart = null;
+                }
+                queryWindow.Refresh(this, null);
+            }
+        }
+
+        /// <summary>
+        /// After logout: no window keeps data of the old session
+        /// </summary>
+        public void Reset()
+        {
+            if (queryWindow != null && !queryWindow.IsClosed())
+            {
+                queryWindow.Close();
+            }
+            queryWindow = null;
+            queryPurposePart = null;
+        }
+        #endregion
+    }
+}
