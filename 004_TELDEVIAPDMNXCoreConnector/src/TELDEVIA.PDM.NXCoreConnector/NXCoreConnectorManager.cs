@@ -16,6 +16,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
         ContextAction,
         Load,
         LoadWithLinks,
+        NONE = Other, DialogCreate = Create, DialogUpdate = PdmUpdate, CONTEXT_PRIMARY = ContextAction, CONTEXT_CHILDREN = Load, Form = Other + 1, CONTEXT_BOTH = LoadWithLinks,
         Other
     }
 
@@ -59,6 +60,9 @@ namespace TELDEVIA.PDM.NXCoreConnector
         Query,
 
         GetDynDialogFromServer,
+        CLAIM = Lock, UNCLAIM = Unlock, PROMOTE = Promote, REVISE = Revise, REPLACE = Replace, ADD_COMPONENT = AddComponent, RELATE = RelateActiveFileToPart, SET_PDM_TYPE = SetPDMType, SYNCSTRUCTURETOPART = SyncStructureToPart, QUERY = Query,
+        LOAD_TYPE_EXPAND_ASAVED = ExpandAsSaved, LOAD_TYPE_EXPAND_CURRENT = ExpandCurrent, LOAD_TYPE_EXPAND_RELEASED = ExpandReleased, LOAD_TYPE_TCVIS = ExpandNXData, SEND_RC_ATTS = ExpandPartParent, LOAD_TYPE_PART_BOM = ExpandAsBOM, LOAD_TYPE_FAMILY_EXPAND = ExpandFamilyMembers,
+        DELETE = DeleteAllGeneration, DELETE_NEWESTVERSION = DeleteNewestGeneration, AFTER_DELETE = Delete, GetDynDialog = GetDynDialogFromServer, DYN_DIALOG_RECEIVED_PRIMARY_FORM = GetDynDialogFromServer, DialogCreate = GetDynDialogFromServer,
 
         OnPartClosed
     }
