@@ -193,18 +193,17 @@ namespace TELDEVIA.PDM.GUI
         }
 
         /// <summary>
-        /// OK of a server dialog: runs the server method of the menu entry on the item, the form values as parameters
+        /// OK of a server dialog: runs the server method of the menu entry on the item, with the form values as its attributes
         /// </summary>
         private void RunServerMethod(Window sender, IDictionary<FormAttribute, FrameworkElement> dict)
         {
             DynamicInputWindow window = (DynamicInputWindow)sender;
-            List<XElement> content = new List<XElement>();
-            if (window.CorrespondingItem != null)
+            XElement target = Backend.ToXml(window.CorrespondingItem);
+            foreach (FormAttribute attr in dict.Keys.Where(attr => attr.Value != null && attr.WidgetType != "Label"))
             {
-                content.Add(Backend.ToXml(window.CorrespondingItem));
+                target.Add(new XElement("a", new XAttribute("name", attr.Name), attr.Value));
             }
-            (string Name, string Value)[] parameters = dict.Keys.Where(attr => attr.Value != null && attr.WidgetType != "Label").Select(attr => (attr.Name, attr.Value)).ToArray();
-            Response response = Backend.Instance.Execute(window.ServerMethodOKAction, content, parameters);
+            Response response = Backend.Instance.Execute(window.ServerMethodOKAction, new List<XElement>() { target });
             queryWindow?.Refresh(this, null);
             string messages = response.GetPDMMessagesAsString();
             if (!string.IsNullOrEmpty(messages))

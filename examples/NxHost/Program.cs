@@ -1,0 +1,25 @@
+using System;
+using NXOpen;
+
+namespace NxHost
+{
+    /// <summary>
+    /// Does what NX does: session environment, loading the plug-in, a press of a menu button.
+    /// Usage: NxHost [server url] [menu action]
+    /// </summary>
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", args.Length > 0 ? args[0] : "http://127.0.0.1:8123/");
+            if (TELDEVIA.PDM.GUI.Starter.Startup() != 0)
+            {
+                return 1;
+            }
+            UI.GetUI().MenuBarManager.Press(args.Length > 1 ? args[1] : "BL_login");
+            Console.WriteLine(UI.GetUI().NXMessageBox.LastMessage);
+            return 0;
+        }
+    }
+}
