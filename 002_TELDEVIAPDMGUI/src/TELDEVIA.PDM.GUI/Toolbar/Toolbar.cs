@@ -35,17 +35,17 @@ namespace TELDEVIA.PDM.GUI
         #region query window
         public void ShowQueryWindow()
         {
-            ShowQueryWindow(null, 0, null);
+            ShowQueryWindow(null);
         }
 
         public void ShowReplaceWindow()
         {
-            ShowQueryWindow("Replace", 0, null);
+            ShowQueryWindow("Replace");
         }
 
         public void ShowAddComponentWindow()
         {
-            ShowQueryWindow("AddComponent", 0, null);
+            ShowQueryWindow("AddComponent");
         }
 
         /// <summary>
@@ -62,8 +62,13 @@ namespace TELDEVIA.PDM.GUI
             return window.PartItemToLink;
         }
 
-        private void ShowQueryWindow(string purpose, int tag, Item father)
+        /// <summary>
+        /// Replace and AddComponent work on the component selected in NX
+        /// </summary>
+        private void ShowQueryWindow(string purpose)
         {
+            int tag = 0;
+            Item father = null;
             if (purpose != null)
             {
                 List<Item> items = new List<Item>();
@@ -174,7 +179,8 @@ namespace TELDEVIA.PDM.GUI
                 Database = GetValue(dict, "database"),
                 Server = GetValue(dict, "PWBServerURL") ?? Settings.Instance.Server
             };
-            NXCoreConnectorLoginEventArgs args = new NXCoreConnectorLoginEventArgs(EventType.Login, credentials, Settings.Instance.AutoNameRule);
+            Message.Log("Toolbar.Login -> user '" + credentials.Username + "'");
+            NXCoreConnectorLoginEventArgs args = new NXCoreConnectorLoginEventArgs(EventType.Login, credentials, null);
             Engine.Login(sender, args);
             Engine.UpdateButtonStatus();
             if (args.SuccessfullyHandled != true)
@@ -188,6 +194,7 @@ namespace TELDEVIA.PDM.GUI
             Item config = new Item();
             config.UpdateFromFormAttributes(dict.Keys, false);
             Settings.Instance.AutoNameRule = GetValue(dict, "pwbAutonameRule") ?? "";
+            Message.Log("Toolbar.SetConfig -> autoname rule '" + Settings.Instance.AutoNameRule + "'");
             Engine.SetConfig(sender, new List<Item>() { config });
             Engine.UpdateButtonStatus();
         }
@@ -198,6 +205,7 @@ namespace TELDEVIA.PDM.GUI
         private void RunServerMethod(Window sender, IDictionary<FormAttribute, FrameworkElement> dict)
         {
             DynamicInputWindow window = (DynamicInputWindow)sender;
+            Message.Log("Toolbar.RunServerMethod -> '" + window.ServerMethodOKAction + "'");
             XElement target = Backend.ToXml(window.CorrespondingItem);
             foreach (FormAttribute attr in dict.Keys.Where(attr => attr.Value != null && attr.WidgetType != "Label"))
             {
@@ -219,6 +227,7 @@ namespace TELDEVIA.PDM.GUI
         /// </summary>
         public void NXPartClosed(string closedPart)
         {
+            Message.Log("Toolbar.NXPartClosed -> '" + closedPart + "'");
             if (queryWindow != null && !queryWindow.IsClosed())
             {
                 if (queryPurposePart != null && queryPurposePart.Equals(closedPart))
@@ -237,6 +246,7 @@ namespace TELDEVIA.PDM.GUI
         /// </summary>
         public void Reset()
         {
+            Message.Log("Toolbar.Reset");
             if (queryWindow != null && !queryWindow.IsClosed())
             {
                 queryWindow.Close();
