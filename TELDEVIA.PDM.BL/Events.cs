@@ -34,7 +34,6 @@ namespace TELDEVIA.PDM.BL
             catch (MyException ex)
             {
                 args.Message = ex.Message;
-                args.Results.Add(new EventResult(credentials.Username, false, ex.Message));
                 throw;
             }
             XElement session = Backend.Instance.LastAnswer.Element("session");
@@ -55,7 +54,10 @@ namespace TELDEVIA.PDM.BL
             Message.Log("Events.Logout -> session " + Backend.Instance.SessionId);
             try
             {
-                Backend.Instance.Execute("logout", null);
+                if (Backend.Instance.SessionId != null)
+                {
+                    Backend.Instance.Execute("logout", null);
+                }
             }
             finally
             {

@@ -12,7 +12,7 @@ namespace NxHost
         [STAThread]
         public static int Main(string[] args)
         {
-            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", args.Length > 0 ? args[0] : "http://127.0.0.1:8123/");
+            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", args.Length > 0 ? args[0] : "http://127.0.0.1:8765/");
             if (TELDEVIA.PDM.GUI.Starter.Startup() != 0)
             {
                 return 1;
