@@ -51,31 +51,31 @@ namespace TELDEVIA.PDM.BL
             int depth = -1;
             switch (args.Type)
             {
-                case EventType.ExpandNXData:
+                case EventType.ExpandNXData: // LOAD_TYPE_TCVIS: the CAD documents of a Part
                     relationClass = "Part CAD";
                     depth = 1;
                     break;
-                case EventType.ExpandAsBOM:
+                case EventType.ExpandAsBOM: // LOAD_TYPE_PART_BOM
                     relationClass = "Part BOM;Part CAD";
                     break;
-                case EventType.ExpandFamilyMembers:
+                case EventType.ExpandFamilyMembers: // LOAD_TYPE_FAMILY_EXPAND: the member is Left
                     relationClass = "/CAD Structure/Family";
                     leftToRight = false;
                     depth = 1;
                     break;
-                case EventType.ExpandPartParent:
+                case EventType.ExpandPartParent: // SEND_RC_ATTS: the Part of a CAD document
                     relationClass = "Part CAD";
                     leftToRight = false;
                     depth = 1;
                     break;
             }
-            if (args.Context == EventContext.LoadWithLinks)
+            if (args.Context == EventContext.LoadWithLinks) // CONTEXT_BOTH
             {
                 relationClass += ";/CAD Structure/Reference";
             }
             Message.Log("Events.Expand -> " + args.Type + " / " + expandMode + " / '" + relationClass + "', " + args.InputItems.Count + " item(s)");
 
-            List<Item> roots = args.InputItems.Where(it => !String.IsNullOrEmpty(it.OBID)).ToList();
+            List<Item> roots = args.InputItems.Where(RetrievedFromPdm).ToList();
             HashSet<string> expanded = ExpandItems(roots, expandMode, relationClass, leftToRight, depth);
             foreach (Item root in roots)
             {
@@ -134,7 +134,7 @@ namespace TELDEVIA.PDM.BL
 
         /// <summary>
         /// Fetches the native files of the CAD documents into their folder (XmapDir), as their download status allows.
-        /// Items without an OBID (templates) are looked up by class and item number.
+        /// Items not from the server (templates) are looked up by class and item number.
         /// </summary>
         private static void DownloadFiles(List<Item> items)
         {
@@ -143,11 +143,12 @@ namespace TELDEVIA.PDM.BL
             {
                 return;
             }
-            Backend.Instance.Execute("checkOut", items.Select(it => String.IsNullOrEmpty(it.OBID)
+            List<Item> templates = items.Where(it => !RetrievedFromPdm(it)).ToList();
+            Backend.Instance.Execute("checkOut", items.Select(it => templates.Contains(it)
                 ? new XElement("o", NewA("Class", it.Class), NewA("item_number", it.ItemNumber))
                 : new XElement("o", NewA("OBID", it.OBID))));
             IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
-            foreach (Item item in items.Where(it => String.IsNullOrEmpty(it.OBID)))
+            foreach (Item item in templates)
             {
                 XElement o = Backend.Instance.LastAnswer.Elements("o").FirstOrDefault(el => String.Equals(ValueOfA(el, "item_number"), item.ItemNumber, StringComparison.OrdinalIgnoreCase));
                 if (o != null)
@@ -220,7 +221,12 @@ namespace TELDEVIA.PDM.BL
         }
         #endregion
 
-        #region xml helpers
+        #region helpers
+        private static bool RetrievedFromPdm(Item item)
+        {
+            return item.CorrespondingPdmObject != null && item.CorrespondingPdmObject.IsRetrievedFromPdm();
+        }
+
         private static XElement NewA(string name, string value)
         {
             return new XElement("a", new XAttribute("name", name), value);

@@ -141,13 +141,17 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
-        public void NothingToExpandThrowsOnlyWhenLoadingAStructureAndMissingFileIsReported()
+        public void NothingToExpandThrowsOnlyWhenLoadingAStructureAndDownloadFindsTemplatesAndReportsMissingFiles()
         {
             Item leaf = Find("LD-0202");
             Assert.Throws<ExceptionItemNotExpandable>(() => Engine.ExpandCurrent(null, Args(EventType.ExpandCurrent, leaf, EventContext.Load)));
             NXCoreConnectorEventArgs followUp = Args(EventType.ExpandCurrent, leaf);
             Engine.ExpandCurrent(null, followUp);
             Assert.Equal(new[] { leaf }, followUp.ResultItems);
+
+            Item template = new Item(null, null, null, null, "/CAD/Mechanical/Part") { ItemNumber = "LD-0800" };
+            Engine.DownLoad(null, template, false);
+            Assert.True(File.Exists(Path.Combine(Settings.Instance.XmapDir, "LD-0800.prt")));
 
             MyException ex = Assert.ThrowsAny<MyException>(() => Engine.DownLoad(null, Find("LD-0700"), false));
             Assert.Contains("LD-0700", ex.Message);
