@@ -19,6 +19,7 @@ namespace TELDEVIA.PDM.BL
             Engine.DoLogin += Login;
             Engine.DoLogout += Logout;
             RegisterLock();
+            RegisterLoad();
         }
         #endregion
 
