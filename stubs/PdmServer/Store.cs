@@ -162,6 +162,10 @@ namespace PdmServer
                 o.ConfigId = configs.TryGetValue(key, out var c) ? c : configs[key] = NewId();
                 o.Generation = int.TryParse(Get(attrs, "generation", ""), out int g) ? g : Gens(o.ConfigId).Count() + 1;
                 SetAttrs(o, attrs, info, true);
+                if (o.Root == "/CAD" && Get(o.Attrs, "native_file", "") == "")
+                {
+                    o.Attrs["native_file"] = o.Number + ".prt";
+                }
                 _objs[o.Obid] = o;
             }
             foreach (var e in root.Elements("r"))
