@@ -18,6 +18,7 @@ namespace TELDEVIA.PDM.BL
             Message.Log("Events.Register -> registering the BL handlers", 1);
             Engine.DoLogin += Login;
             Engine.DoLogout += Logout;
+            RegisterCreate();
         }
         #endregion
 
