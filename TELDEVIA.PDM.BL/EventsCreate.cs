@@ -121,6 +121,7 @@ namespace TELDEVIA.PDM.BL
         {
             foreach (Item item in items.ToList())
             {
+                item.CorrespondingCadRefNode?.IsModified(true);
                 item.UpdateModifyState();
                 item.UpdateOperationState(true);
                 Message.Log("Events.Update -> '" + item.ItemNumber + "': " + item.OperationState);
@@ -161,6 +162,7 @@ namespace TELDEVIA.PDM.BL
                 item.SetCorrespondingPdmObject(checkedIn.CorrespondingPdmObject);
                 PdmGraphFactory.GetPdmGraph().UpgradeRelations(checkedIn.CorrespondingPdmObject);
             }
+            item.OperationState = PDMBaseObject.OperationStateType.NONE;
             return response;
         }
         #endregion

@@ -2167,7 +2167,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
             fileNew1.UseBlankTemplate = true;
             fileNew1.TemplateFileName = String.Empty;
             fileNew1.Units = NXOpen.Part.Units.Millimeters;
-            fileNew1.NewFileName = Settings.Instance.XmapDir + "\\" + newFileInformations.BaseFilename + ".prt";
+            fileNew1.NewFileName = Path.Combine(Settings.Instance.XmapDir, newFileInformations.BaseFilename + ".prt");
             fileNew1.DisplayPartOption = NXOpen.DisplayPartOption.AllowAdditional;
             if (showInNX)
             {
