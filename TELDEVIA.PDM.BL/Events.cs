@@ -20,6 +20,7 @@ namespace TELDEVIA.PDM.BL
             Engine.DoLogout += Logout;
             RegisterLock();
             RegisterLoad();
+            RegisterCreate();
         }
         #endregion
 
