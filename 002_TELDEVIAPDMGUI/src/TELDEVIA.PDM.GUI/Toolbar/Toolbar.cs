@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using System.Xml.Linq;
-using TELDEVIA.PDM.BL;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.GUI.DynamicWindow;
 using TELDEVIA.PDM.NXCoreConnector;
@@ -200,24 +198,15 @@ namespace TELDEVIA.PDM.GUI
         }
 
         /// <summary>
-        /// OK of a server dialog: runs the server method of the menu entry on the item, with the form values as its attributes
+        /// OK of a server dialog: runs the server method of the menu entry with the dialog's values on the item
         /// </summary>
         private void RunServerMethod(Window sender, IDictionary<FormAttribute, FrameworkElement> dict)
         {
             DynamicInputWindow window = (DynamicInputWindow)sender;
             Message.Log("Toolbar.RunServerMethod -> '" + window.ServerMethodOKAction + "'");
-            XElement target = Backend.ToXml(window.CorrespondingItem);
-            foreach (FormAttribute attr in dict.Keys.Where(attr => attr.Value != null && attr.WidgetType != "Label"))
-            {
-                target.Add(new XElement("a", new XAttribute("name", attr.Name), attr.Value));
-            }
-            Response response = Backend.Instance.Execute(window.ServerMethodOKAction, new List<XElement>() { target });
+            NXCoreConnectorEventArgs args = BL.Events.ExecuteServerMethod(window.ServerMethodOKAction, window.DialogItem, new List<Item>() { window.CorrespondingItem });
             queryWindow?.Refresh(this, null);
-            string messages = response.GetPDMMessagesAsString();
-            if (!string.IsNullOrEmpty(messages))
-            {
-                MessageWindow.ShowMessageBox(messages);
-            }
+            Events.ShowResult(this, args);
         }
         #endregion
 
