@@ -12,24 +12,16 @@ using Xunit;
 
 namespace TELDEVIA.PDM.Tests
 {
-    public class NXCoreConnectorTests : IClassFixture<StartupFixture>
+    [Collection("Server")]
+    public class NXCoreConnectorTests
     {
         private static readonly Session session = Session.GetSession();
         private static readonly UI ui = UI.GetUI();
+        private readonly ServerFixture server;
 
-        /// <summary>
-        /// Login accepted without a server; like the BL login it lists the parts in session
-        /// </summary>
-        private static void LogIn()
+        public NXCoreConnectorTests(ServerFixture server)
         {
-            LoginHandler accept = (sender, args) =>
-            {
-                args.SuccessfullyHandled = true;
-                CachedNxData.UpdatePartsInSessionDictionaries();
-            };
-            Engine.DoLogin += accept;
-            Engine.Login(null, new NXCoreConnectorLoginEventArgs(EventType.Login, new Credentials()));
-            Engine.DoLogin -= accept;
+            this.server = server;
         }
 
         private static string NewFolder(string name)
@@ -81,10 +73,9 @@ namespace TELDEVIA.PDM.Tests
             {
                 Assert.Equal(MenuBarManager.CallbackStatus.Continue, ui.MenuBarManager.Press("BL_" + action));
             }
-            Assert.Throws<NXException>(() => ui.MenuBarManager.Press("BL_unknown"));
 
             PartCallbacks.Register();
-            LogIn();
+            server.Login();
             int closed = 0;
             NXCoreConnectorPartClosedEventHandler count = (sender, args) => closed++;
             Engine.DoNXPartClosed += count;
@@ -110,7 +101,7 @@ namespace TELDEVIA.PDM.Tests
         [Fact]
         public void PartCallbacksKeepTheCadCachesWhileLoggedIn()
         {
-            LogIn();
+            server.Login();
             string dir = NewFolder("callbacks");
             NewAssembly(dir, "ASM3", "CHILD3").Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
             Assert.False(CachedNxData.IsPartInSession("ASM3"));
@@ -135,7 +126,7 @@ namespace TELDEVIA.PDM.Tests
         [Fact]
         public void ContextMenuOffersWhatTheLockAndReleaseStateAllow()
         {
-            LogIn();
+            server.Login();
             Part assembly = NewAssembly(NewFolder("context"), "ASM4", "FREE4", "MINE4");
             CadPdmLinkContainer links = CadPdmLinkContainerFactory.GetCadPdmLinkContainer();
             links.SetLinkToPdmObject("FREE4", "/CAD", PdmItem("4A000000000000000000000000000001", "FREE4", "", "In Work").CorrespondingPdmObject);

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Xml.Linq;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.NXCoreConnector;
@@ -20,8 +18,6 @@ namespace TELDEVIA.PDM.Tests
     {
         public const string User = "jdoe", Password = "pw", OtherUser = "asmith", OtherPassword = "pw2";
         public const string Database = "InnovatorSolutions", AutonameRule = "NX-#####";
-
-        private static bool _joined;
 
         public PdmServer.Server Server { get; }
         public string Url { get; }
@@ -53,14 +49,13 @@ namespace TELDEVIA.PDM.Tests
 
             Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", Url);
             Environment.SetEnvironmentVariable("PWB_XMAP_DIR", Path.Combine(RootDir, "xmap"));
-            new StartupFixture();
+            new DataStoreFixture();
             Settings.Instance.InitializeSettings();
             BL.Backend.GetDatabases();
-            if (!_joined)
-            {
-                BL.Events.Register();
-                _joined = true;
-            }
+            Engine.Initialize();
+            BL.Events.Register();
+            NXCoreConnector.Events.Register();
+            PartCallbacks.Register();
         }
 
         public static int FreePort()
@@ -97,23 +92,6 @@ namespace TELDEVIA.PDM.Tests
         {
             Logout();
             Server.Stop();
-            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", null);
-            Environment.SetEnvironmentVariable("PWB_XMAP_DIR", null);
-            Settings.Instance.InitializeSettings();
-            // other test classes run without a server: take the BL handlers off the Engine events again
-            foreach (FieldInfo field in typeof(Engine).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
-            {
-                Delegate handlers = (Delegate)field.GetValue(null);
-                foreach (Delegate handler in handlers?.GetInvocationList() ?? new Delegate[0])
-                {
-                    if (handler.Method.DeclaringType.Assembly == typeof(BL.Backend).Assembly)
-                    {
-                        handlers = Delegate.Remove(handlers, handler);
-                    }
-                }
-                field.SetValue(null, handlers);
-            }
-            _joined = false;
             try
             {
                 Directory.Delete(RootDir, true);
