@@ -8,6 +8,7 @@ using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.DataStore.CacheImpl;
 using TELDEVIA.PDM.NXCoreConnector;
 using Xunit;
+using static TELDEVIA.PDM.Tests.ServerFixture;
 
 namespace TELDEVIA.PDM.Tests
 {
@@ -37,13 +38,6 @@ namespace TELDEVIA.PDM.Tests
             Engine.Create(null, item, template, true, false);
             PdmGraphFactory.RemoveTempPDMObjects();
             return item;
-        }
-
-        private static Item Find(string number, string itemClass = "/CAD/Mechanical/Part")
-        {
-            Item criteria = new Item(null, null, null, null, itemClass, "*");
-            criteria.SetPdmAttribute("item_number", number);
-            return Backend.Instance.DoFindItems(criteria).Single();
         }
 
         private static string Checksum(string path)

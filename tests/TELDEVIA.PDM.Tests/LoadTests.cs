@@ -9,6 +9,7 @@ using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.NXCoreConnector;
 using TELDEVIA.PDM.NXCoreConnector.CadInfoCache;
 using Xunit;
+using static TELDEVIA.PDM.Tests.ServerFixture;
 
 namespace TELDEVIA.PDM.Tests
 {
@@ -23,13 +24,6 @@ namespace TELDEVIA.PDM.Tests
         public LoadTests(ServerFixture server)
         {
             server.Login();
-        }
-
-        private static Item Find(string itemNumber, string pdmClass = "/CAD")
-        {
-            Item criteria = new Item(null, null, null, null, pdmClass, "*");
-            criteria.SetPdmAttribute("item_number", itemNumber);
-            return Backend.Instance.DoFindItems(criteria).Single();
         }
 
         private static NXCoreConnectorEventArgs Args(EventType type, Item item, EventContext context = EventContext.Other)

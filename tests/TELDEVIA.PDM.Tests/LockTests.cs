@@ -7,6 +7,7 @@ using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.DataStore.CacheImpl;
 using TELDEVIA.PDM.NXCoreConnector;
 using Xunit;
+using static TELDEVIA.PDM.Tests.ServerFixture;
 
 namespace TELDEVIA.PDM.Tests
 {
@@ -19,13 +20,6 @@ namespace TELDEVIA.PDM.Tests
         public LockTests(ServerFixture server)
         {
             server.Login();
-        }
-
-        private static Item Find(string itemNumber, string pdmClass = "/CAD/Mechanical/Part")
-        {
-            Item criteria = new Item(null, null, null, null, pdmClass, "*");
-            criteria.SetPdmAttribute("item_number", itemNumber);
-            return Backend.Instance.DoFindItems(criteria).SingleOrDefault();
         }
 
         private static NXCoreConnectorEventArgs Args(EventType type, params Item[] items)

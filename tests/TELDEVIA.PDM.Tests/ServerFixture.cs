@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
@@ -78,6 +79,16 @@ namespace TELDEVIA.PDM.Tests
             }
             Logout();
             Engine.Login(this, new NXCoreConnectorLoginEventArgs(EventType.Login, new Credentials() { Username = user, Password = password, Database = Database, Server = Url }));
+        }
+
+        /// <summary>
+        /// The current item of the number through Backend.DoFindItems, or null
+        /// </summary>
+        public static Item Find(string itemNumber, string pdmClass = "/CAD")
+        {
+            Item criteria = new Item(null, null, null, null, pdmClass, "*");
+            criteria.SetPdmAttribute("item_number", itemNumber);
+            return BL.Backend.Instance.DoFindItems(criteria).SingleOrDefault();
         }
 
         public void Logout()
