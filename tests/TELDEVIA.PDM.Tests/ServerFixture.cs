@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Xml.Linq;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.NXCoreConnector;
@@ -20,8 +19,6 @@ namespace TELDEVIA.PDM.Tests
     {
         public const string User = "jdoe", Password = "pw", OtherUser = "asmith", OtherPassword = "pw2";
         public const string Database = "InnovatorSolutions", AutonameRule = "NX-#####";
-
-        private static bool _joined;
 
         public PdmServer.Server Server { get; }
         public string Url { get; }
@@ -53,14 +50,13 @@ namespace TELDEVIA.PDM.Tests
 
             Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", Url);
             Environment.SetEnvironmentVariable("PWB_XMAP_DIR", Path.Combine(RootDir, "xmap"));
-            new StartupFixture();
+            new DataStoreFixture();
             Settings.Instance.InitializeSettings();
             BL.Backend.GetDatabases();
-            if (!_joined)
-            {
-                BL.Events.Register();
-                _joined = true;
-            }
+            Engine.Initialize();
+            BL.Events.Register();
+            NXCoreConnector.Events.Register();
+            PartCallbacks.Register();
         }
 
         public static int FreePort()
@@ -85,6 +81,16 @@ namespace TELDEVIA.PDM.Tests
             Engine.Login(this, new NXCoreConnectorLoginEventArgs(EventType.Login, new Credentials() { Username = user, Password = password, Database = Database, Server = Url }));
         }
 
+        /// <summary>
+        /// The current item of the number through Backend.DoFindItems, or null
+        /// </summary>
+        public static Item Find(string itemNumber, string pdmClass = "/CAD")
+        {
+            Item criteria = new Item(null, null, null, null, pdmClass, "*");
+            criteria.SetPdmAttribute("item_number", itemNumber);
+            return BL.Backend.Instance.DoFindItems(criteria).SingleOrDefault();
+        }
+
         public void Logout()
         {
             if (Engine.LoggedIn)
@@ -97,23 +103,6 @@ namespace TELDEVIA.PDM.Tests
         {
             Logout();
             Server.Stop();
-            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", null);
-            Environment.SetEnvironmentVariable("PWB_XMAP_DIR", null);
-            Settings.Instance.InitializeSettings();
-            // other test classes run without a server: take the BL handlers off the Engine events again
-            foreach (FieldInfo field in typeof(Engine).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
-            {
-                Delegate handlers = (Delegate)field.GetValue(null);
-                foreach (Delegate handler in handlers?.GetInvocationList() ?? new Delegate[0])
-                {
-                    if (handler.Method.DeclaringType.Assembly == typeof(BL.Backend).Assembly)
-                    {
-                        handlers = Delegate.Remove(handlers, handler);
-                    }
-                }
-                field.SetValue(null, handlers);
-            }
-            _joined = false;
             try
             {
                 Directory.Delete(RootDir, true);
