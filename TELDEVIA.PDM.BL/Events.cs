@@ -30,6 +30,10 @@ namespace TELDEVIA.PDM.BL
             Credentials credentials = args.Credentials;
             Message.Log("Events.Login -> user '" + credentials.Username + "', database '" + credentials.Database + "'");
             Backend.Instance.SessionId = null;
+            if (!String.IsNullOrEmpty(credentials.Server))
+            {
+                Settings.Instance.Server = credentials.Server;
+            }
             try
             {
                 Backend.Instance.Execute("login", null, ("user", credentials.Username), ("password", credentials.Password), ("database", credentials.Database));
@@ -66,7 +70,6 @@ namespace TELDEVIA.PDM.BL
             {
                 Backend.Instance.SessionId = null;
                 GlobalData.CredentialsOfCurrentUser = null;
-                GlobalData.NxPartsInSession = null;
                 PdmGraphFactory.GetPdmGraph().Clear();
                 PdmGraphFactory.RemoveTempPDMObjects();
                 CadPdmLinkContainerFactory.GetCadPdmLinkContainer().Clear();

@@ -203,6 +203,7 @@ namespace TELDEVIA.PDM.BL
             Message.Log("Events.AddComponent -> '" + args.ComponentToAdd.ItemNumber + "' under '" + args.ComponentFather_Item?.ItemNumber + "' (" + args.ComponentFather_Tag + ")");
             LoadPart(args.ComponentToAdd);
             NXUtilities.AddComponent(args.ComponentFather_Tag, args.ComponentToAdd);
+            CadInfoUtil.UpdateComponentDictionary();
             args.Results.Add(new EventResult(args.ComponentToAdd, true, "added"));
             args.SuccessfullyHandled = true;
         }

@@ -5,14 +5,19 @@ namespace NxHost
 {
     /// <summary>
     /// Does what NX does: session environment, loading the plug-in, a press of a menu button.
-    /// Usage: NxHost [server url] [menu action]
+    /// Usage: NxHost <server url> [menu action]
     /// </summary>
     public static class Program
     {
         [STAThread]
         public static int Main(string[] args)
         {
-            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", args.Length > 0 ? args[0] : "http://127.0.0.1:8765/");
+            if (args.Length == 0)
+            {
+                Console.WriteLine("Usage: NxHost <server url> [menu action]");
+                return 2;
+            }
+            Environment.SetEnvironmentVariable("PWB_SOAP_TARGET_URL", args[0]);
             if (TELDEVIA.PDM.GUI.Starter.Startup() != 0)
             {
                 return 1;

@@ -574,12 +574,10 @@ namespace NXOpen
         internal NXMessageBox() { }
 
         // Host side: what the last message box showed.
-        public string LastTitle { get; private set; }
         public string LastMessage { get; private set; }
 
         public int Show(string title, DialogType type, string message)
         {
-            LastTitle = title;
             LastMessage = message;
             return 1;
         }

@@ -58,7 +58,7 @@ namespace PdmServer
                 case "syncPartBom": Each(a, os, (x, e) => SyncPartBom(a, s, x)); break;
                 case "relateCadToPart": RelateCadToPart(a, s, os); break;
                 case "setConfig":
-                    s.AutonameRule = Get(p, "autonameRule", Get(p, "pwbAutonameRule", s.AutonameRule));
+                    s.AutonameRule = Get(p, "autonameRule", s.AutonameRule);
                     a.F.Add(SessionXml(s));
                     break;
                 default:
@@ -419,7 +419,6 @@ namespace PdmServer
         private void CheckIn(Answer a, Session s, Dictionary<string, string> p, List<XElement> os, List<XElement> rs)
         {
             bool newGen = Get(p, "newGeneration", "true") != "false";
-            bool unclaim = Get(p, "unclaim", "false") == "true";
             var done = new Dictionary<string, Obj>();
             var sup = new Dictionary<string, string>();
             var relMap = new Dictionary<string, Rel>();
@@ -441,7 +440,7 @@ namespace PdmServer
                 SyncFileName(t);
                 BindUpload(t);
                 t.Modified = DateTime.UtcNow;
-                t.LockedBy = unclaim ? "" : s.User.Name;
+                t.LockedBy = s.User.Name;
                 done[x.Obid] = t;
                 if (newGen)
                 {
@@ -466,12 +465,6 @@ namespace PdmServer
                 if (left.LockedBy != s.User.Name && !done.ContainsValue(left))
                 {
                     Refuse(a, left, "FileToLock", "claim it first to change its relations");
-                    continue;
-                }
-                if (r != null && Get(attrs, "Action", "") == "delete")
-                {
-                    _rels.Remove(r.Obid);
-                    a.F.Add(new XElement("deleted", new XAttribute("kind", "r"), new XAttribute("obid", r.Obid)));
                     continue;
                 }
                 if (r == null)

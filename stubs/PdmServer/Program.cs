@@ -1,6 +1,6 @@
 // Replaces the PDM Workbench server (the PWB service in front of Aras Innovator) for development and tests.
 // Start: dotnet run --project stubs/PdmServer -- <url> <vault-dir> [<data-file>]; in-process: new Server().Start(..).
-// Wire as WIRE.md; the details it leaves open:
+// Wire: the XML of the client (TELDEVIA.PDM.BL Backend); its details:
 //
 // DATA FILE (all parts optional; sample-data.xml):
 //   <pdmData> <database name="Db"/> <user name="jdoe" password="pw" id="32 hex, optional" autonameRule="NX-#####"/>
@@ -48,9 +48,9 @@
 //     <item_number>.prt; a file PUT under native_file is attached. Existing item_number (same root) -> Failed,
 //     nothing created. Autoname: the run of # = first free counter, zero padded (no # = appended).
 //   checkIn: <o>s by OBID (changed attributes/PwbInfo; the file PUT under native_file is attached) + <r>s: known
-//     OBID -> a:Action=delete removes it, PwbInfo lists replace the instances, <cadMatrix>/<cadProperties> merge
+//     OBID -> PwbInfo lists replace the instances, <cadMatrix>/<cadProperties> merge
 //     them (by OrigCadInstanceNames); unknown OBID -> new relation. Needs the claim (FileToLock /
-//     FileIsAlreadyLocked). params newGeneration (true; false = in place), unclaim (false). Structure of the
+//     FileIsAlreadyLocked). params newGeneration (true; false = in place). Structure of the
 //     checked-in items records the children's current generations as saved. Answer: <o>s (PwbSupersedes) + <r>s.
 //   updateAttributes: refused when claimed by another or released; item_number applies to all generations.
 //   syncPartBom: <o> CAD doc -> its Part (Part CAD Left) gets one Part BOM <r> per child Part (Part CAD of the CAD

@@ -95,7 +95,7 @@ namespace TELDEVIA.PDM.Tests
             string request = "<pwbRequest session=\"" + session + "\"><function name=\"query\"><o><a name=\"Class\">/CAD</a></o></function></pwbRequest>";
             using (HttpClient client = new HttpClient())
             {
-                string answer = client.PostAsync(server.Url, new StringContent(request)).Result.Content.ReadAsStringAsync().Result;
+                string answer = new StreamReader(client.Send(new HttpRequestMessage(HttpMethod.Post, server.Url) { Content = new StringContent(request) }).Content.ReadAsStream()).ReadToEnd();
                 Assert.Equal("Failed", (string)XElement.Parse(answer).Descendants("function").First().Attribute("status"));
             }
         }

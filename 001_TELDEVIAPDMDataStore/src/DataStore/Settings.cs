@@ -76,7 +76,7 @@ namespace TELDEVIA.PDM.DataStore
         public string ApplicationDir { get; private set; }
         public string LogDir { get; private set; }
         public string XmapDir { get; private set; }
-        public string Server { get; private set; }
+        public string Server { get; set; }
         public TraceSwitch TraceLevel { get; private set; }
         public bool TimeTraceEnabled { get; private set; }
         public int TimeTraceMinDuration { get; private set; }

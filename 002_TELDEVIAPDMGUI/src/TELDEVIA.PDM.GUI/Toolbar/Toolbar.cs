@@ -154,8 +154,9 @@ namespace TELDEVIA.PDM.GUI
         public void ShowDynDialogWindow(NXCoreConnectorEventArgs args)
         {
             NXCoreConnectorGetDynDialogEventArgs dialogArgs = (NXCoreConnectorGetDynDialogEventArgs)args;
-            Item correspondingItem = dialogArgs.InputItems != null && dialogArgs.InputItems.Count > 0 ? dialogArgs.InputItems[0] : null;
-            new DynamicInputWindow(OkCancelButtons(), dialogArgs.DialogName, dialogArgs.FormAttributes, dialogArgs.DialogItem, correspondingItem, dialogArgs.MenEntry, dialogArgs.Form, RunServerMethod).ShowDialog();
+            List<Item> items = dialogArgs.InputItems ?? new List<Item>();
+            new DynamicInputWindow(OkCancelButtons(), dialogArgs.DialogName, dialogArgs.FormAttributes, dialogArgs.DialogItem, items.FirstOrDefault(), dialogArgs.MenEntry, dialogArgs.Form,
+                (window, dict) => RunServerMethod(window, items)).ShowDialog();
         }
 
         private static List<ButtonTemplate> OkCancelButtons()
@@ -191,20 +192,19 @@ namespace TELDEVIA.PDM.GUI
         {
             Item config = new Item();
             config.UpdateFromFormAttributes(dict.Keys, false);
-            Settings.Instance.AutoNameRule = GetValue(dict, "pwbAutonameRule") ?? "";
-            Message.Log("Toolbar.SetConfig -> autoname rule '" + Settings.Instance.AutoNameRule + "'");
+            Message.Log("Toolbar.SetConfig -> autoname rule '" + config.GetPdmAttribute("pwbAutonameRule") + "'");
             Engine.SetConfig(sender, new List<Item>() { config });
             Engine.UpdateButtonStatus();
         }
 
         /// <summary>
-        /// OK of a server dialog: runs the server method of the menu entry with the dialog's values on the item
+        /// OK of a server dialog: runs the server method of the menu entry with the dialog's values on the items
         /// </summary>
-        private void RunServerMethod(Window sender, IDictionary<FormAttribute, FrameworkElement> dict)
+        private void RunServerMethod(Window sender, List<Item> items)
         {
             DynamicInputWindow window = (DynamicInputWindow)sender;
             Message.Log("Toolbar.RunServerMethod -> '" + window.ServerMethodOKAction + "'");
-            NXCoreConnectorEventArgs args = BL.Events.ExecuteServerMethod(window.ServerMethodOKAction, window.DialogItem, new List<Item>() { window.CorrespondingItem });
+            NXCoreConnectorEventArgs args = BL.Events.ExecuteServerMethod(window.ServerMethodOKAction, window.DialogItem, items);
             queryWindow?.Refresh(this, null);
             Events.ShowResult(this, args);
         }
