@@ -75,7 +75,7 @@ namespace TELDEVIA.PDM.BL
             }
             Message.Log("Events.Expand -> " + args.Type + " / " + expandMode + " / '" + relationClass + "', " + args.InputItems.Count + " item(s)");
 
-            List<Item> roots = args.InputItems.Where(RetrievedFromPdm).ToList();
+            List<Item> roots = args.InputItems.Where(it => it.IsRetrievedFromPDM).ToList();
             HashSet<string> expanded = ExpandItems(roots, expandMode, relationClass, leftToRight, depth);
             foreach (Item root in roots)
             {
@@ -143,7 +143,7 @@ namespace TELDEVIA.PDM.BL
             {
                 return;
             }
-            List<Item> templates = items.Where(it => !RetrievedFromPdm(it)).ToList();
+            List<Item> templates = items.Where(it => !it.IsRetrievedFromPDM).ToList();
             Backend.Instance.Execute("checkOut", items.Select(it => templates.Contains(it)
                 ? new XElement("o", NewA("Class", it.Class), NewA("item_number", it.ItemNumber))
                 : new XElement("o", NewA("OBID", it.OBID))));
@@ -223,11 +223,6 @@ namespace TELDEVIA.PDM.BL
         #endregion
 
         #region helpers
-        private static bool RetrievedFromPdm(Item item)
-        {
-            return item.CorrespondingPdmObject != null && item.CorrespondingPdmObject.IsRetrievedFromPdm();
-        }
-
         private static XElement NewA(string name, string value)
         {
             return new XElement("a", new XAttribute("name", name), value);

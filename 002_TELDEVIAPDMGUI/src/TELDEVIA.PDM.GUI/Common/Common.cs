@@ -157,13 +157,10 @@ namespace TELDEVIA.PDM.GUI
                 case "ComboBox":
                     ComboBox box = new ComboBox();
                     List<DataSourceEntry> entries = fa.DataSource?.Entries ?? new List<DataSourceEntry>();
+                    LoadDataSourceToComboBox(fa.DataSource ?? new DataSource(null), box);
                     if (string.IsNullOrEmpty(fa.Value))
                     {
-                        box.Items.Add(Undefined);
-                    }
-                    foreach (DataSourceEntry entry in entries)
-                    {
-                        box.Items.Add(entry.DisplayName);
+                        box.Items.Insert(0, Undefined);
                     }
                     DataSourceEntry selected = entries.FirstOrDefault(e => e.Name == fa.Value || e.DisplayName == fa.Value);
                     box.SelectedItem = selected != null ? selected.DisplayName : box.Items.Count > 0 ? box.Items[0] : null;

@@ -176,7 +176,7 @@ namespace TELDEVIA.PDM.GUI
                 Username = GetValue(dict, "user"),
                 Password = GetValue(dict, "password") ?? "",
                 Database = GetValue(dict, "database"),
-                Server = GetValue(dict, "PWBServerURL") ?? Settings.Instance.Server
+                Server = GetValue(dict, "PWBServerURL")
             };
             Message.Log("Toolbar.Login -> user '" + credentials.Username + "'");
             NXCoreConnectorLoginEventArgs args = new NXCoreConnectorLoginEventArgs(EventType.Login, credentials, null);
@@ -194,7 +194,6 @@ namespace TELDEVIA.PDM.GUI
             config.UpdateFromFormAttributes(dict.Keys, false);
             Message.Log("Toolbar.SetConfig -> autoname rule '" + config.GetPdmAttribute("pwbAutonameRule") + "'");
             Engine.SetConfig(sender, new List<Item>() { config });
-            Engine.UpdateButtonStatus();
         }
 
         /// <summary>
