@@ -85,7 +85,7 @@ namespace TELDEVIA.PDM.BL
                 {
                     continue;
                 }
-                string relationClass = (string)r.Elements("a").FirstOrDefault(a => (string)a.Attribute("name") == "Class");
+                string relationClass = ValueOfA(r, "Class");
                 if (relationClass.EndsWith("Part CAD"))
                 {
                     response.PartRelations.Add(relation);
@@ -127,7 +127,7 @@ namespace TELDEVIA.PDM.BL
             XElement o = new XElement("o");
             foreach (KeyValuePair<string, string> attr in item.PDMAttributes)
             {
-                o.Add(new XElement("a", new XAttribute("name", attr.Key), attr.Value));
+                o.Add(NewA(attr.Key, attr.Value));
             }
             o.Add(new XElement("a", new XAttribute("name", "PwbInfo"),
                 item.PwbInfo.Select(v => new XElement("v", new XAttribute("name", v.Key), v.Value))));
@@ -213,7 +213,7 @@ namespace TELDEVIA.PDM.BL
             Message.Log("Backend.DoFindItems -> " + criteria.Class);
             XElement o = new XElement("o", criteria.PDMAttributes
                 .Where(attr => attr.Key != "OBID" && !String.IsNullOrEmpty(attr.Value))
-                .Select(attr => new XElement("a", new XAttribute("name", attr.Key), attr.Value)));
+                .Select(attr => NewA(attr.Key, attr.Value)));
             return Execute("query", new[] { o }).Items;
         }
 
@@ -228,6 +228,18 @@ namespace TELDEVIA.PDM.BL
                 Message.Log("Backend.CheckItems -> " + item.ItemNumber + ": " + result[item.ItemNumber].Item2);
             }
             return result;
+        }
+        #endregion
+
+        #region helpers
+        internal static XElement NewA(string name, string value)
+        {
+            return new XElement("a", new XAttribute("name", name), value);
+        }
+
+        internal static string ValueOfA(XElement element, string name)
+        {
+            return (string)element.Elements("a").FirstOrDefault(a => (string)a.Attribute("name") == name);
         }
         #endregion
     }

@@ -69,7 +69,7 @@ namespace TELDEVIA.PDM.BL
                 {
                     content.Add(NewObjectXml(new Item(correspondingPdmObject: part)));
                 }
-                content.Add(new XElement("r", NewA("OBID", partRel.GetKey()), NewA("Class", "Part CAD"), NewA("Left", part.GetKey()), NewA("Right", key)));
+                content.Add(new XElement("r", Backend.NewA("OBID", partRel.GetKey()), Backend.NewA("Class", "Part CAD"), Backend.NewA("Left", part.GetKey()), Backend.NewA("Right", key)));
             }
             Response response = Backend.Instance.Execute("create", content);
             item.SetCorrespondingPdmObject(response.Items.First(created => created.GetPwbInfoAttribute("PwbSupersedes") == key).CorrespondingPdmObject);
@@ -186,8 +186,8 @@ namespace TELDEVIA.PDM.BL
             Message.Log("Events.ExecuteServerMethod -> " + serverMethod);
             NXCoreConnectorEventArgs args = new NXCoreConnectorEventArgs(EventType.ExecuteServerMethod, items);
             string[] dialogKeys = { "OBID", "Class", "form", "key" };
-            List<XElement> values = dialogItem.PDMAttributes.Where(attr => !dialogKeys.Contains(attr.Key)).Select(attr => NewA(attr.Key, attr.Value)).ToList();
-            Response response = Backend.Instance.Execute(serverMethod, args.InputItems.Select(item => new XElement("o", NewA("OBID", item.OBID), values)));
+            List<XElement> values = dialogItem.PDMAttributes.Where(attr => !dialogKeys.Contains(attr.Key)).Select(attr => Backend.NewA(attr.Key, attr.Value)).ToList();
+            Response response = Backend.Instance.Execute(serverMethod, args.InputItems.Select(item => new XElement("o", Backend.NewA("OBID", item.OBID), values)));
             foreach (Item item in response.Items)
             {
                 args.Results.Add(new EventResult(item, true, ""));

@@ -99,12 +99,12 @@ namespace TELDEVIA.PDM.BL
             {
                 return expanded;
             }
-            Backend.Instance.Execute("expand", roots.Select(it => new XElement("o", NewA("OBID", it.OBID))),
+            Backend.Instance.Execute("expand", roots.Select(it => new XElement("o", Backend.NewA("OBID", it.OBID))),
                 ("expandMode", expandMode), ("relationClass", relationClass),
                 ("direction", leftToRight ? "LeftToRight" : "RightToLeft"), ("depth", depth.ToString()));
             foreach (XElement r in Backend.Instance.LastAnswer.Elements("r"))
             {
-                expanded.Add(ValueOfA(r, leftToRight ? "Left" : "Right"));
+                expanded.Add(Backend.ValueOfA(r, leftToRight ? "Left" : "Right"));
             }
             return expanded;
         }
@@ -145,15 +145,15 @@ namespace TELDEVIA.PDM.BL
             }
             List<Item> templates = items.Where(it => !it.IsRetrievedFromPDM).ToList();
             Backend.Instance.Execute("checkOut", items.Select(it => templates.Contains(it)
-                ? new XElement("o", NewA("Class", it.Class), NewA("item_number", it.ItemNumber))
-                : new XElement("o", NewA("OBID", it.OBID))));
+                ? new XElement("o", Backend.NewA("Class", it.Class), Backend.NewA("item_number", it.ItemNumber))
+                : new XElement("o", Backend.NewA("OBID", it.OBID))));
             IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
             foreach (Item item in templates)
             {
-                XElement o = Backend.Instance.LastAnswer.Elements("o").FirstOrDefault(el => String.Equals(ValueOfA(el, "item_number"), item.ItemNumber, StringComparison.OrdinalIgnoreCase));
+                XElement o = Backend.Instance.LastAnswer.Elements("o").FirstOrDefault(el => String.Equals(Backend.ValueOfA(el, "item_number"), item.ItemNumber, StringComparison.OrdinalIgnoreCase));
                 if (o != null)
                 {
-                    item.SetCorrespondingPdmObject(graph.GetObjectFromKey(ValueOfA(o, "OBID")));
+                    item.SetCorrespondingPdmObject(graph.GetObjectFromKey(Backend.ValueOfA(o, "OBID")));
                 }
             }
 
@@ -219,18 +219,6 @@ namespace TELDEVIA.PDM.BL
             {
                 NXUtilities.OpenFileInNX(item, false);
             }
-        }
-        #endregion
-
-        #region helpers
-        private static XElement NewA(string name, string value)
-        {
-            return new XElement("a", new XAttribute("name", name), value);
-        }
-
-        private static string ValueOfA(XElement element, string name)
-        {
-            return (string)element.Elements("a").FirstOrDefault(a => (string)a.Attribute("name") == name);
         }
         #endregion
     }
