@@ -147,7 +147,7 @@ namespace TELDEVIA.PDM.Tests
             Assert.Equal("PWB_Sample_ContextPromoteDlg", custom.Dialog);
             Assert.Null(settings.GetCustomContextActionsFromButtonName("/Part/Assembly", "PDM_WORKBENCH_DYN_DIALOG_PROMOTE"));
 
-            Assert.True(settings.RemoveAction("OpenInAras"));
+            Assert.False(settings.RemoveAction("OpenInAras"));
             Assert.False(settings.RemoveAction("Lock"));
             Assert.Equal("The item has to be claimed first.", Settings.GetUsrMsg(Settings.UserMsgKey.FileToLock));
             Assert.Equal("rw|PdmToCad", settings.GetSetting("MATERIAL"));

@@ -144,7 +144,7 @@ namespace TELDEVIA.PDM.Tests
             string[] mine = Entries(components.Single(c => c.DisplayName == "MINE4"));
             assembly.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
 
-            Assert.Subset(free.ToHashSet(), new[] { "PDM_WORKBENCH_LOCK", "PDM_WORKBENCH_LOCK_ALL", "PDM_WORKBENCH_PROMOTE", "PDM_WORKBENCH_DYN_DIALOG_PROMOTE" }.ToHashSet());
+            Assert.Subset(free.ToHashSet(), new[] { "PDM_WORKBENCH_LOCK", "PDM_WORKBENCH_LOCK_ALL", "PDM_WORKBENCH_PROMOTE", "PDM_WORKBENCH_DYN_DIALOG_PROMOTE", "PDM_WORKBENCH_OPENINARAS" }.ToHashSet());
             Assert.DoesNotContain("PDM_WORKBENCH_UNLOCK", free);
             Assert.DoesNotContain("PDM_WORKBENCH_REVISE", free);
             Assert.Subset(mine.ToHashSet(), new[] { "PDM_WORKBENCH_UNLOCK", "PDM_WORKBENCH_UNLOCK_ALL" }.ToHashSet());
