@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using NXOpen;
 using NXOpen.Assemblies;
@@ -150,6 +153,28 @@ namespace TELDEVIA.PDM.Tests
             Assert.Subset(mine.ToHashSet(), new[] { "PDM_WORKBENCH_UNLOCK", "PDM_WORKBENCH_UNLOCK_ALL" }.ToHashSet());
             Assert.DoesNotContain("PDM_WORKBENCH_LOCK", mine);
             Assert.DoesNotContain("PDM_WORKBENCH_DYN_DIALOG_PROMOTE", mine);
+        }
+
+        [Fact]
+        public void OpenInArasWithoutBrowserSetOpensTheItemsUrlThroughTheShell()
+        {
+            server.Login();
+            Item item = ServerFixture.Find("BL-0001");
+            string dir = NewFolder("opener"), opener = Path.Combine(dir, "xdg-open"), received = Path.Combine(dir, "url.txt"), path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(opener, "#!/bin/sh\nprintf %s \"$1\" > \"" + received + ".tmp\" && mv \"" + received + ".tmp\" \"" + received + "\"\n");
+            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+            try
+            {
+                NXUtilities.DoOpenInAras(new List<Item> { item });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(received), 10000));
+            Assert.Equal(server.Url + "/?StartItem=CAD:" + item.OBID, File.ReadAllText(received));
         }
 
         [Fact]

@@ -561,7 +561,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
             }
             else
             {
-                Process.Start(url);
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
 
         }
