@@ -192,7 +192,7 @@ namespace TELDEVIA.PDM.BL
             {
                 args.Results.Add(new EventResult(item, true, ""));
             }
-            foreach (XElement refused in Backend.Instance.LastAnswer.Elements("message"))
+            foreach (XElement refused in Backend.Instance.LastAnswer.Elements("message").Where(m => (string)m.Attribute("type") == "Error"))
             {
                 args.Results.Add(new EventResult((string)refused.Attribute("item_number"), false, refused.Value));
             }

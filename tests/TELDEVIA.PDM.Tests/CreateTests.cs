@@ -147,6 +147,9 @@ namespace TELDEVIA.PDM.Tests
             Item changed = Find("CR-DIALOG");
             Assert.Equal("reviewed", changed.Description);
             Assert.Equal("In Review", changed.GetPdmAttribute("state"));
+
+            BL.Events.ExecuteServerMethod("PwbClaimWithDialog", dialogItem, new[] { changed });
+            Assert.True(BL.Events.ExecuteServerMethod("PwbClaimWithDialog", dialogItem, new[] { changed }).Results.Single().Success);
         }
 
         [Fact]
