@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.GUI.DynamicWindow;
 using TELDEVIA.PDM.NXCoreConnector;
@@ -98,8 +100,12 @@ namespace TELDEVIA.PDM.GUI
         #endregion
 
         #region create and update
+        /// <summary>
+        /// The window starts its worker in its constructor: this thread gets its dispatcher's context first, so the worker completes on it
+        /// </summary>
         public void ShowCreateWindow()
         {
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());
             new CreateWindow().ShowDialog();
         }
 
@@ -110,6 +116,7 @@ namespace TELDEVIA.PDM.GUI
             {
                 throw new MyException("No part is displayed in NX.");
             }
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());
             new CreateWindow(item).ShowDialog();
         }
         #endregion
