@@ -621,7 +621,8 @@ namespace TELDEVIA.PDM.GUI
                                                 if (po.ItemNumber.Equals(respItem.ItemNumber) &&
                                                     po.GetPdmClass().Equals(respItem.Class))
                                                 {
-                                                    treeNode.UpdateFromItem(po);
+                                                    oldModel.PdmObjects[oldModel.PdmObjects.IndexOf(po)] = respItem.CorrespondingPdmObject;
+                                                    treeNode.UpdateFromItem(respItem.CorrespondingPdmObject);
                                                 }
                                             }
                                         }
