@@ -40,6 +40,7 @@ namespace TELDEVIA.PDM.BL
         public Response Execute(string function, IEnumerable<XElement> content, params (string Name, string Value)[] parameters)
         {
             Message.Log("Backend.Execute -> " + function);
+            LastAnswer = null;
             XElement request = new XElement("pwbRequest",
                 new XElement("function", new XAttribute("name", function),
                     parameters.Select(p => new XElement("param", new XAttribute("name", p.Name), p.Value)),

@@ -56,6 +56,23 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
+        public void AFailedCallAfterARefusedOneIsReportedAsTheFailure()
+        {
+            Item other = Find("LK-0001");
+            Engine.Lock(this, Args(EventType.Lock, other));
+            string url = Settings.Instance.Server;
+            Settings.Instance.Server = url + "files/"; // an address the server answers with an HTTP error
+            try
+            {
+                Assert.Throws<ExceptionServerError>(() => Engine.Unlock(this, Args(EventType.Unlock, other)));
+            }
+            finally
+            {
+                Settings.Instance.Server = url;
+            }
+        }
+
+        [Fact]
         public void UnlockReleasesTheClaim()
         {
             Item item = Find("LK-0002");
