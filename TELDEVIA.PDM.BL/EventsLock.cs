@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using TELDEVIA.PDM.DataStore;
@@ -165,6 +166,11 @@ namespace TELDEVIA.PDM.BL
                 {
                     graph.DeleteObject(obid);
                     args.DeletedOBIDs.Add(obid);
+                }
+                // the local copies of deleted generations, unless NX has them open
+                foreach (string file in (response.FilesToDelete ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Where(f => !NXUtilities.OpenedInNX(Path.GetFileNameWithoutExtension(f))))
+                {
+                    File.Delete(Path.Combine(Settings.Instance.XmapDir, file));
                 }
             }
             args.SuccessfullyHandled = true;

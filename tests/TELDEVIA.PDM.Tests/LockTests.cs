@@ -132,21 +132,26 @@ namespace TELDEVIA.PDM.Tests
         public void DeleteRemovesAllOrTheNewestGeneration()
         {
             IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
-            Item newest = Find("LK-0006");
+            Item newest = Find("LK-0006"), all = Find("LK-0007");
+            Engine.DownLoad(this, newest, true);
+            Engine.DownLoad(this, all, false);
             NXCoreConnectorEventArgs args = Args(EventType.DeleteNewestGeneration);
             Engine.DeleteNewestVersion(this, new[] { newest }, args);
 
             Assert.Equal(PDMBaseObject.ServerStateType.Deleted, args.ResultItems.Single().ServerState);
             Assert.Equal(new[] { newest.OBID }, args.DeletedOBIDs);
             Assert.Equal("1", Find("LK-0006").Generation);
+            Assert.True(File.Exists(Path.Combine(Settings.Instance.XmapDir, "LK-0006.prt")));
 
             args = Args(EventType.Delete);
-            Engine.Delete(this, new[] { Find("LK-0007") }, args);
+            Engine.Delete(this, new[] { all }, args);
 
             Assert.Equal(PDMBaseObject.ServerStateType.Deleted, args.ResultItems.Single().ServerState);
             Assert.Equal(2, args.DeletedOBIDs.Count);
             Assert.All(args.DeletedOBIDs, obid => Assert.Null(graph.GetObjectFromKey(obid)));
             Assert.Null(Find("LK-0007"));
+            Assert.False(File.Exists(Path.Combine(Settings.Instance.XmapDir, "LK-0007.prt")));
+            Session.GetSession().Parts.Cast<Part>().Single(p => p.Leaf == "LK-0006").Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
         }
 
         [Fact]
