@@ -76,11 +76,12 @@ namespace TELDEVIA.PDM.BL
             Response response = Send("relateCadToPart", new List<Item> { cadDocument, args.PartItem });
             if (response != null && cadDocument.ServerState == PDMBaseObject.ServerStateType.New)
             {
-                // the server created the CAD document: the item now stands for it
+                // the server created the CAD document: the item now stands for it and its NX file goes up as create does
                 Item created = response.Items.Find(it => it.GetPwbInfoAttribute("PwbSupersedes") == key);
                 if (created != null)
                 {
                     cadDocument.SetCorrespondingPdmObject(created.CorrespondingPdmObject);
+                    CheckIn(cadDocument, false);
                 }
             }
             AddResults(response, new List<Item> { cadDocument }, args, message);

@@ -188,6 +188,7 @@ namespace TELDEVIA.PDM.Tests
                 Assert.Equal(PDMBaseObject.ServerStateType.Existing, cadDocument.ServerState);
                 Assert.Equal(cadDocument.OBID, Find("LK-0201").OBID);
                 Assert.Equal("LK-0201", partItem.CorrespondingCADDocument().ItemNumber);
+                Assert.True(Find("LK-0201").FileExistsOnServer());
             }
             finally
             {
