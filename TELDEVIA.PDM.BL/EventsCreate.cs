@@ -61,7 +61,18 @@ namespace TELDEVIA.PDM.BL
         {
             string key = item.OBID;
             List<XElement> content = new List<XElement>() { NewObjectXml(item) };
-            IPdmRel partRel = item.IsCADDocument() && item.CorrespondingPart() != null ? item.CorrespondingPdmObject.GetLeftRelations("Part CAD").First() : null;
+            content.AddRange(PartXml(item));
+            Response response = Backend.Instance.Execute("create", content);
+            item.SetCorrespondingPdmObject(response.Items.First(created => created.GetPwbInfoAttribute("PwbSupersedes") == key).CorrespondingPdmObject);
+            Message.Log("Events.CreateOnServer -> created '" + item.PDMItemNumber + "' (" + item.OBID + ")");
+            return response;
+        }
+
+        // the item's Part CAD relation not yet on the server and its Part when that is new
+        private static List<XElement> PartXml(Item item)
+        {
+            List<XElement> content = new List<XElement>();
+            IPdmRel partRel = item.IsCADDocument() && item.CorrespondingPart() != null ? item.CorrespondingPdmObject.GetLeftRelations("Part CAD").FirstOrDefault(rel => !rel.IsRetrievedFromPdm()) : null;
             if (partRel != null)
             {
                 IPdmObj part = partRel.GetLeftObject();
@@ -69,18 +80,15 @@ namespace TELDEVIA.PDM.BL
                 {
                     content.Add(NewObjectXml(new Item(correspondingPdmObject: part)));
                 }
-                content.Add(new XElement("r", Backend.NewA("OBID", partRel.GetKey()), Backend.NewA("Class", "Part CAD"), Backend.NewA("Left", part.GetKey()), Backend.NewA("Right", key)));
+                content.Add(new XElement("r", Backend.NewA("OBID", partRel.GetKey()), Backend.NewA("Class", "Part CAD"), Backend.NewA("Left", part.GetKey()), Backend.NewA("Right", item.OBID)));
             }
-            Response response = Backend.Instance.Execute("create", content);
-            item.SetCorrespondingPdmObject(response.Items.First(created => created.GetPwbInfoAttribute("PwbSupersedes") == key).CorrespondingPdmObject);
-            Message.Log("Events.CreateOnServer -> created '" + item.PDMItemNumber + "' (" + item.OBID + ")");
-            return response;
+            return content;
         }
 
         private static XElement NewObjectXml(Item item)
         {
             XElement o = Backend.ToXml(item);
-            o.Elements("a").Where(a => (string)a.Attribute("name") == "PwbCorrespondingPart").Remove();
+            o.Elements("a").Where(a => new[] { "PwbCorrespondingPart", "form", "key" }.Contains((string)a.Attribute("name"))).Remove();
             foreach (XElement number in o.Elements("a").Where(a => (string)a.Attribute("name") == "item_number" && a.Value == "default"))
             {
                 number.Value = "";
@@ -103,7 +111,12 @@ namespace TELDEVIA.PDM.BL
                 }
                 if (item.ServerState == PDMBaseObject.ServerStateType.Existing)
                 {
-                    Backend.Instance.Execute("updateAttributes", new[] { Backend.ToXml(item) });
+                    Backend.Instance.Execute("updateAttributes", new[] { NewObjectXml(item) });
+                    List<XElement> part = PartXml(item);
+                    if (part.Count > 0)
+                    {
+                        Backend.Instance.Execute("create", part);
+                    }
                 }
                 args.Results.Add(new EventResult(item, true, ""));
             }

@@ -99,6 +99,33 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
+        public void UpdateWindowWithNewPartRelatesThePartOnServer()
+        {
+            // as the update window does: the displayed item, its Register dialog after "Create new Part", then OK
+            Create("UFA-0003");
+            Item item = NXUtilities.GetDisplayedItemInNX();
+            Item dialogItem = new Item(item);
+            dialogItem.PDMAttributes.Add("PwbCorrespondingPart", "Create new Part");
+            dialogItem.PDMAttributes.Add("form", "Register");
+            dialogItem.PDMAttributes.Add("key", "Primary");
+            var dialog = new NXCoreConnectorGetDynDialogEventArgs(EventType.DialogCreate, dialogItem, EventContext.DialogUpdate, "Register", "DialogUpdate");
+            Engine.GetDynDialogFromServer(dialogItem, dialog);
+            dialog.FormAttributesSecondDialog.Single().Value = "UFP-0003";
+            item.UpdateFromFormAttributes(dialog.FormAttributes, true);
+            Item part = new Item(null, null, null, null, "/Part/Assembly", "UFP-0003", true);
+            part.UpdateFromFormAttributes(dialog.FormAttributesSecondDialog, true);
+            new Relation(part, null, item, "Part CAD", null);
+
+            Engine.UpdateFileAttributes(null, item);
+            PdmGraphFactory.RemoveTempPDMObjects();
+
+            Item partOnServer = Find("UFP-0003", "/Part");
+            Engine.ExpandCurrent(null, new NXCoreConnectorEventArgs(EventType.ExpandNXData, new[] { partOnServer }));
+            Assert.Equal("UFA-0003", partOnServer.CorrespondingCADDocument().ItemNumber);
+            Assert.DoesNotContain(Find("UFA-0003").PDMAttributes.Keys, key => key == "form" || key == "PwbCorrespondingPart");
+        }
+
+        [Fact]
         public void CheckInUploadsClaimedModifiedPartAndSkipsUnclaimedOne()
         {
             Item claimed = Create("CI-0001");
