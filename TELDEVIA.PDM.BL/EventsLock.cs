@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using TELDEVIA.PDM.DataStore;
@@ -75,11 +76,12 @@ namespace TELDEVIA.PDM.BL
             Response response = Send("relateCadToPart", new List<Item> { cadDocument, args.PartItem });
             if (response != null && cadDocument.ServerState == PDMBaseObject.ServerStateType.New)
             {
-                // the server created the CAD document: the item now stands for it
+                // the server created the CAD document: the item now stands for it and its NX file goes up as create does
                 Item created = response.Items.Find(it => it.GetPwbInfoAttribute("PwbSupersedes") == key);
                 if (created != null)
                 {
                     cadDocument.SetCorrespondingPdmObject(created.CorrespondingPdmObject);
+                    CheckIn(cadDocument, false);
                 }
             }
             AddResults(response, new List<Item> { cadDocument }, args, message);
@@ -165,6 +167,11 @@ namespace TELDEVIA.PDM.BL
                 {
                     graph.DeleteObject(obid);
                     args.DeletedOBIDs.Add(obid);
+                }
+                // the local copies of deleted generations, unless NX has them open
+                foreach (string file in (response.FilesToDelete ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).Where(f => !NXUtilities.OpenedInNX(Path.GetFileNameWithoutExtension(f))))
+                {
+                    File.Delete(Path.Combine(Settings.Instance.XmapDir, file));
                 }
             }
             args.SuccessfullyHandled = true;
