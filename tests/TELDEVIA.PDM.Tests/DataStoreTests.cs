@@ -128,8 +128,8 @@ namespace TELDEVIA.PDM.Tests
             Assert.Equal(new[] { "/Part/Assembly", "/Part/Standard" }, settings.PartClasses);
             Assert.Equal("/Part/Assembly", Settings.GetNameByDisplayName(settings.ItemTypes, "Part"));
             Assert.Equal("CAD Document", Settings.GetDisplayNameByName(settings.ItemTypes, "/CAD/Mechanical/Part"));
-            Assert.False(settings.UseBomPartStructure);
-            Assert.Equal("Part CAD", settings.PartCadRelationClassName);
+            Assert.Equal("PwbGetDynDialog", settings.DynDialogServerMethod);
+            Assert.Equal("stp", settings.ImportExternalCadFormat);
 
             List<FormAttribute> register = settings.GetFormAttributes("Register", "CAD Document");
             Assert.Contains(register, fa => fa.Name == "PwbCorrespondingPart" && fa.DataSource.Entries.Count == 2);

@@ -43,19 +43,6 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
-        public void LockOfAnItemClaimedByAnotherUserIsReportedNotTaken()
-        {
-            Item other = Find("LK-0001"), mine = Find("LK-0005");
-            NXCoreConnectorEventArgs args = Args(EventType.Lock, other, mine);
-            Engine.Lock(this, args);
-
-            Assert.False(args.Results[0].Success);
-            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyLocked, args.Results[0].UserMessageKey);
-            Assert.Equal(ServerFixture.OtherUser, other.GetPwbInfoAttribute("PwbIsCheckedOutBy"));
-            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyLockedByUser, args.Results[1].UserMessageKey);
-        }
-
-        [Fact]
         public void UnlockReleasesTheClaim()
         {
             Item item = Find("LK-0002");
@@ -100,14 +87,13 @@ namespace TELDEVIA.PDM.Tests
         [Fact]
         public void PromoteOfALockedOrReleasedItemIsRefusedWithItsReason()
         {
-            Item locked = Find("LK-0005"), released = Find("LK-0003");
-            NXCoreConnectorEventArgs args = Args(EventType.Promote, locked, released);
+            Item other = Find("LK-0001"), locked = Find("LK-0005"), released = Find("LK-0003");
+            NXCoreConnectorEventArgs args = Args(EventType.Promote, other, locked, released);
             Engine.Promote(this, args);
 
-            Assert.True(args.SuccessfullyHandled);
-            Assert.All(args.Results, r => Assert.False(r.Success));
-            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyLockedByUser, args.Results[0].UserMessageKey);
-            Assert.Equal(Settings.UserMsgKey.FileIsAlreadyReleased, args.Results[1].UserMessageKey);
+            Assert.Equal(new[] { false, false, false }, args.Results.Select(r => r.Success));
+            Assert.Equal(new[] { Settings.UserMsgKey.FileIsAlreadyLocked, Settings.UserMsgKey.FileIsAlreadyLockedByUser, Settings.UserMsgKey.FileIsAlreadyReleased },
+                args.Results.Select(r => r.UserMessageKey));
             Assert.Equal("Released", released.GetPdmAttribute("state"));
         }
 

@@ -65,14 +65,30 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
-        public void StartRegistersTheMenuActionsAndThePartCallbacksOnce()
+        public void StartRegistersTheMenuActionsBehindTheLicenceAndThePartCallbacksOnce()
         {
-            ui.SelectionManager.Select();
-            foreach (string action in new[] { "login", "logout", "query", "showattributes", "openinaras", "createfile", "update", "setsessionconfig",
-                "lock", "unlock", "revise", "promote", "about", "replace", "addcomponent", "syncstructuretopart", "dyndialog" })
+            string Press(string action)
             {
-                Assert.Equal(MenuBarManager.CallbackStatus.Continue, ui.MenuBarManager.Press("BL_" + action));
+                ui.NXMessageBox.Show("", NXMessageBox.DialogType.Information, "");
+                ui.MenuBarManager.Press("BL_" + action);
+                return ui.NXMessageBox.LastMessage;
             }
+            ui.SelectionManager.Select();
+            foreach (string action in new[] { "login", "query", "showattributes", "openinaras", "createfile", "update", "setsessionconfig",
+                "lock", "unlock", "revise", "promote", "replace", "addcomponent", "syncstructuretopart" })
+            {
+                Assert.Equal("PDM Workbench NX: MnWrapper not available.", Press(action));
+            }
+            Assert.Equal("Please select exactly one Item to perform this action.", Press("dyndialog"));
+            bool about = false;
+            ShowAboutItemsHandler show = sender => about = true;
+            Engine.DoShowAbout += show;
+            Press("about");
+            Engine.DoShowAbout -= show;
+            Assert.True(about);
+            server.Login();
+            Press("logout");
+            Assert.Null(GlobalData.CredentialsOfCurrentUser);
 
             PartCallbacks.Register();
             server.Login();
@@ -82,20 +98,6 @@ namespace TELDEVIA.PDM.Tests
             NewPart(Path.Combine(NewFolder("once"), "ONCE1.prt")).Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
             Engine.DoNXPartClosed -= count;
             Assert.Equal(1, closed);
-        }
-
-        [Fact]
-        public void LicensedButtonIsRefusedWithTheLicenceMessage()
-        {
-            bool opened = false;
-            OpenQueryWindowHandler open = sender => opened = true;
-            Engine.DoOpenQueryWindow += open;
-            ui.NXMessageBox.Show("", NXMessageBox.DialogType.Information, "");
-            ui.MenuBarManager.Press("BL_query", "PDM_WORKBENCH_QUERY");
-            Engine.DoOpenQueryWindow -= open;
-
-            Assert.False(opened);
-            Assert.Equal("PDM Workbench NX: MnWrapper not available.", ui.NXMessageBox.LastMessage);
         }
 
         [Fact]
