@@ -25,13 +25,6 @@ namespace TELDEVIA.PDM.Tests
             this.server = server;
         }
 
-        private static List<Item> Find(string itemNumberPattern)
-        {
-            Item criteria = new Item(null, null, null, null, "/CAD/Mechanical/Part", "*");
-            criteria.SetPdmAttribute("item_number", itemNumberPattern);
-            return Backend.Instance.DoFindItems(criteria);
-        }
-
         [Fact]
         public void StartGetsDatabasesAndFailsWithMessageWhenServerIsDown()
         {
@@ -84,7 +77,7 @@ namespace TELDEVIA.PDM.Tests
         public void LogoutEndsSessionAndEmptiesGraphAndCaches()
         {
             server.Login();
-            Assert.NotEmpty(Find("BL-*"));
+            Assert.NotNull(ServerFixture.Find("BL-0001"));
             string session = Backend.Instance.SessionId;
 
             server.Logout();
@@ -104,17 +97,17 @@ namespace TELDEVIA.PDM.Tests
         public void SearchReturnsJustTheMatchingItems()
         {
             server.Login();
-            List<Item> found = Find("bl-000*");
+            List<Item> found = ServerFixture.FindAll("bl-000*");
             Assert.Equal(new[] { "BL-0001", "BL-0002", "BL-0003" }, found.Select(i => i.PDMItemNumber).OrderBy(n => n));
             Assert.Equal("Bracket", found.Single(i => i.PDMItemNumber == "BL-0001").Description);
-            Assert.Empty(Find("XX-*"));
+            Assert.Empty(ServerFixture.FindAll("XX-*"));
         }
 
         [Fact]
         public void CheckItemsTellsMissingUpToDateAndChangedFiles()
         {
             server.Login();
-            List<Item> items = Find("BL-000*").OrderBy(i => i.PDMItemNumber).ToList();
+            List<Item> items = ServerFixture.FindAll("BL-000*").OrderBy(i => i.PDMItemNumber).ToList();
             items.ForEach(i => File.Delete(i.GetFullLocalFileName()));
             foreach (Item item in items.Skip(1))
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -82,13 +83,21 @@ namespace TELDEVIA.PDM.Tests
         }
 
         /// <summary>
-        /// The current item of the number through Backend.DoFindItems, or null
+        /// The current items whose number matches the pattern, through Backend.DoFindItems
+        /// </summary>
+        public static List<Item> FindAll(string itemNumberPattern, string pdmClass = "/CAD")
+        {
+            Item criteria = new Item(null, null, null, null, pdmClass, "*");
+            criteria.SetPdmAttribute("item_number", itemNumberPattern);
+            return BL.Backend.Instance.DoFindItems(criteria);
+        }
+
+        /// <summary>
+        /// The current item of the number, or null
         /// </summary>
         public static Item Find(string itemNumber, string pdmClass = "/CAD")
         {
-            Item criteria = new Item(null, null, null, null, pdmClass, "*");
-            criteria.SetPdmAttribute("item_number", itemNumber);
-            return BL.Backend.Instance.DoFindItems(criteria).SingleOrDefault();
+            return FindAll(itemNumber, pdmClass).SingleOrDefault();
         }
 
         public void Logout()
