@@ -15,135 +15,135 @@ namespace PdmServer
 
         private XElement Execute(XElement request)
         {
-            var fn = request.DescendantsAndSelf("function").FirstOrDefault() ?? new XElement("function");
-            string name = (string)fn.Attribute("name") ?? "";
-            var a = new Answer(this, name);
-            var p = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var e in fn.Elements("param"))
+            var function = request.DescendantsAndSelf("function").FirstOrDefault() ?? new XElement("function");
+            string name = (string)function.Attribute("name") ?? "";
+            var answer = new Answer(this, name);
+            var parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var element in function.Elements("param"))
             {
-                p[(string)e.Attribute("name")] = e.Value;
+                parameters[(string)element.Attribute("name")] = element.Value;
             }
-            var os = fn.Elements("o").ToList();
-            var rs = fn.Elements("r").ToList();
+            var objectNodes = function.Elements("o").ToList();
+            var relationNodes = function.Elements("r").ToList();
             if (name == "getDatabases")
             {
-                a.F.Add(_databases.Select(d => new XElement("database", new XAttribute("name", d))));
-                return a.Done();
+                answer.Function.Add(_databases.Select(database => new XElement("database", new XAttribute("name", database))));
+                return answer.Done();
             }
             if (name == "login")
             {
-                Login(a, Get(p, "user", ""), Get(p, "password", ""), Get(p, "database", ""));
-                return a.Done();
+                Login(answer, Get(parameters, "user", ""), Get(parameters, "password", ""), Get(parameters, "database", ""));
+                return answer.Done();
             }
-            if (!_sessions.TryGetValue((string)request.Attribute("session") ?? "", out var s))
+            if (!_sessions.TryGetValue((string)request.Attribute("session") ?? "", out var session))
             {
-                a.Fail("not logged in", "NotLoggedIn");
-                return a.Done();
+                answer.Fail("not logged in", "NotLoggedIn");
+                return answer.Done();
             }
             switch (name)
             {
-                case "logout": _sessions.Remove(s.Id); break;
-                case "query": Query(a, os.FirstOrDefault() ?? new XElement("o")); break;
-                case "expand": Expand(a, p, os); break;
-                case "claim": Each(a, os, (x, e) => Claim(a, s, x)); break;
-                case "unclaim": Each(a, os, (x, e) => Unclaim(a, s, x)); break;
-                case "promote": Each(a, os, (x, e) => Promote(a, s, x)); break;
-                case "revise": Each(a, os, (x, e) => Revise(a, s, x)); break;
-                case "delete": Each(a, os, (x, e) => DeleteGens(a, s, x, Gens(x.ConfigId).Reverse().ToList())); break;
-                case "deleteNewestGeneration": Each(a, os, (x, e) => DeleteGens(a, s, x, new List<Obj> { Current(x.ConfigId) })); break;
-                case "checkOut": Each(a, os, (x, e) => { a.Obj(x); return true; }); break;
-                case "create": Create(a, s, os, rs); break;
-                case "checkIn": CheckIn(a, s, p, os, rs); break;
-                case "updateAttributes": Each(a, os, (x, e) => UpdateAttributes(a, s, x, ReadNode(e))); break;
-                case "syncPartBom": Each(a, os, (x, e) => SyncPartBom(a, s, x)); break;
-                case "relateCadToPart": RelateCadToPart(a, s, os); break;
+                case "logout": _sessions.Remove(session.Id); break;
+                case "query": Query(answer, objectNodes.FirstOrDefault() ?? new XElement("o")); break;
+                case "expand": Expand(answer, parameters, objectNodes); break;
+                case "claim": Each(answer, objectNodes, (item, element) => Claim(answer, session, item)); break;
+                case "unclaim": Each(answer, objectNodes, (item, element) => Unclaim(answer, session, item)); break;
+                case "promote": Each(answer, objectNodes, (item, element) => Promote(answer, session, item)); break;
+                case "revise": Each(answer, objectNodes, (item, element) => Revise(answer, session, item)); break;
+                case "delete": Each(answer, objectNodes, (item, element) => DeleteGenerations(answer, session, item, Generations(item.ConfigId).Reverse().ToList())); break;
+                case "deleteNewestGeneration": Each(answer, objectNodes, (item, element) => DeleteGenerations(answer, session, item, new List<PdmObject> { Current(item.ConfigId) })); break;
+                case "checkOut": Each(answer, objectNodes, (item, element) => { answer.AddObject(item); return true; }); break;
+                case "create": Create(answer, session, objectNodes, relationNodes); break;
+                case "checkIn": CheckIn(answer, session, parameters, objectNodes, relationNodes); break;
+                case "updateAttributes": Each(answer, objectNodes, (item, element) => UpdateAttributes(answer, session, item, ReadNode(element))); break;
+                case "syncPartBom": Each(answer, objectNodes, (item, element) => SyncPartBom(answer, session, item)); break;
+                case "relateCadToPart": RelateCadToPart(answer, session, objectNodes); break;
                 case "setConfig":
-                    s.AutonameRule = Get(p, "autonameRule", s.AutonameRule);
-                    a.F.Add(SessionXml(s));
+                    session.AutonameRule = Get(parameters, "autonameRule", session.AutonameRule);
+                    answer.Function.Add(SessionXml(session));
                     break;
                 default:
                     if (name == _dialogMethod)
                     {
-                        Dialogs(a, os.FirstOrDefault() ?? new XElement("o"));
+                        Dialogs(answer, objectNodes.FirstOrDefault() ?? new XElement("o"));
                     }
-                    else if (_methods.TryGetValue(name, out var m))
+                    else if (_methods.TryGetValue(name, out var method))
                     {
-                        Each(a, os, (x, e) => Custom(a, s, x, m, ReadNode(e).Item1));
+                        Each(answer, objectNodes, (item, element) => Custom(answer, session, item, method, ReadNode(element).Item1));
                     }
                     else
                     {
-                        a.Fail("unknown function '" + name + "'");
+                        answer.Fail("unknown function '" + name + "'");
                     }
                     break;
             }
-            return a.Done();
+            return answer.Done();
         }
 
-        private void Each(Answer a, List<XElement> os, Func<Obj, XElement, bool> op)
+        private void Each(Answer answer, List<XElement> objectNodes, Func<PdmObject, XElement, bool> operation)
         {
-            foreach (var e in os)
+            foreach (var element in objectNodes)
             {
-                var x = Resolve(a, e);
-                if (x != null && op(x, e))
+                var item = Resolve(answer, element);
+                if (item != null && operation(item, element))
                 {
-                    a.Ok++;
+                    answer.Handled++;
                 }
             }
         }
 
         // by OBID, or by Class root + item_number (+ generation)
-        private Obj Resolve(Answer a, XElement e)
+        private PdmObject Resolve(Answer answer, XElement element)
         {
-            var attrs = ReadNode(e).Item1;
-            string id = Get(attrs, "OBID", "");
-            var x = id != "" ? (_objs.TryGetValue(id, out var o) ? o : null)
-                : ByNumber(RootOf(Get(attrs, "Class", "")), Get(attrs, "item_number", ""), Get(attrs, "generation", null));
-            if (x == null)
+            var attributes = ReadNode(element).Item1;
+            string id = Get(attributes, "OBID", "");
+            var item = id != "" ? (_objects.TryGetValue(id, out var found) ? found : null)
+                : ByNumber(RootOf(Get(attributes, "Class", "")), Get(attributes, "item_number", ""), Get(attributes, "generation", null));
+            if (item == null)
             {
-                a.Msg("Error", null, "NotFound", "item '" + (id != "" ? id : Get(attrs, "item_number", "")) + "' not found");
+                answer.AddMessage("Error", null, "NotFound", "item '" + (id != "" ? id : Get(attributes, "item_number", "")) + "' not found");
             }
-            return x;
+            return item;
         }
 
-        private static bool Refuse(Answer a, Obj x, string key, string text)
+        private static bool Refuse(Answer answer, PdmObject item, string key, string text)
         {
-            a.Msg("Error", x, key, x.Number + ": " + text);
+            answer.AddMessage("Error", item, key, item.Number + ": " + text);
             return false;
         }
 
         // refuses an item claimed by another user
-        private static bool ByOther(Answer a, Session s, Obj x)
+        private static bool ClaimedByOther(Answer answer, Session session, PdmObject item)
         {
-            return x.LockedBy != "" && x.LockedBy != s.User.Name && !Refuse(a, x, "FileIsAlreadyLocked", "claimed by " + x.LockedBy);
+            return item.LockedBy != "" && item.LockedBy != session.User.Name && !Refuse(answer, item, "FileIsAlreadyLocked", "claimed by " + item.LockedBy);
         }
 
-        private static XElement SessionXml(Session s)
+        private static XElement SessionXml(Session session)
         {
-            return new XElement("session", new XAttribute("id", s.Id), new XAttribute("user", s.User.Name), new XAttribute("userId", s.User.Id),
-                new XAttribute("database", s.Database), new XAttribute("autonameRule", s.AutonameRule ?? ""));
+            return new XElement("session", new XAttribute("id", session.Id), new XAttribute("user", session.User.Name), new XAttribute("userId", session.User.Id),
+                new XAttribute("database", session.Database), new XAttribute("autonameRule", session.AutonameRule ?? ""));
         }
 
         #endregion
 
         #region Login, query, expand
 
-        private void Login(Answer a, string user, string password, string database)
+        private void Login(Answer answer, string user, string password, string database)
         {
-            var u = _users.FirstOrDefault(x => x.Name == user && x.Password == password);
-            if (u == null)
+            var account = _users.FirstOrDefault(candidate => candidate.Name == user && candidate.Password == password);
+            if (account == null)
             {
-                a.Fail("wrong user name or password", "LoginFailed");
+                answer.Fail("wrong user name or password", "LoginFailed");
                 return;
             }
             database = database == "" ? _databases.FirstOrDefault() ?? "" : database;
             if (!_databases.Contains(database))
             {
-                a.Fail("unknown database '" + database + "'", "LoginFailed");
+                answer.Fail("unknown database '" + database + "'", "LoginFailed");
                 return;
             }
-            var s = new Session { Id = NewId(), User = u, Database = database, AutonameRule = u.AutonameRule };
-            _sessions[s.Id] = s;
-            a.F.Add(SessionXml(s));
+            var session = new Session { Id = NewId(), User = account, Database = database, AutonameRule = account.AutonameRule };
+            _sessions[session.Id] = session;
+            answer.Function.Add(SessionXml(session));
         }
 
         private static bool Like(string value, string pattern)
@@ -151,81 +151,81 @@ namespace PdmServer
             return Regex.IsMatch(value ?? "", "^" + Regex.Escape(pattern).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
-        private void Query(Answer a, XElement criteria)
+        private void Query(Answer answer, XElement criteria)
         {
-            var crit = ReadNode(criteria).Item1.Where(kv => !string.IsNullOrEmpty(kv.Value)).ToList();
-            string cls = crit.FirstOrDefault(kv => kv.Key.Equals("Class", StringComparison.OrdinalIgnoreCase)).Value;
-            bool allGens = crit.Any(kv => kv.Key.Equals("generation", StringComparison.OrdinalIgnoreCase));
-            foreach (var o in _objs.Values.OrderBy(o => o.Number).ThenBy(o => o.Generation).ToList())
+            var conditions = ReadNode(criteria).Item1.Where(entry => !string.IsNullOrEmpty(entry.Value)).ToList();
+            string className = conditions.FirstOrDefault(entry => entry.Key.Equals("Class", StringComparison.OrdinalIgnoreCase)).Value;
+            bool allGenerations = conditions.Any(entry => entry.Key.Equals("generation", StringComparison.OrdinalIgnoreCase));
+            foreach (var item in _objects.Values.OrderBy(item => item.Number).ThenBy(item => item.Generation).ToList())
             {
-                if ((!allGens && !IsCurrent(o)) || (cls != null && !(cls.Contains('*') ? Like(o.Class, cls) : ClassMatches(o.Class, cls))))
+                if ((!allGenerations && !IsCurrent(item)) || (className != null && !(className.Contains('*') ? Like(item.Class, className) : ClassMatches(item.Class, className))))
                 {
                     continue;
                 }
                 var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var (k, v) in ObjAttrs(o).Concat(ObjInfo(o)))
+                foreach (var (name, value) in ObjectAttributes(item).Concat(ObjectInfo(item)))
                 {
-                    values.TryAdd(k, v);
+                    values.TryAdd(name, value);
                 }
-                if (crit.Where(kv => !kv.Key.Equals("Class", StringComparison.OrdinalIgnoreCase)).All(kv => Like(Get(values, kv.Key, ""), kv.Value)))
+                if (conditions.Where(entry => !entry.Key.Equals("Class", StringComparison.OrdinalIgnoreCase)).All(entry => Like(Get(values, entry.Key, ""), entry.Value)))
                 {
-                    a.Obj(o);
+                    answer.AddObject(item);
                 }
             }
         }
 
-        private void Expand(Answer a, Dictionary<string, string> p, List<XElement> os)
+        private void Expand(Answer answer, Dictionary<string, string> parameters, List<XElement> objectNodes)
         {
-            string mode = Get(p, "expandMode", "Current");
-            mode = new[] { "Current", "AsSaved", "Released" }.FirstOrDefault(m => m.Equals(mode, StringComparison.OrdinalIgnoreCase)) ?? "Current";
-            var classes = Get(p, "relationClass", "/CAD Structure/Structure").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            bool ltr = !Get(p, "direction", "LeftToRight").Equals("RightToLeft", StringComparison.OrdinalIgnoreCase);
-            int depth = int.TryParse(Get(p, "depth", "1"), out int d) ? d : 1;
+            string mode = Get(parameters, "expandMode", "Current");
+            mode = new[] { "Current", "AsSaved", "Released" }.FirstOrDefault(known => known.Equals(mode, StringComparison.OrdinalIgnoreCase)) ?? "Current";
+            var classes = Get(parameters, "relationClass", "/CAD Structure/Structure").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            bool leftToRight = !Get(parameters, "direction", "LeftToRight").Equals("RightToLeft", StringComparison.OrdinalIgnoreCase);
+            int depth = int.TryParse(Get(parameters, "depth", "1"), out int parsedDepth) ? parsedDepth : 1;
             var seen = new HashSet<string>();
-            foreach (var e in os)
+            foreach (var element in objectNodes)
             {
-                var x = Resolve(a, e);
-                if (x != null)
+                var item = Resolve(answer, element);
+                if (item != null)
                 {
-                    ExpandNode(a, x, mode, classes, ltr, depth, seen);
-                    a.Ok++;
+                    ExpandNode(answer, item, mode, classes, leftToRight, depth, seen);
+                    answer.Handled++;
                 }
             }
         }
 
-        private Obj RightFor(Rel r, string mode)
+        private PdmObject RightFor(PdmRelation relation, string mode)
         {
-            if (mode == "AsSaved" && r.AsSaved != null && _objs.TryGetValue(r.AsSaved, out var saved))
+            if (mode == "AsSaved" && relation.AsSaved != null && _objects.TryGetValue(relation.AsSaved, out var saved))
             {
                 return saved;
             }
-            return mode == "Released" ? NewestReleased(r.RightConfig) : Current(r.RightConfig);
+            return mode == "Released" ? NewestReleased(relation.RightConfig) : Current(relation.RightConfig);
         }
 
-        private void ExpandNode(Answer a, Obj node, string mode, string[] classes, bool ltr, int depth, HashSet<string> seen)
+        private void ExpandNode(Answer answer, PdmObject node, string mode, string[] classes, bool leftToRight, int depth, HashSet<string> seen)
         {
-            a.Obj(node);
+            answer.AddObject(node);
             if (depth == 0 || !seen.Add(node.Obid))
             {
                 return;
             }
-            foreach (var r in _rels.Values.Where(r => classes.Any(c => ClassMatches(r.Class, c))).ToList())
+            foreach (var relation in _relations.Values.Where(relation => classes.Any(className => ClassMatches(relation.Class, className))).ToList())
             {
-                Obj other;
-                if (ltr)
+                PdmObject other;
+                if (leftToRight)
                 {
-                    other = r.Left == node.Obid ? RightFor(r, mode) : null;
+                    other = relation.Left == node.Obid ? RightFor(relation, mode) : null;
                 }
                 else
                 {
-                    var left = r.RightConfig == node.ConfigId ? _objs[r.Left] : null;
-                    bool ok = left != null && (mode == "Current" ? IsCurrent(left) : mode == "Released" ? left == NewestReleased(left.ConfigId) : r.AsSaved == node.Obid);
+                    var left = relation.RightConfig == node.ConfigId ? _objects[relation.Left] : null;
+                    bool ok = left != null && (mode == "Current" ? IsCurrent(left) : mode == "Released" ? left == NewestReleased(left.ConfigId) : relation.AsSaved == node.Obid);
                     other = ok ? left : null;
                 }
                 if (other != null)
                 {
-                    a.Rel(r, ltr ? other : node, mode);
-                    ExpandNode(a, other, mode, classes, ltr, depth - 1, seen);
+                    answer.AddRelation(relation, leftToRight ? other : node, mode);
+                    ExpandNode(answer, other, mode, classes, leftToRight, depth - 1, seen);
                 }
             }
         }
@@ -234,96 +234,96 @@ namespace PdmServer
 
         #region Claim, unclaim, promote, revise, delete
 
-        private bool CheckCurrent(Answer a, Obj x)
+        private bool CheckCurrent(Answer answer, PdmObject item)
         {
-            return IsCurrent(x) || Refuse(a, x, "NotCurrent", "generation " + x.Generation + " is not the current generation");
+            return IsCurrent(item) || Refuse(answer, item, "NotCurrent", "generation " + item.Generation + " is not the current generation");
         }
 
-        private bool Claim(Answer a, Session s, Obj x)
+        private bool Claim(Answer answer, Session session, PdmObject item)
         {
-            if (!CheckCurrent(a, x))
+            if (!CheckCurrent(answer, item))
             {
                 return false;
             }
-            if (x.LockedBy == s.User.Name)
+            if (item.LockedBy == session.User.Name)
             {
-                a.Msg("Information", x, "FileIsAlreadyLockedByUser", x.Number + ": already claimed by you");
+                answer.AddMessage("Information", item, "FileIsAlreadyLockedByUser", item.Number + ": already claimed by you");
             }
-            else if (x.LockedBy != "")
+            else if (item.LockedBy != "")
             {
-                return Refuse(a, x, "FileIsAlreadyLocked", "claimed by " + x.LockedBy);
+                return Refuse(answer, item, "FileIsAlreadyLocked", "claimed by " + item.LockedBy);
             }
-            else if (x.Released)
+            else if (item.Released)
             {
-                return Refuse(a, x, "FileIsAlreadyReleased", "released; revise it first");
+                return Refuse(answer, item, "FileIsAlreadyReleased", "released; revise it first");
             }
-            x.LockedBy = s.User.Name;
-            a.Obj(x);
+            item.LockedBy = session.User.Name;
+            answer.AddObject(item);
             return true;
         }
 
-        private bool Unclaim(Answer a, Session s, Obj x)
+        private bool Unclaim(Answer answer, Session session, PdmObject item)
         {
-            if (ByOther(a, s, x))
+            if (ClaimedByOther(answer, session, item))
             {
                 return false;
             }
-            x.LockedBy = "";
-            a.Obj(x);
+            item.LockedBy = "";
+            answer.AddObject(item);
             return true;
         }
 
-        private bool Promote(Answer a, Session s, Obj x)
+        private bool Promote(Answer answer, Session session, PdmObject item)
         {
-            if (!CheckCurrent(a, x))
+            if (!CheckCurrent(answer, item))
             {
                 return false;
             }
-            if (x.LockedBy != "")
+            if (item.LockedBy != "")
             {
-                return Refuse(a, x, x.LockedBy == s.User.Name ? "FileIsAlreadyLockedByUser" : "FileIsAlreadyLocked", "claimed by " + x.LockedBy + "; unclaim it first");
+                return Refuse(answer, item, item.LockedBy == session.User.Name ? "FileIsAlreadyLockedByUser" : "FileIsAlreadyLocked", "claimed by " + item.LockedBy + "; unclaim it first");
             }
-            if (x.Released)
+            if (item.Released)
             {
-                return Refuse(a, x, "FileIsAlreadyReleased", "already released");
+                return Refuse(answer, item, "FileIsAlreadyReleased", "already released");
             }
-            x.State = States[Math.Min(Array.IndexOf(States, x.State) + 1, 2)];
-            x.Modified = DateTime.UtcNow;
-            a.Obj(x);
+            item.State = States[Math.Min(Array.IndexOf(States, item.State) + 1, 2)];
+            item.Modified = DateTime.UtcNow;
+            answer.AddObject(item);
             return true;
         }
 
-        private bool Revise(Answer a, Session s, Obj x)
+        private bool Revise(Answer answer, Session session, PdmObject item)
         {
-            if (!CheckCurrent(a, x))
+            if (!CheckCurrent(answer, item))
             {
                 return false;
             }
-            if (!x.Released)
+            if (!item.Released)
             {
-                return Refuse(a, x, "NotReleased", "only a released item can be revised");
+                return Refuse(answer, item, "NotReleased", "only a released item can be revised");
             }
-            a.Obj(NewGeneration(x, true, new Dictionary<string, Rel>()), x.Obid);
+            answer.AddObject(NewGeneration(item, true, new Dictionary<string, PdmRelation>()), item.Obid);
             return true;
         }
 
-        private bool DeleteGens(Answer a, Session s, Obj x, List<Obj> gens)
+        private bool DeleteGenerations(Answer answer, Session session, PdmObject item, List<PdmObject> generations)
         {
-            var cur = Current(x.ConfigId);
-            if (ByOther(a, s, cur))
+            var current = Current(item.ConfigId);
+            if (ClaimedByOther(answer, session, current))
             {
                 return false;
             }
-            foreach (var g in gens)
+            foreach (var generation in generations)
             {
-                foreach (var r in RemoveGen(g))
+                foreach (var relationObid in RemoveGeneration(generation))
                 {
-                    a.F.Add(new XElement("deleted", new XAttribute("kind", "r"), new XAttribute("obid", r)));
+                    answer.Function.Add(new XElement("deleted", new XAttribute("kind", "r"), new XAttribute("obid", relationObid)));
                 }
-                a.F.Add(new XElement("deleted", new XAttribute("kind", "o"), new XAttribute("obid", g.Obid)));
-                a.Files.Add(Get(g.Attrs, "native_file", ""));
+                answer.Function.Add(new XElement("deleted", new XAttribute("kind", "o"), new XAttribute("obid", generation.Obid)));
+                answer.Files.Add(Get(generation.Attributes, "native_file", ""));
             }
-            a.Obj(Current(x.ConfigId));
+            answer.AddObject(Current(item.ConfigId));
             return true;
         }
 
@@ -332,210 +332,210 @@ namespace PdmServer
         #region Create, check-in, attributes
 
         // creates the objects of <o>s (temporary OBIDs); all or none: null when one is refused
-        private List<Obj> CreateObjs(Answer a, Session s, List<XElement> os)
+        private List<PdmObject> CreateObjects(Answer answer, Session session, List<XElement> objectNodes)
         {
-            var list = new List<Obj>();
+            var list = new List<PdmObject>();
             var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            int refused = a.Refused;
-            foreach (var e in os)
+            int refused = answer.Refused;
+            foreach (var element in objectNodes)
             {
-                var (attrs, info) = ReadNode(e);
-                var o = new Obj { Obid = Get(attrs, "OBID", ""), Class = Get(attrs, "Class", ""), ConfigId = NewId(), LockedBy = s.User.Name };
-                SetAttrs(o, attrs, info, true);
-                if (o.Class == "")
+                var (attributes, info) = ReadNode(element);
+                var item = new PdmObject { Obid = Get(attributes, "OBID", ""), Class = Get(attributes, "Class", ""), ConfigId = NewId(), LockedBy = session.User.Name };
+                SetAttributes(item, attributes, info, true);
+                if (item.Class == "")
                 {
-                    Refuse(a, o, "NoClass", "no Class given");
+                    Refuse(answer, item, "NoClass", "no Class given");
                     continue;
                 }
-                if (o.Number == "")
+                if (item.Number == "")
                 {
-                    if (string.IsNullOrEmpty(s.AutonameRule))
+                    if (string.IsNullOrEmpty(session.AutonameRule))
                     {
-                        Refuse(a, o, "NoItemNumber", "no item number and no autoname rule");
+                        Refuse(answer, item, "NoItemNumber", "no item number and no autoname rule");
                         continue;
                     }
-                    o.Attrs["item_number"] = Autoname(s.AutonameRule, o.Root, taken);
+                    item.Attributes["item_number"] = Autoname(session.AutonameRule, item.Root, taken);
                 }
-                else if (ByNumber(o.Root, o.Number) != null || taken.Contains(o.Root + "|" + o.Number))
+                else if (ByNumber(item.Root, item.Number) != null || taken.Contains(item.Root + "|" + item.Number))
                 {
-                    Refuse(a, o, "ItemExists", "an item with this number exists already");
+                    Refuse(answer, item, "ItemExists", "an item with this number exists already");
                     continue;
                 }
-                taken.Add(o.Root + "|" + o.Number);
-                if (o.Root == "/CAD" && Get(o.Attrs, "native_file", "") == "")
+                taken.Add(item.Root + "|" + item.Number);
+                if (item.Root == "/CAD" && Get(item.Attributes, "native_file", "") == "")
                 {
-                    o.Attrs["native_file"] = o.Number + ".prt";
+                    item.Attributes["native_file"] = item.Number + ".prt";
                 }
-                list.Add(o);
+                list.Add(item);
             }
-            if (a.Refused > refused)
+            if (answer.Refused > refused)
             {
-                a.Failed = true;
+                answer.Failed = true;
                 return null;
             }
-            foreach (var o in list)
+            foreach (var item in list)
             {
-                string key = o.Obid;
-                o.Obid = NewId();
-                _objs[o.Obid] = o;
-                BindUpload(o);
-                a.Obj(o, key == "" ? null : key);
+                string key = item.Obid;
+                item.Obid = NewId();
+                _objects[item.Obid] = item;
+                BindUpload(item);
+                answer.AddObject(item, key == "" ? null : key);
             }
             return list;
         }
 
-        private void Create(Answer a, Session s, List<XElement> os, List<XElement> rs)
+        private void Create(Answer answer, Session session, List<XElement> objectNodes, List<XElement> relationNodes)
         {
-            var made = CreateObjs(a, s, os);
+            var made = CreateObjects(answer, session, objectNodes);
             if (made == null)
             {
                 return;
             }
-            a.Ok += made.Count;
-            var keys = new Dictionary<string, Obj>();
-            for (int i = 0; i < os.Count; i++)
+            answer.Handled += made.Count;
+            var keys = new Dictionary<string, PdmObject>();
+            for (int i = 0; i < objectNodes.Count; i++)
             {
-                keys[Get(ReadNode(os[i]).Item1, "OBID", made[i].Obid)] = made[i];
+                keys[Get(ReadNode(objectNodes[i]).Item1, "OBID", made[i].Obid)] = made[i];
             }
-            foreach (var e in rs)
+            foreach (var element in relationNodes)
             {
-                var (attrs, info) = ReadNode(e);
-                Obj ByKey(string k) => keys.TryGetValue(k, out var o) ? o : _objs.TryGetValue(k, out o) ? o : null;
-                var left = ByKey(Get(attrs, "Left", ""));
-                var right = ByKey(Get(attrs, "Right", ""));
+                var (attributes, info) = ReadNode(element);
+                PdmObject ByKey(string reference) => keys.TryGetValue(reference, out var item) ? item : _objects.TryGetValue(reference, out item) ? item : null;
+                var left = ByKey(Get(attributes, "Left", ""));
+                var right = ByKey(Get(attributes, "Right", ""));
                 if (left == null || right == null)
                 {
-                    a.Msg("Error", null, "NotFound", "relation with unknown Left/Right");
+                    answer.AddMessage("Error", null, "NotFound", "relation with unknown Left/Right");
                     continue;
                 }
-                var r = AddRel(Get(attrs, "Class", "/CAD Structure/Structure"), left, right);
-                SetRelData(r, e, attrs, info);
-                string key = Get(attrs, "OBID", "");
-                a.Rel(r, right, null, key == "" ? null : key);
-                a.Ok++;
+                var relation = CreateRelation(Get(attributes, "Class", "/CAD Structure/Structure"), left, right);
+                SetRelationData(relation, element, attributes, info);
+                string key = Get(attributes, "OBID", "");
+                answer.AddRelation(relation, right, null, key == "" ? null : key);
+                answer.Handled++;
             }
         }
 
-        private void CheckIn(Answer a, Session s, Dictionary<string, string> p, List<XElement> os, List<XElement> rs)
+        private void CheckIn(Answer answer, Session session, Dictionary<string, string> parameters, List<XElement> objectNodes, List<XElement> relationNodes)
         {
-            bool newGen = Get(p, "newGeneration", "true") != "false";
-            var done = new Dictionary<string, Obj>();
-            var sup = new Dictionary<string, string>();
-            var relMap = new Dictionary<string, Rel>();
-            foreach (var e in os)
+            bool newGeneration = Get(parameters, "newGeneration", "true") != "false";
+            var done = new Dictionary<string, PdmObject>();
+            var superseded = new Dictionary<string, string>();
+            var relationMap = new Dictionary<string, PdmRelation>();
+            foreach (var element in objectNodes)
             {
-                var x = Resolve(a, e);
-                if (x == null || !CheckCurrent(a, x))
+                var item = Resolve(answer, element);
+                if (item == null || !CheckCurrent(answer, item))
                 {
                     continue;
                 }
-                if (x.LockedBy != s.User.Name)
+                if (item.LockedBy != session.User.Name)
                 {
-                    Refuse(a, x, x.LockedBy == "" ? "FileToLock" : "FileIsAlreadyLocked", x.LockedBy == "" ? "claim it first" : "claimed by " + x.LockedBy);
+                    Refuse(answer, item, item.LockedBy == "" ? "FileToLock" : "FileIsAlreadyLocked", item.LockedBy == "" ? "claim it first" : "claimed by " + item.LockedBy);
                     continue;
                 }
-                var (attrs, info) = ReadNode(e);
-                var t = newGen ? NewGeneration(x, false, relMap) : x;
-                SetAttrs(t, attrs, info, false);
-                SyncFileName(t);
-                BindUpload(t);
-                t.Modified = DateTime.UtcNow;
-                t.LockedBy = s.User.Name;
-                done[x.Obid] = t;
-                if (newGen)
+                var (attributes, info) = ReadNode(element);
+                var target = newGeneration ? NewGeneration(item, false, relationMap) : item;
+                SetAttributes(target, attributes, info, false);
+                SyncFileName(target);
+                BindUpload(target);
+                target.Modified = DateTime.UtcNow;
+                target.LockedBy = session.User.Name;
+                done[item.Obid] = target;
+                if (newGeneration)
                 {
-                    sup[t.Obid] = x.Obid;
+                    superseded[target.Obid] = item.Obid;
                 }
-                a.Ok++;
+                answer.Handled++;
             }
-            var changed = new List<Rel>();
-            foreach (var e in rs)
+            var changed = new List<PdmRelation>();
+            foreach (var element in relationNodes)
             {
-                var (attrs, info) = ReadNode(e);
-                string id = Get(attrs, "OBID", "");
-                var r = relMap.TryGetValue(id, out var c) ? c : _rels.TryGetValue(id, out c) ? c : null;
-                var left = r != null ? _objs[r.Left] : Find(Get(attrs, "Left", ""), null);
-                left = left != null && done.TryGetValue(left.Obid, out var t) ? t : left;
-                var right = r != null ? RightFor(r, "Current") : Find(Get(attrs, "Right", ""), null);
+                var (attributes, info) = ReadNode(element);
+                string id = Get(attributes, "OBID", "");
+                var relation = relationMap.TryGetValue(id, out var found) ? found : _relations.TryGetValue(id, out found) ? found : null;
+                var left = relation != null ? _objects[relation.Left] : Find(Get(attributes, "Left", ""), null);
+                left = left != null && done.TryGetValue(left.Obid, out var target) ? target : left;
+                var right = relation != null ? RightFor(relation, "Current") : Find(Get(attributes, "Right", ""), null);
                 if (left == null || right == null)
                 {
-                    a.Msg("Error", null, "NotFound", "relation '" + id + "' with unknown Left/Right");
+                    answer.AddMessage("Error", null, "NotFound", "relation '" + id + "' with unknown Left/Right");
                     continue;
                 }
-                if (left.LockedBy != s.User.Name && !done.ContainsValue(left))
+                if (left.LockedBy != session.User.Name && !done.ContainsValue(left))
                 {
-                    Refuse(a, left, "FileToLock", "claim it first to change its relations");
+                    Refuse(answer, left, "FileToLock", "claim it first to change its relations");
                     continue;
                 }
-                if (r == null)
+                if (relation == null)
                 {
-                    r = AddRel(Get(attrs, "Class", "/CAD Structure/Structure"), left, right);
+                    relation = CreateRelation(Get(attributes, "Class", "/CAD Structure/Structure"), left, right);
                     if (id != "")
                     {
-                        sup[r.Obid] = id;
+                        superseded[relation.Obid] = id;
                     }
                 }
-                SetRelData(r, e, attrs, info);
-                changed.Add(r);
+                SetRelationData(relation, element, attributes, info);
+                changed.Add(relation);
             }
-            foreach (var kv in relMap)
+            foreach (var entry in relationMap)
             {
-                sup[kv.Value.Obid] = kv.Key;
+                superseded[entry.Value.Obid] = entry.Key;
             }
-            foreach (var t in done.Values)
+            foreach (var target in done.Values)
             {
-                a.Obj(t, sup.TryGetValue(t.Obid, out var old) ? old : null);
-                foreach (var r in _rels.Values.Where(r => r.Left == t.Obid))
+                answer.AddObject(target, superseded.TryGetValue(target.Obid, out var old) ? old : null);
+                foreach (var relation in _relations.Values.Where(relation => relation.Left == target.Obid))
                 {
-                    r.AsSaved = Current(r.RightConfig)?.Obid ?? r.AsSaved;
-                    changed.Add(r);
+                    relation.AsSaved = Current(relation.RightConfig)?.Obid ?? relation.AsSaved;
+                    changed.Add(relation);
                 }
             }
-            foreach (var r in changed.Where(r => _rels.ContainsKey(r.Obid)))
+            foreach (var relation in changed.Where(relation => _relations.ContainsKey(relation.Obid)))
             {
-                a.Rel(r, RightFor(r, "AsSaved"), null, sup.TryGetValue(r.Obid, out var old) ? old : null);
+                answer.AddRelation(relation, RightFor(relation, "AsSaved"), null, superseded.TryGetValue(relation.Obid, out var old) ? old : null);
             }
         }
 
         // keeps the vault file named like native_file
-        private void SyncFileName(Obj o)
+        private void SyncFileName(PdmObject item)
         {
-            string name = Get(o.Attrs, "native_file", "");
-            if (o.File != "" && name != "" && System.IO.Path.GetFileName(o.File) != name && System.IO.File.Exists(o.File))
+            string name = Get(item.Attributes, "native_file", "");
+            if (item.File != "" && name != "" && System.IO.Path.GetFileName(item.File) != name && System.IO.File.Exists(item.File))
             {
-                string to = GenFile(o, name);
-                System.IO.File.Move(o.File, to, true);
-                o.File = to;
+                string to = GenerationFile(item, name);
+                System.IO.File.Move(item.File, to, true);
+                item.File = to;
             }
         }
 
-        private bool UpdateAttributes(Answer a, Session s, Obj x, (Dictionary<string, string>, Dictionary<string, string>) node)
+        private bool UpdateAttributes(Answer answer, Session session, PdmObject item, (Dictionary<string, string>, Dictionary<string, string>) node)
         {
-            var (attrs, info) = node;
-            if (ByOther(a, s, x))
+            var (attributes, info) = node;
+            if (ClaimedByOther(answer, session, item))
             {
                 return false;
             }
-            if (x.Released)
+            if (item.Released)
             {
-                return Refuse(a, x, "FileIsAlreadyReleased", "released; revise it first");
+                return Refuse(answer, item, "FileIsAlreadyReleased", "released; revise it first");
             }
-            string number = Get(attrs, "item_number", "");
-            if (number != "" && !number.Equals(x.Number, StringComparison.OrdinalIgnoreCase))
+            string number = Get(attributes, "item_number", "");
+            if (number != "" && !number.Equals(item.Number, StringComparison.OrdinalIgnoreCase))
             {
-                if (ByNumber(x.Root, number) != null)
+                if (ByNumber(item.Root, number) != null)
                 {
-                    return Refuse(a, x, "ItemExists", "an item numbered " + number + " exists already");
+                    return Refuse(answer, item, "ItemExists", "an item numbered " + number + " exists already");
                 }
-                foreach (var g in Gens(x.ConfigId))
+                foreach (var generation in Generations(item.ConfigId))
                 {
-                    g.Attrs["item_number"] = number;
+                    generation.Attributes["item_number"] = number;
                 }
             }
-            SetAttrs(x, attrs, info, false);
-            SyncFileName(x);
-            x.Modified = DateTime.UtcNow;
-            a.Obj(x);
+            SetAttributes(item, attributes, info, false);
+            SyncFileName(item);
+            item.Modified = DateTime.UtcNow;
+            answer.AddObject(item);
             return true;
         }
 
@@ -543,152 +543,152 @@ namespace PdmServer
 
         #region Part BOM, Part CAD, dialogs, custom methods
 
-        private Obj PartOf(Obj cad)
+        private PdmObject PartOf(PdmObject cad)
         {
-            return _rels.Values.Where(r => ClassMatches(r.Class, "Part CAD") && r.RightConfig == cad.ConfigId)
-                .Select(r => _objs[r.Left]).FirstOrDefault(IsCurrent);
+            return _relations.Values.Where(relation => ClassMatches(relation.Class, "Part CAD") && relation.RightConfig == cad.ConfigId)
+                .Select(relation => _objects[relation.Left]).FirstOrDefault(IsCurrent);
         }
 
-        private bool SyncPartBom(Answer a, Session s, Obj cad)
+        private bool SyncPartBom(Answer answer, Session session, PdmObject cad)
         {
             var part = PartOf(cad);
             if (part == null)
             {
-                return Refuse(a, cad, "NoPart", "no Part is related to this CAD document");
+                return Refuse(answer, cad, "NoPart", "no Part is related to this CAD document");
             }
-            if (ByOther(a, s, part))
+            if (ClaimedByOther(answer, session, part))
             {
                 return false;
             }
-            var want = new Dictionary<string, (Obj Part, List<(string Name, string[] M)> Inst)>();
-            foreach (var r in _rels.Values.Where(r => r.Left == cad.Obid && ClassMatches(r.Class, "/CAD Structure/Structure")))
+            var want = new Dictionary<string, (PdmObject Part, List<(string Name, string[] Matrix)> Instances)>();
+            foreach (var relation in _relations.Values.Where(relation => relation.Left == cad.Obid && ClassMatches(relation.Class, "/CAD Structure/Structure")))
             {
-                var child = Current(r.RightConfig);
-                var cp = PartOf(child);
-                if (cp == null)
+                var child = Current(relation.RightConfig);
+                var childPart = PartOf(child);
+                if (childPart == null)
                 {
-                    a.Msg("Warning", child, "NoPart", child.Number + ": no Part is related to this CAD document");
+                    answer.AddMessage("Warning", child, "NoPart", child.Number + ": no Part is related to this CAD document");
                     continue;
                 }
-                if (!want.ContainsKey(cp.ConfigId))
+                if (!want.ContainsKey(childPart.ConfigId))
                 {
-                    want[cp.ConfigId] = (cp, new List<(string Name, string[] M)>());
+                    want[childPart.ConfigId] = (childPart, new List<(string Name, string[] Matrix)>());
                 }
-                want[cp.ConfigId].Inst.AddRange(r.Instances);
+                want[childPart.ConfigId].Instances.AddRange(relation.Instances);
             }
             part.Modified = DateTime.UtcNow;
-            a.Obj(part);
-            foreach (var r in _rels.Values.Where(r => r.Left == part.Obid && ClassMatches(r.Class, "Part BOM")).ToList())
+            answer.AddObject(part);
+            foreach (var relation in _relations.Values.Where(relation => relation.Left == part.Obid && ClassMatches(relation.Class, "Part BOM")).ToList())
             {
-                if (want.Remove(r.RightConfig, out var w))
+                if (want.Remove(relation.RightConfig, out var wanted))
                 {
-                    r.Instances = w.Inst;
-                    r.AsSaved = w.Part.Obid;
-                    a.Rel(r, w.Part);
+                    relation.Instances = wanted.Instances;
+                    relation.AsSaved = wanted.Part.Obid;
+                    answer.AddRelation(relation, wanted.Part);
                 }
                 else
                 {
-                    _rels.Remove(r.Obid);
-                    a.F.Add(new XElement("deleted", new XAttribute("kind", "r"), new XAttribute("obid", r.Obid)));
+                    _relations.Remove(relation.Obid);
+                    answer.Function.Add(new XElement("deleted", new XAttribute("kind", "r"), new XAttribute("obid", relation.Obid)));
                 }
             }
-            foreach (var w in want.Values)
+            foreach (var wanted in want.Values)
             {
-                var r = AddRel("Part BOM", part, w.Part);
-                r.Instances = w.Inst;
-                a.Rel(r, w.Part);
+                var relation = CreateRelation("Part BOM", part, wanted.Part);
+                relation.Instances = wanted.Instances;
+                answer.AddRelation(relation, wanted.Part);
             }
             return true;
         }
 
-        private void RelateCadToPart(Answer a, Session s, List<XElement> os)
+        private void RelateCadToPart(Answer answer, Session session, List<XElement> objectNodes)
         {
-            var fresh = os.Where(e => !_objs.ContainsKey(Get(ReadNode(e).Item1, "OBID", ""))).ToList();
-            var made = fresh.Count > 0 ? CreateObjs(a, s, fresh) : new List<Obj>();
+            var fresh = objectNodes.Where(element => !_objects.ContainsKey(Get(ReadNode(element).Item1, "OBID", ""))).ToList();
+            var made = fresh.Count > 0 ? CreateObjects(answer, session, fresh) : new List<PdmObject>();
             if (made == null)
             {
                 return;
             }
-            var objs = os.Select(e => _objs.TryGetValue(Get(ReadNode(e).Item1, "OBID", ""), out var o) ? o : made[fresh.IndexOf(e)]).ToList();
-            var cad = objs.FirstOrDefault(o => o.Root == "/CAD");
-            var part = objs.FirstOrDefault(o => o.Root == "/Part");
+            var resolved = objectNodes.Select(element => _objects.TryGetValue(Get(ReadNode(element).Item1, "OBID", ""), out var item) ? item : made[fresh.IndexOf(element)]).ToList();
+            var cad = resolved.FirstOrDefault(item => item.Root == "/CAD");
+            var part = resolved.FirstOrDefault(item => item.Root == "/Part");
             if (cad == null || part == null)
             {
-                a.Fail("a CAD document and a Part are needed");
+                answer.Fail("a CAD document and a Part are needed");
                 return;
             }
-            var r = _rels.Values.FirstOrDefault(x => x.Left == part.Obid && x.RightConfig == cad.ConfigId && ClassMatches(x.Class, "Part CAD"))
-                ?? AddRel("Part CAD", part, cad);
-            a.Rel(r, cad);
-            a.Ok++;
+            var relation = _relations.Values.FirstOrDefault(existing => existing.Left == part.Obid && existing.RightConfig == cad.ConfigId && ClassMatches(existing.Class, "Part CAD"))
+                ?? CreateRelation("Part CAD", part, cad);
+            answer.AddRelation(relation, cad);
+            answer.Handled++;
         }
 
-        private void Dialogs(Answer a, XElement o)
+        private void Dialogs(Answer answer, XElement objectNode)
         {
-            var attrs = ReadNode(o).Item1;
-            string form = Get(attrs, "form", ""), key = Get(attrs, "key", ""), cls = Get(attrs, "Class", "");
+            var attributes = ReadNode(objectNode).Item1;
+            string form = Get(attributes, "form", ""), key = Get(attributes, "key", ""), className = Get(attributes, "Class", "");
             var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (_objs.TryGetValue(Get(attrs, "OBID", ""), out var x))
+            if (_objects.TryGetValue(Get(attributes, "OBID", ""), out var item))
             {
-                foreach (var (k, v) in ObjAttrs(x))
+                foreach (var (name, value) in ObjectAttributes(item))
                 {
-                    values[k] = v;
+                    values[name] = value;
                 }
-                cls = cls == "" ? x.Class : cls;
+                className = className == "" ? item.Class : className;
             }
-            foreach (var kv in attrs)
+            foreach (var entry in attributes)
             {
-                values[kv.Key] = kv.Value;
+                values[entry.Key] = entry.Value;
             }
-            bool Is(XElement d, string n, string v) => v.Equals((string)d.Attribute(n) ?? "", StringComparison.OrdinalIgnoreCase);
-            var groups = _dialogs.Where(d => Is(d, "Form", form) || Is(d, "Name", form)).GroupBy(d => (string)d.Attribute("Key") ?? "")
-                .OrderBy(g => g.Key.Equals(key, StringComparison.OrdinalIgnoreCase) ? 0 : 1);
-            foreach (var g in groups)
+            bool AttributeIs(XElement dialog, string attributeName, string value) => value.Equals((string)dialog.Attribute(attributeName) ?? "", StringComparison.OrdinalIgnoreCase);
+            var groups = _dialogs.Where(dialog => AttributeIs(dialog, "Form", form) || AttributeIs(dialog, "Name", form)).GroupBy(dialog => (string)dialog.Attribute("Key") ?? "")
+                .OrderBy(group => group.Key.Equals(key, StringComparison.OrdinalIgnoreCase) ? 0 : 1);
+            foreach (var group in groups)
             {
-                var pick = g.FirstOrDefault(d => cls != "" && !Is(d, "Class", "") && ClassMatches(cls, (string)d.Attribute("Class")))
-                    ?? g.FirstOrDefault(d => Is(d, "Class", "")) ?? g.First();
+                var pick = group.FirstOrDefault(dialog => className != "" && !AttributeIs(dialog, "Class", "") && ClassMatches(className, (string)dialog.Attribute("Class")))
+                    ?? group.FirstOrDefault(dialog => AttributeIs(dialog, "Class", "")) ?? group.First();
                 var copy = new XElement(pick);
-                bool own = Is(pick, "Class", "") || ClassMatches(cls, (string)pick.Attribute("Class"));
-                foreach (var fa in copy.Elements("FormAttribute").Where(f => own && string.IsNullOrEmpty((string)f.Attribute("Value"))))
+                bool own = AttributeIs(pick, "Class", "") || ClassMatches(className, (string)pick.Attribute("Class"));
+                foreach (var formAttribute in copy.Elements("FormAttribute").Where(attribute => own && string.IsNullOrEmpty((string)attribute.Attribute("Value"))))
                 {
-                    fa.SetAttributeValue("Value", Get(values, (string)fa.Attribute("Name") ?? "", ""));
+                    formAttribute.SetAttributeValue("Value", Get(values, (string)formAttribute.Attribute("Name") ?? "", ""));
                 }
-                a.F.Add(copy);
-                a.Ok++;
+                answer.Function.Add(copy);
+                answer.Handled++;
             }
-            if (a.Ok == 0)
+            if (answer.Handled == 0)
             {
-                a.Fail("no dialog '" + form + "'", "NoDialog");
+                answer.Fail("no dialog '" + form + "'", "NoDialog");
             }
         }
 
-        private bool Custom(Answer a, Session s, Obj x, XElement method, Dictionary<string, string> attrs)
+        private bool Custom(Answer answer, Session session, PdmObject item, XElement method, Dictionary<string, string> attributes)
         {
-            if (ByOther(a, s, x))
+            if (ClaimedByOther(answer, session, item))
             {
                 return false;
             }
-            var saved = new Dictionary<string, string>(x.Attrs, StringComparer.OrdinalIgnoreCase);
-            foreach (var set in method.Elements("set").Where(e => !ComputedAttrs.Contains((string)e.Attribute("name"))))
+            var saved = new Dictionary<string, string>(item.Attributes, StringComparer.OrdinalIgnoreCase);
+            foreach (var set in method.Elements("set").Where(setElement => !ComputedAttributes.Contains((string)setElement.Attribute("name"))))
             {
-                x.Attrs[(string)set.Attribute("name")] = Regex.Replace(set.Value, @"\{(\w+)\}", m => Get(attrs, m.Groups[1].Value, Get(x.Attrs, m.Groups[1].Value, "")));
+                item.Attributes[(string)set.Attribute("name")] = Regex.Replace(set.Value, @"\{(\w+)\}", match => Get(attributes, match.Groups[1].Value, Get(item.Attributes, match.Groups[1].Value, "")));
             }
-            x.Modified = DateTime.UtcNow;
+            item.Modified = DateTime.UtcNow;
             bool ok = ((string)method.Attribute("action") ?? "") switch
             {
-                "promote" => Promote(a, s, x),
-                "claim" => Claim(a, s, x),
-                "unclaim" => Unclaim(a, s, x),
-                "revise" => Revise(a, s, x),
+                "promote" => Promote(answer, session, item),
+                "claim" => Claim(answer, session, item),
+                "unclaim" => Unclaim(answer, session, item),
+                "revise" => Revise(answer, session, item),
                 _ => true
             };
             if (!ok)
             {
-                x.Attrs = saved;
+                item.Attributes = saved;
             }
             else if (method.Attribute("action") == null)
             {
-                a.Obj(x);
+                answer.AddObject(item);
             }
             return ok;
         }

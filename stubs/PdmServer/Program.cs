@@ -85,7 +85,7 @@ namespace PdmServer
             server.Start(args[0], args[1], args.Length > 2 ? args[2] : null);
             Console.WriteLine("PDM server replacement listening on " + args[0] + " (Ctrl+C to stop)");
             var stop = new ManualResetEvent(false);
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            Console.CancelKeyPress += (sender, eventArgs) => { eventArgs.Cancel = true; stop.Set(); };
             stop.WaitOne();
             server.Stop();
         }
@@ -98,59 +98,59 @@ namespace PdmServer
         // one answer: the <function> element, counts of done and refused items
         private class Answer
         {
-            public readonly XElement F;
-            public int Ok, Refused;
+            public readonly XElement Function;
+            public int Handled, Refused;
             public bool Failed;
             public readonly List<string> Files = new List<string>();
-            private readonly Server _s;
+            private readonly Server _server;
             private readonly HashSet<string> _seen = new HashSet<string>();
 
-            public Answer(Server s, string name)
+            public Answer(Server server, string name)
             {
-                _s = s;
-                F = new XElement("function", new XAttribute("name", name));
+                _server = server;
+                Function = new XElement("function", new XAttribute("name", name));
             }
 
-            public void Obj(Obj o, string supersedes = null)
+            public void AddObject(PdmObject item, string supersedes = null)
             {
-                if (o != null && _seen.Add(o.Obid))
+                if (item != null && _seen.Add(item.Obid))
                 {
-                    F.Add(_s.ObjXml(o, supersedes));
+                    Function.Add(_server.ObjectXml(item, supersedes));
                 }
             }
 
-            public void Rel(Rel r, Obj right, string mode = null, string supersedes = null)
+            public void AddRelation(PdmRelation relation, PdmObject right, string mode = null, string supersedes = null)
             {
-                Obj(_s._objs[r.Left]);
-                Obj(right);
-                if (_seen.Add("r" + r.Obid))
+                AddObject(_server._objects[relation.Left]);
+                AddObject(right);
+                if (_seen.Add("r" + relation.Obid))
                 {
-                    F.Add(_s.RelXml(r, right, mode, supersedes));
+                    Function.Add(_server.RelationXml(relation, right, mode, supersedes));
                 }
             }
 
-            public void Msg(string type, Obj o, string key, string text)
+            public void AddMessage(string type, PdmObject item, string key, string text)
             {
                 Refused += type == "Error" ? 1 : 0;
-                F.Add(new XElement("message", new XAttribute("type", type), new XAttribute("obid", o?.Obid ?? ""),
-                    new XAttribute("item_number", o?.Number ?? ""), new XAttribute("key", key ?? ""), text));
+                Function.Add(new XElement("message", new XAttribute("type", type), new XAttribute("obid", item?.Obid ?? ""),
+                    new XAttribute("item_number", item?.Number ?? ""), new XAttribute("key", key ?? ""), text));
             }
 
             public void Fail(string text, string key = "")
             {
                 Failed = true;
-                Msg("Error", null, key, text);
+                AddMessage("Error", null, key, text);
             }
 
             public XElement Done()
             {
-                if (Files.Any(f => f != ""))
+                if (Files.Any(file => file != ""))
                 {
-                    F.Add(new XElement("filesToDelete", string.Join(";", Files.Where(f => f != "").Distinct())));
+                    Function.Add(new XElement("filesToDelete", string.Join(";", Files.Where(file => file != "").Distinct())));
                 }
-                string status = Failed || (Refused > 0 && Ok == 0) ? "Failed" : Refused > 0 ? "Warning" : "Succeeded";
-                F.Add(new XAttribute("status", status));
-                return new XElement("pwbResponse", F);
+                string status = Failed || (Refused > 0 && Handled == 0) ? "Failed" : Refused > 0 ? "Warning" : "Succeeded";
+                Function.Add(new XAttribute("status", status));
+                return new XElement("pwbResponse", Function);
             }
         }
 
@@ -187,10 +187,10 @@ namespace PdmServer
         {
             while (_listener.IsListening)
             {
-                HttpListenerContext ctx;
+                HttpListenerContext context;
                 try
                 {
-                    ctx = _listener.GetContext();
+                    context = _listener.GetContext();
                 }
                 catch (Exception)
                 {
@@ -200,49 +200,49 @@ namespace PdmServer
                 {
                     lock (_lock)
                     {
-                        Handle(ctx);
+                        Handle(context);
                     }
                 }
                 catch (Exception ex)
                 {
-                    Send(ctx, 500, Encoding.UTF8.GetBytes(ex.Message), "text/plain");
+                    Send(context, 500, Encoding.UTF8.GetBytes(ex.Message), "text/plain");
                 }
             }
         }
 
-        private static void Send(HttpListenerContext ctx, int status, byte[] body, string type)
+        private static void Send(HttpListenerContext context, int status, byte[] body, string type)
         {
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = type;
-            ctx.Response.ContentLength64 = body.Length;
-            ctx.Response.OutputStream.Write(body, 0, body.Length);
-            ctx.Response.Close();
+            context.Response.StatusCode = status;
+            context.Response.ContentType = type;
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
         }
 
-        private void Handle(HttpListenerContext ctx)
+        private void Handle(HttpListenerContext context)
         {
-            var req = ctx.Request;
-            string path = req.Url.AbsolutePath;
+            var request = context.Request;
+            string path = request.Url.AbsolutePath;
             if (path.StartsWith("/files/"))
             {
                 string name = Path.GetFileName(Uri.UnescapeDataString(path.Substring(7)));
-                if (req.HttpMethod == "PUT")
+                if (request.HttpMethod == "PUT")
                 {
-                    using (var f = File.Create(Path.Combine(_vault, name)))
+                    using (var upload = File.Create(Path.Combine(_vault, name)))
                     {
-                        req.InputStream.CopyTo(f);
+                        request.InputStream.CopyTo(upload);
                     }
-                    Send(ctx, 200, new byte[0], "text/plain");
+                    Send(context, 200, new byte[0], "text/plain");
                     return;
                 }
-                string file = FileFor(name, req.QueryString["obid"]);
-                Send(ctx, file == null ? 404 : 200, file == null ? new byte[0] : File.ReadAllBytes(file), "application/octet-stream");
+                string file = FileFor(name, request.QueryString["obid"]);
+                Send(context, file == null ? 404 : 200, file == null ? new byte[0] : File.ReadAllBytes(file), "application/octet-stream");
                 return;
             }
             string body;
-            using (var r = new StreamReader(req.InputStream, Encoding.UTF8))
+            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
             {
-                body = r.ReadToEnd();
+                body = reader.ReadToEnd();
             }
             XElement answer;
             try
@@ -251,11 +251,11 @@ namespace PdmServer
             }
             catch (System.Xml.XmlException ex)
             {
-                var a = new Answer(this, "unknown");
-                a.Fail("bad request: " + ex.Message);
-                answer = a.Done();
+                var badRequest = new Answer(this, "unknown");
+                badRequest.Fail("bad request: " + ex.Message);
+                answer = badRequest.Done();
             }
-            Send(ctx, 200, Encoding.UTF8.GetBytes(new XDocument(new XDeclaration("1.0", "utf-8", null), answer).Declaration + "\n" + answer),
+            Send(context, 200, Encoding.UTF8.GetBytes(new XDocument(new XDeclaration("1.0", "utf-8", null), answer).Declaration + "\n" + answer),
                 "text/xml; charset=utf-8");
         }
 
@@ -263,12 +263,12 @@ namespace PdmServer
         {
             if (!string.IsNullOrEmpty(obid))
             {
-                return _objs.TryGetValue(obid, out var o) && Path.GetFileName(o.File) == name && File.Exists(o.File) ? o.File : null;
+                return _objects.TryGetValue(obid, out var item) && Path.GetFileName(item.File) == name && File.Exists(item.File) ? item.File : null;
             }
-            var cur = _objs.Values.Where(o => Path.GetFileName(o.File) == name && File.Exists(o.File) && IsCurrent(o))
-                .OrderBy(o => o.Modified).LastOrDefault();
+            var current = _objects.Values.Where(item => Path.GetFileName(item.File) == name && File.Exists(item.File) && IsCurrent(item))
+                .OrderBy(item => item.Modified).LastOrDefault();
             string upload = Path.Combine(_vault, name);
-            return cur?.File ?? (File.Exists(upload) ? upload : null);
+            return current?.File ?? (File.Exists(upload) ? upload : null);
         }
 
         #endregion

@@ -21,33 +21,33 @@ namespace PdmServer
         public User User;
     }
 
-    public class Obj
+    public class PdmObject
     {
         public string Obid, Class, ConfigId, State = "Preliminary", MajorRev = "A", LockedBy = "", File = "";
         public int Generation = 1;
         public DateTime Modified = DateTime.UtcNow;
-        public Dictionary<string, string> Attrs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, string> Attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, string> Info = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public string Root => Server.RootOf(Class);
-        public string Number => Attrs.TryGetValue("item_number", out var n) ? n : "";
+        public string Number => Attributes.TryGetValue("item_number", out var number) ? number : "";
         public bool Released => State == "Released";
     }
 
-    public class Rel
+    public class PdmRelation
     {
         public string Obid, Class, Left, RightConfig, AsSaved;
-        public Dictionary<string, string> Attrs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, string> Attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, string> Info = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public List<(string Name, string[] M)> Instances = new List<(string Name, string[] M)>();
+        public List<(string Name, string[] Matrix)> Instances = new List<(string Name, string[] Matrix)>();
     }
 
     public partial class Server
     {
         #region Store
 
-        private readonly Dictionary<string, Obj> _objs = new Dictionary<string, Obj>();
-        private readonly Dictionary<string, Rel> _rels = new Dictionary<string, Rel>();
+        private readonly Dictionary<string, PdmObject> _objects = new Dictionary<string, PdmObject>();
+        private readonly Dictionary<string, PdmRelation> _relations = new Dictionary<string, PdmRelation>();
         private readonly List<User> _users = new List<User>();
         private readonly List<string> _databases = new List<string>();
         private readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
@@ -56,7 +56,7 @@ namespace PdmServer
         private string _dialogMethod = "PwbGetDynDialog";
         private string _vault;
 
-        private static readonly HashSet<string> ComputedAttrs = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> ComputedAttributes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "OBID", "Class", "classification", "config_id", "keyed_name", "generation", "major_rev", "state", "is_current",
             "is_released", "locked_by_id", "locked_by", "modified_on", "Left", "Right", "LeftIdName", "RightIdName",
@@ -73,64 +73,64 @@ namespace PdmServer
             return Guid.NewGuid().ToString("N").ToUpperInvariant();
         }
 
-        public static string RootOf(string cls)
+        public static string RootOf(string className)
         {
-            int i = (cls ?? "").IndexOf('/', 1);
-            return i > 0 ? cls.Substring(0, i) : cls ?? "";
+            int slashIndex = (className ?? "").IndexOf('/', 1);
+            return slashIndex > 0 ? className.Substring(0, slashIndex) : className ?? "";
         }
 
-        private IEnumerable<Obj> Gens(string configId)
+        private IEnumerable<PdmObject> Generations(string configId)
         {
-            return _objs.Values.Where(o => o.ConfigId == configId).OrderBy(o => o.Generation);
+            return _objects.Values.Where(item => item.ConfigId == configId).OrderBy(item => item.Generation);
         }
 
-        private Obj Current(string configId)
+        private PdmObject Current(string configId)
         {
-            return Gens(configId).LastOrDefault();
+            return Generations(configId).LastOrDefault();
         }
 
-        private Obj NewestReleased(string configId)
+        private PdmObject NewestReleased(string configId)
         {
-            return Gens(configId).LastOrDefault(o => o.Released);
+            return Generations(configId).LastOrDefault(item => item.Released);
         }
 
-        private bool IsCurrent(Obj o)
+        private bool IsCurrent(PdmObject item)
         {
-            return Current(o.ConfigId) == o;
+            return Current(item.ConfigId) == item;
         }
 
-        private Obj ByNumber(string root, string number, string generation = null)
+        private PdmObject ByNumber(string root, string number, string generation = null)
         {
-            var gens = _objs.Values.Where(o => (string.IsNullOrEmpty(root) || o.Root == root)
-                && string.Equals(o.Number, number, StringComparison.OrdinalIgnoreCase)).OrderBy(o => o.Generation);
-            return string.IsNullOrEmpty(generation) ? gens.LastOrDefault() : gens.FirstOrDefault(o => o.Generation.ToString() == generation);
+            var generations = _objects.Values.Where(item => (string.IsNullOrEmpty(root) || item.Root == root)
+                && string.Equals(item.Number, number, StringComparison.OrdinalIgnoreCase)).OrderBy(item => item.Generation);
+            return string.IsNullOrEmpty(generation) ? generations.LastOrDefault() : generations.FirstOrDefault(item => item.Generation.ToString() == generation);
         }
 
         private string UserId(string name)
         {
-            return _users.FirstOrDefault(u => u.Name == name)?.Id ?? "";
+            return _users.FirstOrDefault(user => user.Name == name)?.Id ?? "";
         }
 
-        private static bool ClassMatches(string cls, string crit)
+        private static bool ClassMatches(string className, string criterion)
         {
-            cls = cls.TrimStart('/');
-            crit = crit.Trim().TrimStart('/').TrimEnd('/');
-            return cls.Equals(crit, StringComparison.OrdinalIgnoreCase) || cls.StartsWith(crit + "/", StringComparison.OrdinalIgnoreCase);
+            className = className.TrimStart('/');
+            criterion = criterion.Trim().TrimStart('/').TrimEnd('/');
+            return className.Equals(criterion, StringComparison.OrdinalIgnoreCase) || className.StartsWith(criterion + "/", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string LastSegment(string cls)
+        private static string LastSegment(string className)
         {
-            return cls.Substring(cls.LastIndexOf('/') + 1);
+            return className.Substring(className.LastIndexOf('/') + 1);
         }
 
         // item type roots of the Left and Right objects of a relation class
-        private static (string, string) RootsFor(string relClass)
+        private static (string, string) RootsFor(string relationClass)
         {
-            if (ClassMatches(relClass, "Part BOM"))
+            if (ClassMatches(relationClass, "Part BOM"))
             {
                 return ("/Part", "/Part");
             }
-            return ClassMatches(relClass, "Part CAD") ? ("/Part", "/CAD") : ("/CAD", "/CAD");
+            return ClassMatches(relationClass, "Part CAD") ? ("/Part", "/CAD") : ("/CAD", "/CAD");
         }
 
         #endregion
@@ -141,169 +141,169 @@ namespace PdmServer
         {
             var root = XElement.Load(dataFile);
             string dir = Path.GetDirectoryName(Path.GetFullPath(dataFile));
-            foreach (var d in root.Elements("database"))
+            foreach (var database in root.Elements("database"))
             {
-                _databases.Add((string)d.Attribute("name"));
+                _databases.Add((string)database.Attribute("name"));
             }
-            foreach (var u in root.Elements("user"))
+            foreach (var user in root.Elements("user"))
             {
-                _users.Add(new User { Name = (string)u.Attribute("name"), Password = (string)u.Attribute("password") ?? "",
-                    Id = (string)u.Attribute("id") ?? NewId(), AutonameRule = (string)u.Attribute("autonameRule") ?? "" });
+                _users.Add(new User { Name = (string)user.Attribute("name"), Password = (string)user.Attribute("password") ?? "",
+                    Id = (string)user.Attribute("id") ?? NewId(), AutonameRule = (string)user.Attribute("autonameRule") ?? "" });
             }
             var configs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var e in root.Elements("o"))
+            foreach (var element in root.Elements("o"))
             {
-                var (attrs, info) = ReadNode(e);
-                var o = new Obj { Obid = Get(attrs, "OBID", NewId()), Class = Get(attrs, "Class", "/CAD/Mechanical/Part") };
-                o.State = Get(attrs, "state", o.State);
-                o.MajorRev = Get(attrs, "major_rev", o.MajorRev);
-                o.LockedBy = Get(attrs, "locked_by", "");
-                string key = o.Root + "|" + Get(attrs, "item_number", "");
-                o.ConfigId = configs.TryGetValue(key, out var c) ? c : configs[key] = NewId();
-                o.Generation = int.TryParse(Get(attrs, "generation", ""), out int g) ? g : Gens(o.ConfigId).Count() + 1;
-                SetAttrs(o, attrs, info, true);
-                if (o.Root == "/CAD" && Get(o.Attrs, "native_file", "") == "")
+                var (attributes, info) = ReadNode(element);
+                var item = new PdmObject { Obid = Get(attributes, "OBID", NewId()), Class = Get(attributes, "Class", "/CAD/Mechanical/Part") };
+                item.State = Get(attributes, "state", item.State);
+                item.MajorRev = Get(attributes, "major_rev", item.MajorRev);
+                item.LockedBy = Get(attributes, "locked_by", "");
+                string key = item.Root + "|" + Get(attributes, "item_number", "");
+                item.ConfigId = configs.TryGetValue(key, out var existing) ? existing : configs[key] = NewId();
+                item.Generation = int.TryParse(Get(attributes, "generation", ""), out int generation) ? generation : Generations(item.ConfigId).Count() + 1;
+                SetAttributes(item, attributes, info, true);
+                if (item.Root == "/CAD" && Get(item.Attributes, "native_file", "") == "")
                 {
-                    o.Attrs["native_file"] = o.Number + ".prt";
+                    item.Attributes["native_file"] = item.Number + ".prt";
                 }
-                _objs[o.Obid] = o;
+                _objects[item.Obid] = item;
             }
-            foreach (var e in root.Elements("r"))
+            foreach (var element in root.Elements("r"))
             {
-                var (attrs, info) = ReadNode(e);
-                string cls = Get(attrs, "Class", "/CAD Structure/Structure");
-                var (lr, rr) = RootsFor(cls);
-                var left = Find(Get(attrs, "Left", ""), RootOf(Get(attrs, "Class1", lr)));
-                var right = Find(Get(attrs, "Right", ""), RootOf(Get(attrs, "Class2", rr)));
+                var (attributes, info) = ReadNode(element);
+                string className = Get(attributes, "Class", "/CAD Structure/Structure");
+                var (leftRoot, rightRoot) = RootsFor(className);
+                var left = Find(Get(attributes, "Left", ""), RootOf(Get(attributes, "Class1", leftRoot)));
+                var right = Find(Get(attributes, "Right", ""), RootOf(Get(attributes, "Class2", rightRoot)));
                 if (left == null || right == null)
                 {
-                    throw new InvalidDataException("relation with unknown Left/Right: " + e);
+                    throw new InvalidDataException("relation with unknown Left/Right: " + element);
                 }
-                var r = AddRel(cls, left, right, Get(attrs, "OBID", NewId()));
-                SetRelData(r, e, attrs, info);
+                var relation = CreateRelation(className, left, right, Get(attributes, "OBID", NewId()));
+                SetRelationData(relation, element, attributes, info);
             }
-            foreach (var f in root.Elements("file"))
+            foreach (var file in root.Elements("file"))
             {
-                var o = Find((string)f.Attribute("item"), "/CAD") ?? Find((string)f.Attribute("item"), null);
-                string name = (string)f.Attribute("name") ?? o.Attrs["native_file"];
-                string src = (string)f.Attribute("src");
-                Directory.CreateDirectory(Path.Combine(_vault, o.Obid));
-                o.File = Path.Combine(_vault, o.Obid, name);
+                var item = Find((string)file.Attribute("item"), "/CAD") ?? Find((string)file.Attribute("item"), null);
+                string name = (string)file.Attribute("name") ?? item.Attributes["native_file"];
+                string src = (string)file.Attribute("src");
+                Directory.CreateDirectory(Path.Combine(_vault, item.Obid));
+                item.File = Path.Combine(_vault, item.Obid, name);
                 if (src != null)
                 {
-                    File.Copy(Path.Combine(dir, src), o.File, true);
+                    File.Copy(Path.Combine(dir, src), item.File, true);
                 }
                 else
                 {
-                    File.WriteAllText(o.File, f.Value);
+                    File.WriteAllText(item.File, file.Value);
                 }
-                if (string.IsNullOrEmpty(Get(o.Attrs, "native_file", "")))
+                if (string.IsNullOrEmpty(Get(item.Attributes, "native_file", "")))
                 {
-                    o.Attrs["native_file"] = name;
+                    item.Attributes["native_file"] = name;
                 }
             }
             _dialogs.AddRange(root.Elements("Dialog"));
-            foreach (var m in root.Elements("method"))
+            foreach (var method in root.Elements("method"))
             {
-                _methods[(string)m.Attribute("name")] = m;
+                _methods[(string)method.Attribute("name")] = method;
             }
             _dialogMethod = (string)root.Element("dialogMethod")?.Attribute("name") ?? _dialogMethod;
         }
 
-        private Obj Find(string key, string root)
+        private PdmObject Find(string key, string root)
         {
-            return key != null && _objs.TryGetValue(key, out var o) ? o : ByNumber(root, key);
+            return key != null && _objects.TryGetValue(key, out var item) ? item : ByNumber(root, key);
         }
 
         #endregion
 
         #region Reading nodes
 
-        private static string Get(Dictionary<string, string> d, string key, string def)
+        private static string Get(Dictionary<string, string> values, string key, string defaultValue)
         {
-            return d.TryGetValue(key, out var v) && v != null ? v : def;
+            return values.TryGetValue(key, out var value) && value != null ? value : defaultValue;
         }
 
-        // a/v of a flat <o>/<r> (child <a> only; <cadMatrix>/<cadProperties> are read by SetRelData)
-        private static (Dictionary<string, string>, Dictionary<string, string>) ReadNode(XElement e)
+        // a/v of a flat <o>/<r> (child <a> only; <cadMatrix>/<cadProperties> are read by SetRelationData)
+        private static (Dictionary<string, string>, Dictionary<string, string>) ReadNode(XElement element)
         {
-            var attrs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var attributes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var info = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var a in e.Elements("a"))
+            foreach (var attribute in element.Elements("a"))
             {
-                string name = (string)a.Attribute("name");
+                string name = (string)attribute.Attribute("name");
                 if (name == "PwbInfo")
                 {
-                    foreach (var v in a.Elements("v"))
+                    foreach (var value in attribute.Elements("v"))
                     {
-                        info[(string)v.Attribute("name")] = v.Value;
+                        info[(string)value.Attribute("name")] = value.Value;
                     }
                 }
                 else
                 {
-                    attrs[name] = a.Elements("v").Any() ? string.Concat(a.Elements("v").Select(v => v.Value + Environment.NewLine)) : a.Value;
+                    attributes[name] = attribute.Elements("v").Any() ? string.Concat(attribute.Elements("v").Select(value => value.Value + Environment.NewLine)) : attribute.Value;
                 }
             }
-            return (attrs, info);
+            return (attributes, info);
         }
 
         // stores the attributes a client may set; item_number only when allowed
-        private static void SetAttrs(Obj o, Dictionary<string, string> attrs, Dictionary<string, string> info, bool withNumber)
+        private static void SetAttributes(PdmObject item, Dictionary<string, string> attributes, Dictionary<string, string> info, bool withNumber)
         {
-            foreach (var kv in attrs.Where(kv => !ComputedAttrs.Contains(kv.Key) && (withNumber || !kv.Key.Equals("item_number", StringComparison.OrdinalIgnoreCase))))
+            foreach (var entry in attributes.Where(entry => !ComputedAttributes.Contains(entry.Key) && (withNumber || !entry.Key.Equals("item_number", StringComparison.OrdinalIgnoreCase))))
             {
-                o.Attrs[kv.Key] = kv.Value;
+                item.Attributes[entry.Key] = entry.Value;
             }
-            foreach (var kv in info.Where(kv => !ComputedInfo.Contains(kv.Key) && !kv.Key.StartsWith("CadMatrix") && kv.Key != "PwbAsSavedID"))
+            foreach (var entry in info.Where(entry => !ComputedInfo.Contains(entry.Key) && !entry.Key.StartsWith("CadMatrix") && entry.Key != "PwbAsSavedID"))
             {
-                o.Info[kv.Key] = kv.Value;
+                item.Info[entry.Key] = entry.Value;
             }
-            foreach (var n in new[] { "item_number", "native_file" })
+            foreach (var name in new[] { "item_number", "native_file" })
             {
-                o.Attrs.TryAdd(n, "");
+                item.Attributes.TryAdd(name, "");
             }
         }
 
-        private static string[] Split(string v)
+        private static string[] Split(string value)
         {
-            v = (v ?? "").Trim();
-            if (v.Length == 0)
+            value = (value ?? "").Trim();
+            if (value.Length == 0)
             {
                 return new string[0];
             }
-            return v.TrimStart('{').TrimEnd('}').Split(new[] { "}{" }, StringSplitOptions.None);
+            return value.TrimStart('{').TrimEnd('}').Split(new[] { "}{" }, StringSplitOptions.None);
         }
 
-        private static string MatrixName(int i)
+        private static string MatrixName(int index)
         {
-            return "CadMatrix" + (i / 4 + 1) + (i % 4 + 1);
+            return "CadMatrix" + (index / 4 + 1) + (index % 4 + 1);
         }
 
         // instances of an <r>: <instance> elements, PwbInfo lists (replace) or <cadMatrix>/<cadProperties> (merge)
-        private static void SetRelData(Rel r, XElement e, Dictionary<string, string> attrs, Dictionary<string, string> info)
+        private static void SetRelationData(PdmRelation relation, XElement element, Dictionary<string, string> attributes, Dictionary<string, string> info)
         {
-            foreach (var kv in attrs.Where(kv => !ComputedAttrs.Contains(kv.Key)))
+            foreach (var entry in attributes.Where(entry => !ComputedAttributes.Contains(entry.Key)))
             {
-                r.Attrs[kv.Key] = kv.Value;
+                relation.Attributes[entry.Key] = entry.Value;
             }
-            foreach (var kv in info.Where(kv => !ComputedInfo.Contains(kv.Key) && !kv.Key.StartsWith("CadMatrix")))
+            foreach (var entry in info.Where(entry => !ComputedInfo.Contains(entry.Key) && !entry.Key.StartsWith("CadMatrix")))
             {
-                r.Info[kv.Key] = kv.Value;
+                relation.Info[entry.Key] = entry.Value;
             }
-            if (e.Elements("instance").Any())
+            if (element.Elements("instance").Any())
             {
-                r.Instances = e.Elements("instance").Select(i => ((string)i.Attribute("name"),
-                    ((string)i.Attribute("matrix") ?? "1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))).ToList();
+                relation.Instances = element.Elements("instance").Select(instance => ((string)instance.Attribute("name"),
+                    ((string)instance.Attribute("matrix") ?? "1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))).ToList();
                 return;
             }
-            var props = e.Element("cadProperties");
-            bool merge = props != null;
+            var properties = element.Element("cadProperties");
+            bool merge = properties != null;
             if (merge)
             {
-                info = ReadNode(props).Item1;
-                foreach (var kv in ReadNode(e.Element("cadMatrix") ?? new XElement("x")).Item1)
+                info = ReadNode(properties).Item1;
+                foreach (var entry in ReadNode(element.Element("cadMatrix") ?? new XElement("x")).Item1)
                 {
-                    info[kv.Key] = kv.Value;
+                    info[entry.Key] = entry.Value;
                 }
             }
             var names = Split(Get(info, "CadInstanceNames", ""));
@@ -311,208 +311,208 @@ namespace PdmServer
             {
                 return;
             }
-            var orig = Split(Get(info, "OrigCadInstanceNames", ""));
-            var m = Enumerable.Range(0, 16).Select(i => Split(Get(info, MatrixName(i), ""))).ToArray();
-            if (m.Any(x => x.Length != names.Length))
+            var originalNames = Split(Get(info, "OrigCadInstanceNames", ""));
+            var matrix = Enumerable.Range(0, 16).Select(index => Split(Get(info, MatrixName(index), ""))).ToArray();
+            if (matrix.Any(cellValues => cellValues.Length != names.Length))
             {
                 return;
             }
-            var list = merge ? r.Instances : new List<(string Name, string[] M)>();
+            var instances = merge ? relation.Instances : new List<(string Name, string[] Matrix)>();
             for (int k = 0; k < names.Length; k++)
             {
-                int at = list.FindIndex(x => x.Name == (k < orig.Length && orig[k] != "" ? orig[k] : names[k]));
-                var inst = (names[k], m.Select(x => x[k]).ToArray());
-                if (at >= 0)
+                int position = instances.FindIndex(existing => existing.Name == (k < originalNames.Length && originalNames[k] != "" ? originalNames[k] : names[k]));
+                var instance = (names[k], matrix.Select(cellValues => cellValues[k]).ToArray());
+                if (position >= 0)
                 {
-                    list[at] = inst;
+                    instances[position] = instance;
                 }
                 else
                 {
-                    list.Add(inst);
+                    instances.Add(instance);
                 }
             }
-            r.Instances = list;
+            relation.Instances = instances;
         }
 
         #endregion
 
         #region Writing nodes
 
-        private static XElement A(string name, object value)
+        private static XElement WireAttribute(string name, object value)
         {
             return new XElement("a", new XAttribute("name", name), value?.ToString() ?? "");
         }
 
-        private static XElement V(string name, object value)
+        private static XElement InfoValue(string name, object value)
         {
             return new XElement("v", new XAttribute("name", name), value?.ToString() ?? "");
         }
 
         private static string Md5(string path)
         {
-            using (var s = File.OpenRead(path))
+            using (var stream = File.OpenRead(path))
             {
-                return BitConverter.ToString(MD5.Create().ComputeHash(s)).Replace("-", string.Empty);
+                return BitConverter.ToString(MD5.Create().ComputeHash(stream)).Replace("-", string.Empty);
             }
         }
 
         // all attributes of an object as the wire shows them (also used to match query criteria)
-        private List<(string, string)> ObjAttrs(Obj o)
+        private List<(string, string)> ObjectAttributes(PdmObject item)
         {
-            string modified = o.Modified.ToString("yyyy-MM-ddTHH:mm:ss");
+            string modified = item.Modified.ToString("yyyy-MM-ddTHH:mm:ss");
             var list = new List<(string, string)>
             {
-                ("OBID", o.Obid), ("Class", o.Class), ("classification", o.Class.Substring(o.Root.Length).TrimStart('/')),
-                ("config_id", o.ConfigId), ("keyed_name", o.Number), ("generation", o.Generation.ToString()),
-                ("major_rev", o.MajorRev), ("state", o.State), ("is_current", IsCurrent(o) ? "1" : "0"),
-                ("is_released", o.Released ? "1" : "0"), ("locked_by_id", UserId(o.LockedBy)), ("modified_on", modified)
+                ("OBID", item.Obid), ("Class", item.Class), ("classification", item.Class.Substring(item.Root.Length).TrimStart('/')),
+                ("config_id", item.ConfigId), ("keyed_name", item.Number), ("generation", item.Generation.ToString()),
+                ("major_rev", item.MajorRev), ("state", item.State), ("is_current", IsCurrent(item) ? "1" : "0"),
+                ("is_released", item.Released ? "1" : "0"), ("locked_by_id", UserId(item.LockedBy)), ("modified_on", modified)
             };
-            list.AddRange(o.Attrs.Select(kv => (kv.Key, kv.Value)));
+            list.AddRange(item.Attributes.Select(entry => (entry.Key, entry.Value)));
             return list;
         }
 
-        private List<(string, string)> ObjInfo(Obj o)
+        private List<(string, string)> ObjectInfo(PdmObject item)
         {
-            string file = Get(o.Attrs, "native_file", "");
-            bool hasFile = o.File != "" && File.Exists(o.File);
+            string file = Get(item.Attributes, "native_file", "");
+            bool hasFile = item.File != "" && File.Exists(item.File);
             var list = new List<(string, string)>
             {
-                ("PwbClass", o.Class), ("CadPartNumber", o.Root == "/CAD" && file != "" ? Path.GetFileNameWithoutExtension(file) : o.Number),
-                ("CadFileName", hasFile ? file : ""), ("PwbIsCheckedOutBy", o.LockedBy), ("PwbVersion", o.Generation.ToString()),
-                ("PwbLastUpdate", o.Modified.ToString("yyyy-MM-ddTHH:mm:ss"))
+                ("PwbClass", item.Class), ("CadPartNumber", item.Root == "/CAD" && file != "" ? Path.GetFileNameWithoutExtension(file) : item.Number),
+                ("CadFileName", hasFile ? file : ""), ("PwbIsCheckedOutBy", item.LockedBy), ("PwbVersion", item.Generation.ToString()),
+                ("PwbLastUpdate", item.Modified.ToString("yyyy-MM-ddTHH:mm:ss"))
             };
             if (hasFile)
             {
-                list.Add(("PwbFileChecksum", Md5(o.File)));
+                list.Add(("PwbFileChecksum", Md5(item.File)));
             }
-            list.AddRange(o.Info.Select(kv => (kv.Key, kv.Value)));
+            list.AddRange(item.Info.Select(entry => (entry.Key, entry.Value)));
             return list;
         }
 
-        private XElement ObjXml(Obj o, string supersedes)
+        private XElement ObjectXml(PdmObject item, string supersedes)
         {
-            var info = new XElement("a", new XAttribute("name", "PwbInfo"), ObjInfo(o).Select(x => V(x.Item1, x.Item2)));
+            var info = new XElement("a", new XAttribute("name", "PwbInfo"), ObjectInfo(item).Select(pair => InfoValue(pair.Item1, pair.Item2)));
             if (supersedes != null)
             {
-                info.Add(V("PwbSupersedes", supersedes));
+                info.Add(InfoValue("PwbSupersedes", supersedes));
             }
-            return new XElement("o", ObjAttrs(o).Select(x => A(x.Item1, x.Item2)), info);
+            return new XElement("o", ObjectAttributes(item).Select(pair => WireAttribute(pair.Item1, pair.Item2)), info);
         }
 
-        private XElement RelXml(Rel r, Obj right, string mode, string supersedes)
+        private XElement RelationXml(PdmRelation relation, PdmObject right, string mode, string supersedes)
         {
-            var left = _objs[r.Left];
-            var info = new XElement("a", new XAttribute("name", "PwbInfo"), V("PwbClass", r.Class), V("PwbAsSavedId", r.AsSaved),
-                r.Info.Select(kv => V(kv.Key, kv.Value)));
+            var left = _objects[relation.Left];
+            var info = new XElement("a", new XAttribute("name", "PwbInfo"), InfoValue("PwbClass", relation.Class), InfoValue("PwbAsSavedId", relation.AsSaved),
+                relation.Info.Select(entry => InfoValue(entry.Key, entry.Value)));
             if (mode != null)
             {
-                info.Add(V("PwbExpandMode", mode));
+                info.Add(InfoValue("PwbExpandMode", mode));
             }
             if (supersedes != null)
             {
-                info.Add(V("PwbSupersedes", supersedes));
+                info.Add(InfoValue("PwbSupersedes", supersedes));
             }
-            if (r.Instances.Count > 0)
+            if (relation.Instances.Count > 0)
             {
-                string names = string.Concat(r.Instances.Select(i => "{" + i.Name + "}"));
-                info.Add(V("CadInstanceNames", names), V("OrigCadInstanceNames", names));
-                info.Add(Enumerable.Range(0, 16).Select(k => V(MatrixName(k), string.Concat(r.Instances.Select(i => "{" + i.M[k] + "}")))));
+                string names = string.Concat(relation.Instances.Select(instance => "{" + instance.Name + "}"));
+                info.Add(InfoValue("CadInstanceNames", names), InfoValue("OrigCadInstanceNames", names));
+                info.Add(Enumerable.Range(0, 16).Select(index => InfoValue(MatrixName(index), string.Concat(relation.Instances.Select(instance => "{" + instance.Matrix[index] + "}")))));
             }
-            return new XElement("r", A("OBID", r.Obid), A("Class", r.Class), A("classification", LastSegment(r.Class)),
-                A("Left", left.Obid), A("Right", right.Obid), A("LeftIdName", left.Number), A("RightIdName", right.Number),
-                A("Class1", left.Class), A("Class2", right.Class), r.Attrs.Select(kv => A(kv.Key, kv.Value)), info);
+            return new XElement("r", WireAttribute("OBID", relation.Obid), WireAttribute("Class", relation.Class), WireAttribute("classification", LastSegment(relation.Class)),
+                WireAttribute("Left", left.Obid), WireAttribute("Right", right.Obid), WireAttribute("LeftIdName", left.Number), WireAttribute("RightIdName", right.Number),
+                WireAttribute("Class1", left.Class), WireAttribute("Class2", right.Class), relation.Attributes.Select(entry => WireAttribute(entry.Key, entry.Value)), info);
         }
 
         #endregion
 
         #region Changing the store
 
-        private Rel AddRel(string cls, Obj left, Obj right, string obid = null)
+        private PdmRelation CreateRelation(string className, PdmObject left, PdmObject right, string obid = null)
         {
-            var r = new Rel { Obid = obid ?? NewId(), Class = cls, Left = left.Obid, RightConfig = right.ConfigId, AsSaved = right.Obid };
-            _rels[r.Obid] = r;
-            return r;
+            var relation = new PdmRelation { Obid = obid ?? NewId(), Class = className, Left = left.Obid, RightConfig = right.ConfigId, AsSaved = right.Obid };
+            _relations[relation.Obid] = relation;
+            return relation;
         }
 
-        private string GenFile(Obj o, string name)
+        private string GenerationFile(PdmObject item, string name)
         {
-            Directory.CreateDirectory(Path.Combine(_vault, o.Obid));
-            return Path.Combine(_vault, o.Obid, Path.GetFileName(name));
+            Directory.CreateDirectory(Path.Combine(_vault, item.Obid));
+            return Path.Combine(_vault, item.Obid, Path.GetFileName(name));
         }
 
         // attaches the upload named like the object's native_file, if there is one
-        private void BindUpload(Obj o)
+        private void BindUpload(PdmObject item)
         {
-            string name = Get(o.Attrs, "native_file", "");
+            string name = Get(item.Attributes, "native_file", "");
             string upload = name == "" ? null : Path.Combine(_vault, Path.GetFileName(name));
             if (upload != null && File.Exists(upload))
             {
-                o.File = GenFile(o, name);
-                File.Move(upload, o.File, true);
+                item.File = GenerationFile(item, name);
+                File.Move(upload, item.File, true);
             }
         }
 
         // copies a generation (attributes, file, relations); returns old relation OBID -> new relation
-        private Obj NewGeneration(Obj old, bool revise, Dictionary<string, Rel> relMap)
+        private PdmObject NewGeneration(PdmObject old, bool revise, Dictionary<string, PdmRelation> relationMap)
         {
-            var n = new Obj
+            var created = new PdmObject
             {
                 Obid = NewId(), Class = old.Class, ConfigId = old.ConfigId, Generation = Current(old.ConfigId).Generation + 1,
-                State = revise ? "Preliminary" : old.State, MajorRev = revise ? NextRev(old.MajorRev) : old.MajorRev,
+                State = revise ? "Preliminary" : old.State, MajorRev = revise ? NextRevision(old.MajorRev) : old.MajorRev,
                 LockedBy = revise ? "" : old.LockedBy,
-                Attrs = new Dictionary<string, string>(old.Attrs, StringComparer.OrdinalIgnoreCase),
+                Attributes = new Dictionary<string, string>(old.Attributes, StringComparer.OrdinalIgnoreCase),
                 Info = new Dictionary<string, string>(old.Info, StringComparer.OrdinalIgnoreCase)
             };
             old.LockedBy = "";
             if (old.File != "" && File.Exists(old.File))
             {
-                n.File = GenFile(n, Path.GetFileName(old.File));
-                File.Copy(old.File, n.File, true);
+                created.File = GenerationFile(created, Path.GetFileName(old.File));
+                File.Copy(old.File, created.File, true);
             }
-            _objs[n.Obid] = n;
-            foreach (var r in _rels.Values.Where(r => r.Left == old.Obid).ToList())
+            _objects[created.Obid] = created;
+            foreach (var relation in _relations.Values.Where(relation => relation.Left == old.Obid).ToList())
             {
-                var c = new Rel { Obid = NewId(), Class = r.Class, Left = n.Obid, RightConfig = r.RightConfig, AsSaved = r.AsSaved,
-                    Attrs = new Dictionary<string, string>(r.Attrs, StringComparer.OrdinalIgnoreCase),
-                    Info = new Dictionary<string, string>(r.Info, StringComparer.OrdinalIgnoreCase), Instances = r.Instances.ToList() };
-                _rels[c.Obid] = c;
-                relMap[r.Obid] = c;
+                var copy = new PdmRelation { Obid = NewId(), Class = relation.Class, Left = created.Obid, RightConfig = relation.RightConfig, AsSaved = relation.AsSaved,
+                    Attributes = new Dictionary<string, string>(relation.Attributes, StringComparer.OrdinalIgnoreCase),
+                    Info = new Dictionary<string, string>(relation.Info, StringComparer.OrdinalIgnoreCase), Instances = relation.Instances.ToList() };
+                _relations[copy.Obid] = copy;
+                relationMap[relation.Obid] = copy;
             }
-            return n;
+            return created;
         }
 
-        private static string NextRev(string rev)
+        private static string NextRevision(string revision)
         {
-            if (rev.Length == 1 && rev[0] >= 'A' && rev[0] < 'Z')
+            if (revision.Length == 1 && revision[0] >= 'A' && revision[0] < 'Z')
             {
-                return ((char)(rev[0] + 1)).ToString();
+                return ((char)(revision[0] + 1)).ToString();
             }
-            return int.TryParse(rev, out int i) ? (i + 1).ToString() : rev + "A";
+            return int.TryParse(revision, out int number) ? (number + 1).ToString() : revision + "A";
         }
 
         // removes one generation and the relations hanging on it
-        private List<string> RemoveGen(Obj o)
+        private List<string> RemoveGeneration(PdmObject item)
         {
-            var gone = _rels.Values.Where(r => r.Left == o.Obid).Select(r => r.Obid).ToList();
-            _objs.Remove(o.Obid);
-            if (Current(o.ConfigId) == null)
+            var gone = _relations.Values.Where(relation => relation.Left == item.Obid).Select(relation => relation.Obid).ToList();
+            _objects.Remove(item.Obid);
+            if (Current(item.ConfigId) == null)
             {
-                gone.AddRange(_rels.Values.Where(r => r.RightConfig == o.ConfigId).Select(r => r.Obid));
+                gone.AddRange(_relations.Values.Where(relation => relation.RightConfig == item.ConfigId).Select(relation => relation.Obid));
             }
-            gone.ForEach(id => _rels.Remove(id));
-            if (Directory.Exists(Path.Combine(_vault, o.Obid)))
+            gone.ForEach(id => _relations.Remove(id));
+            if (Directory.Exists(Path.Combine(_vault, item.Obid)))
             {
-                Directory.Delete(Path.Combine(_vault, o.Obid), true);
+                Directory.Delete(Path.Combine(_vault, item.Obid), true);
             }
             return gone;
         }
 
         private string Autoname(string rule, string root, HashSet<string> taken)
         {
-            var m = Regex.Match(rule ?? "", "#+");
-            for (int n = 1; ; n++)
+            var match = Regex.Match(rule ?? "", "#+");
+            for (int counter = 1; ; counter++)
             {
-                string number = m.Success ? rule.Substring(0, m.Index) + n.ToString().PadLeft(m.Length, '0') + rule.Substring(m.Index + m.Length) : rule + n;
+                string number = match.Success ? rule.Substring(0, match.Index) + counter.ToString().PadLeft(match.Length, '0') + rule.Substring(match.Index + match.Length) : rule + counter;
                 if (ByNumber(root, number) == null && !taken.Contains(root + "|" + number))
                 {
                     return number;
