@@ -173,8 +173,9 @@ namespace NXOpen
         public string FullPath => fullPath;
         public ComponentAssembly ComponentAssembly { get; }
         public UnitCollection UnitCollection { get; }
-        public PartLoadState PartLoadState => PartLoadState.FullyLoaded;
-        public bool IsFullyLoaded => true;
+        public PartLoadState PartLoadState => IsFullyLoaded ? PartLoadState.FullyLoaded : PartLoadState.PartiallyLoaded;
+        // fully loaded once the parts of its components are loaded too
+        public bool IsFullyLoaded => instances.All(c => Session.GetSession().Parts.Find(LeafOf(c.file)) != null);
         public bool IsModified => modified;
         public Units PartUnits => units;
 
@@ -438,8 +439,11 @@ namespace NXOpen
             return handlers.Count;
         }
 
+        // NX fully loads the part it makes the work part
         private void ShowPart(BasePart part)
         {
+            if (!part.IsFullyLoaded)
+                part.LoadFully();
             Display = (Part)part;
             if (Work != part)
             {

@@ -7,7 +7,6 @@ using NXOpen.Assemblies;
 using TELDEVIA.PDM.BL;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.NXCoreConnector;
-using TELDEVIA.PDM.NXCoreConnector.CadInfoCache;
 using Xunit;
 using static TELDEVIA.PDM.Tests.ServerFixture;
 
@@ -40,14 +39,6 @@ namespace TELDEVIA.PDM.Tests
         {
             Part part = Session.GetSession().Parts.Cast<Part>().Single(p => p.Leaf == leaf);
             return part.ComponentAssembly.RootComponent.GetChildren().Select(c => c.DisplayName).OrderBy(n => n).ToList();
-        }
-
-        private static Item LoadStructure(string itemNumber)
-        {
-            Item root = Find(itemNumber);
-            Engine.ExpandCurrent(null, Args(EventType.ExpandCurrent, root, EventContext.Load));
-            Engine.DownLoadStructure(null, root, true, true, false);
-            return root;
         }
 
         [Fact]
@@ -100,7 +91,6 @@ namespace TELDEVIA.PDM.Tests
             }
             Assert.Equal("LD-0200", Session.GetSession().Parts.Display.Leaf);
 
-            SyncStructurePdmToCad.SyncToCad(root, new Dictionary<string, string>() { { "Action", "Load" } });
             List<string> pdmChildren = root.GetDirectPdmChildNodes(Structure, ExpandMode.Current).Values
                 .SelectMany(rel => Enumerable.Repeat(rel.RightItem.ItemNumber, rel.GetInstanceCount())).OrderBy(n => n).ToList();
             Assert.Equal(new[] { "LD-0201", "LD-0201", "LD-0202" }, pdmChildren);

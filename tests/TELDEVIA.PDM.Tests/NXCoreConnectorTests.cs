@@ -124,14 +124,12 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
-        public void ContextMenuOffersWhatTheLockAndReleaseStateAllow()
+        public void LoadedChildIsSelectedAsItsItemAndItsContextMenuOffersWhatTheLockAndReleaseStateAllow()
         {
             server.Login();
-            Part assembly = NewAssembly(NewFolder("context"), "ASM4", "FREE4", "MINE4");
-            CadPdmLinkContainer links = CadPdmLinkContainerFactory.GetCadPdmLinkContainer();
-            links.SetLinkToPdmObject("FREE4", "/CAD", PdmItem("4A000000000000000000000000000001", "FREE4", "", "In Work").CorrespondingPdmObject);
-            links.SetLinkToPdmObject("MINE4", "/CAD", PdmItem("4A000000000000000000000000000002", "MINE4", "USER1", "Released").CorrespondingPdmObject);
-            Component[] components = assembly.ComponentAssembly.RootComponent.GetChildren();
+            ServerFixture.LoadStructure("LD-0900");
+            Part assembly = session.Parts.Display;
+            Component free = assembly.ComponentAssembly.RootComponent.GetChildren().Single(), mine = free.GetChildren().Single();
 
             string[] Entries(Component selected)
             {
@@ -140,16 +138,16 @@ namespace TELDEVIA.PDM.Tests
                 ui.SelectionManager.Select();
                 return menu.Submenus.Single(m => m.Name == "PDM Integration").Buttons.Select(b => b.ButtonName).ToArray();
             }
-            string[] free = Entries(components.Single(c => c.DisplayName == "FREE4"));
-            string[] mine = Entries(components.Single(c => c.DisplayName == "MINE4"));
+            string[] items = ServerFixture.SelectedItems(free, mine), freeEntries = Entries(free), mineEntries = Entries(mine);
             assembly.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
 
-            Assert.Subset(free.ToHashSet(), new[] { "PDM_WORKBENCH_LOCK", "PDM_WORKBENCH_LOCK_ALL", "PDM_WORKBENCH_PROMOTE", "PDM_WORKBENCH_DYN_DIALOG_PROMOTE" }.ToHashSet());
-            Assert.DoesNotContain("PDM_WORKBENCH_UNLOCK", free);
-            Assert.DoesNotContain("PDM_WORKBENCH_REVISE", free);
-            Assert.Subset(mine.ToHashSet(), new[] { "PDM_WORKBENCH_UNLOCK", "PDM_WORKBENCH_UNLOCK_ALL" }.ToHashSet());
-            Assert.DoesNotContain("PDM_WORKBENCH_LOCK", mine);
-            Assert.DoesNotContain("PDM_WORKBENCH_DYN_DIALOG_PROMOTE", mine);
+            Assert.Equal(new[] { "LD-0901", "LD-0902" }, items);
+            Assert.Subset(freeEntries.ToHashSet(), new[] { "PDM_WORKBENCH_LOCK", "PDM_WORKBENCH_LOCK_ALL", "PDM_WORKBENCH_PROMOTE", "PDM_WORKBENCH_DYN_DIALOG_PROMOTE" }.ToHashSet());
+            Assert.DoesNotContain("PDM_WORKBENCH_UNLOCK", freeEntries);
+            Assert.DoesNotContain("PDM_WORKBENCH_REVISE", freeEntries);
+            Assert.Subset(mineEntries.ToHashSet(), new[] { "PDM_WORKBENCH_UNLOCK", "PDM_WORKBENCH_UNLOCK_ALL" }.ToHashSet());
+            Assert.DoesNotContain("PDM_WORKBENCH_LOCK", mineEntries);
+            Assert.DoesNotContain("PDM_WORKBENCH_DYN_DIALOG_PROMOTE", mineEntries);
         }
 
         [Fact]

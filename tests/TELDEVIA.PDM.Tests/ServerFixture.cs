@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,6 +7,7 @@ using System.Net.Sockets;
 using System.Xml.Linq;
 using TELDEVIA.PDM.DataStore;
 using TELDEVIA.PDM.NXCoreConnector;
+using TELDEVIA.PDM.NXCoreConnector.CadInfoCache;
 using Xunit;
 
 namespace TELDEVIA.PDM.Tests
@@ -89,6 +91,29 @@ namespace TELDEVIA.PDM.Tests
             Item criteria = new Item(null, null, null, null, pdmClass, "*");
             criteria.SetPdmAttribute("item_number", itemNumber);
             return BL.Backend.Instance.DoFindItems(criteria).SingleOrDefault();
+        }
+
+        /// <summary>
+        /// Loads the current structure of the number as the query window's load does: expand, download and show in NX, sync to CAD
+        /// </summary>
+        public static Item LoadStructure(string itemNumber)
+        {
+            Item root = Find(itemNumber);
+            Engine.ExpandCurrent(null, new NXCoreConnectorEventArgs(EventType.ExpandCurrent, new[] { root }, EventContext.Load));
+            Engine.DownLoadStructure(null, root, true, true, true);
+            SyncStructurePdmToCad.SyncToCad(root, new Dictionary<string, string>() { { "Action", "Load" } });
+            return root;
+        }
+
+        /// <summary>
+        /// Numbers of the items NXUtilities.GetSelectedItemsFromNX finds for the NX selection (nothing selected: the work part)
+        /// </summary>
+        public static string[] SelectedItems(params NXOpen.TaggedObject[] selection)
+        {
+            NXOpen.UI.GetUI().SelectionManager.Select(selection);
+            string[] numbers = NXUtilities.GetSelectedItemsFromNX().Select(it => it.ItemNumber).ToArray();
+            NXOpen.UI.GetUI().SelectionManager.Select();
+            return numbers;
         }
 
         public void Logout()
