@@ -52,6 +52,7 @@ namespace TELDEVIA.PDM.BL
                     NXUtilities.CreateFileFromTemplate(item, template, showInNX);
                 }
                 response.PdmMessages.AddRange(CheckIn(item, false).PdmMessages);
+                LinkToCad(item);
             }
             return response;
         }

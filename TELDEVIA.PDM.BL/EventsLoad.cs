@@ -194,6 +194,8 @@ namespace TELDEVIA.PDM.BL
             NXUtilities.ReplaceFilesInNX(args.ComponentToReplace, args.ReplaceItem);
             CadInfoUtil.UpdateComponentDictionary();
             CadInfoUtil.UpdateCachedNames(true);
+            // the component now stands for the other part: its cached values are read again
+            CadInfoUtil.ToIComponent((NXOpen.Assemblies.Component)NXOpen.Utilities.NXObjectManager.Get((NXOpen.Tag)args.ComponentToReplace), true);
             args.Results.Add(new EventResult(args.ReplaceItem, true, "replaced"));
             args.SuccessfullyHandled = true;
         }
@@ -209,7 +211,7 @@ namespace TELDEVIA.PDM.BL
         }
 
         /// <summary>
-        /// Downloads the item with its current structure and opens it in NX without displaying it.
+        /// Downloads the item with its current structure, opens it in NX without displaying it and links it to the item.
         /// </summary>
         private static void LoadPart(Item item)
         {
@@ -219,6 +221,15 @@ namespace TELDEVIA.PDM.BL
             {
                 NXUtilities.OpenFileInNX(item, false);
             }
+            LinkToCad(item);
+        }
+
+        /// <summary>
+        /// Links the item's NX part, and the components of it that are PDM children, to their items without changing the part.
+        /// </summary>
+        private static void LinkToCad(Item item)
+        {
+            SyncStructurePdmToCad.SyncToCad(item, new Dictionary<string, string>() { { "Action", "Update" } });
         }
         #endregion
     }

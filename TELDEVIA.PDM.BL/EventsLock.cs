@@ -82,6 +82,10 @@ namespace TELDEVIA.PDM.BL
                     cadDocument.SetCorrespondingPdmObject(created.CorrespondingPdmObject);
                 }
             }
+            if (response != null)
+            {
+                LinkToCad(cadDocument);
+            }
             AddResults(response, new List<Item> { cadDocument }, args, message);
         }
         #endregion

@@ -66,6 +66,14 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
+        public void CreatedPartIsLinkedToItsItemAndIsTheSelectionWhenNothingIsSelected()
+        {
+            Create("CR-0003");
+
+            Assert.Equal(new[] { "CR-0003" }, SelectedItems());
+        }
+
+        [Fact]
         public void CreateFromTemplateCopiesTheTemplateFile()
         {
             Create("CR-0002", null, "CR-TEMPLATE");

@@ -107,6 +107,7 @@ namespace TELDEVIA.PDM.Tests
 
             Assert.Equal(new[] { "LD-0502" }, NxChildren("LD-0500"));
             Assert.True(File.Exists(Path.Combine(Settings.Instance.XmapDir, "LD-0502.prt")));
+            Assert.Equal(new[] { "LD-0502" }, SelectedItems(component));
         }
 
         [Fact]
@@ -122,6 +123,7 @@ namespace TELDEVIA.PDM.Tests
             Assert.True(args.SuccessfullyHandled);
             Assert.Equal(new[] { "LD-0201", "LD-0202" }, NxChildren("LD-0600"));
             Assert.NotNull(added.CorrespondingCadOccNode);
+            Assert.Equal(new[] { "LD-0201" }, SelectedItems(root.GetChildren().Single(c => c.DisplayName == "LD-0201")));
         }
 
         [Fact]

@@ -166,6 +166,7 @@ namespace TELDEVIA.PDM.Tests
                 Assert.Equal(PDMBaseObject.ServerStateType.Existing, cadDocument.ServerState);
                 Assert.Equal(cadDocument.OBID, Find("LK-0201").OBID);
                 Assert.Equal("LK-0201", partItem.CorrespondingCADDocument().ItemNumber);
+                Assert.Equal(new[] { "LK-0201" }, SelectedItems());
             }
             finally
             {
