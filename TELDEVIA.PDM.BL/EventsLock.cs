@@ -84,6 +84,10 @@ namespace TELDEVIA.PDM.BL
                     CheckIn(cadDocument, false);
                 }
             }
+            if (response != null)
+            {
+                LinkToCad(cadDocument);
+            }
             AddResults(response, new List<Item> { cadDocument }, args, message);
         }
         #endregion

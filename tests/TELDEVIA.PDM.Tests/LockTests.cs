@@ -175,6 +175,7 @@ namespace TELDEVIA.PDM.Tests
                 Assert.Equal(cadDocument.OBID, Find("LK-0201").OBID);
                 Assert.Equal("LK-0201", partItem.CorrespondingCADDocument().ItemNumber);
                 Assert.True(Find("LK-0201").FileExistsOnServer());
+                Assert.Equal(new[] { "LK-0201" }, SelectedItems());
             }
             finally
             {
