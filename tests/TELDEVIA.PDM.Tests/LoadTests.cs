@@ -95,6 +95,9 @@ namespace TELDEVIA.PDM.Tests
                 .SelectMany(rel => Enumerable.Repeat(rel.RightItem.ItemNumber, rel.GetInstanceCount())).OrderBy(n => n).ToList();
             Assert.Equal(new[] { "LD-0201", "LD-0201", "LD-0202" }, pdmChildren);
             Assert.Equal(pdmChildren, NxChildren("LD-0200"));
+            List<double> positions = Session.GetSession().Parts.Display.ComponentAssembly.RootComponent.GetChildren()
+                .Where(c => c.DisplayName == "LD-0201").Select(c => { c.GetPosition(out Point3d position, out Matrix3x3 _); return position.X; }).OrderBy(x => x).ToList();
+            Assert.Equal(new[] { 0.0, 5.0 }, positions);
         }
 
         [Fact]

@@ -71,6 +71,6 @@ namespace TELDEVIA.PDM.DataStore
     {
         Millimeter,
         Inches,
-        Metric = Millimeter, Imperial = Inches, Millimeters
+        Metric = Millimeter, Imperial = Inches, Millimeters = Millimeter
     }
 }
