@@ -58,12 +58,12 @@ namespace TELDEVIA.PDM.Tests
             return assembly;
         }
 
-        private static Item PdmItem(string obid, string number, string lockedBy, string state)
+        private static Item PdmItem(string obid, string number, string lockedBy, string state, params XElement[] more)
         {
             XElement Attr(string name, string value) => new XElement("a", new XAttribute("name", name), value);
             PdmGraphFactory.GetPdmGraph().UpdateFromResponseXml(new XElement("pwbResponse", new XElement("function", new XAttribute("name", "query"), new XAttribute("status", "Succeeded"),
                 new XElement("o", Attr("OBID", obid), Attr("Class", "/CAD/Mechanical/Part"), Attr("item_number", number), Attr("native_file", number + ".prt"),
-                    Attr("is_current", "1"), Attr("locked_by_id", lockedBy), Attr("state", state)))));
+                    Attr("is_current", "1"), Attr("locked_by_id", lockedBy), Attr("state", state), more))));
             return new Item(correspondingPdmObject: PdmGraphFactory.GetPdmGraph().GetObjectFromKey(obid));
         }
 
@@ -83,6 +83,14 @@ namespace TELDEVIA.PDM.Tests
                 Assert.Equal("PDM Workbench NX: MnWrapper not available.", Press(action));
             }
             Assert.Equal("Please select exactly one Item to perform this action.", Press("dyndialog"));
+            server.Login();
+            ServerFixture.LoadStructure("LD-0900");
+            ui.SelectionManager.Select(session.Parts.Display.ComponentAssembly.RootComponent.GetChildren().Single());
+            ui.NXMessageBox.Show("", NXMessageBox.DialogType.Information, "");
+            ui.MenuBarManager.Press("BL_dyndialog", "PDM_WORKBENCH_DYN_DIALOG_PROMOTE");
+            ui.SelectionManager.Select();
+            session.Parts.Display.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+            Assert.Equal("DoOpenShowDynDialogWindow has not been initialized", ui.NXMessageBox.LastMessage);
             bool about = false;
             ShowAboutItemsHandler show = sender => about = true;
             Engine.DoShowAbout += show;
@@ -153,6 +161,43 @@ namespace TELDEVIA.PDM.Tests
             Assert.Subset(mineEntries.ToHashSet(), new[] { "PDM_WORKBENCH_UNLOCK", "PDM_WORKBENCH_UNLOCK_ALL" }.ToHashSet());
             Assert.DoesNotContain("PDM_WORKBENCH_LOCK", mineEntries);
             Assert.DoesNotContain("PDM_WORKBENCH_DYN_DIALOG_PROMOTE", mineEntries);
+        }
+
+        [Fact]
+        public void PartValuesAreReadOnAWorkerThreadBeforeTheyAreCached()
+        {
+            Part part = NewPart(Path.Combine(NewFolder("worker"), "WORKER1.prt"));
+            var values = System.Threading.Tasks.Task.Factory.StartNew(() =>
+            {
+                OriginalBasePart wrapper = new OriginalBasePart(part);
+                return (wrapper.IsFullyLoaded(), wrapper.HasDrawing());
+            }, System.Threading.Tasks.TaskCreationOptions.LongRunning).Result;
+            part.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+
+            Assert.Equal((true, false), values);
+        }
+
+        [Fact]
+        public void SyncToCadWritesTheItemsStoredAttributesAndNoneLeftOverToANewItem()
+        {
+            string dir = NewFolder("udp");
+            Part stored = NewPart(Path.Combine(dir, "UDP1.prt")), fresh = NewPart(Path.Combine(dir, "UDP2.prt"));
+            stored.SetUserAttribute(new NXObject.AttributeInformation { Title = "Weight", Type = NXObject.AttributeType.Integer, IntegerValue = 1 }, Update.Option.Now);
+            XElement V(string name, string value) => new XElement("v", new XAttribute("name", name), value);
+            Item item = PdmItem("5B000000000000000000000000000001", "UDP1", "", "In Work", new XElement("a", new XAttribute("name", "PwbInfo"),
+                V("CadUDPNames", "{MATERIAL}{WEIGHT}"), V("CadUDPDisplayNames", "{Material}{Weight}"), V("CadUDPValues", "{steel}{40000}"), V("CadUDPDirections", "{PdmToCad}{PdmToCad}")));
+            Item newItem = new Item("UDP2");
+
+            NXUtilities.SyncUserDefAttrToCAD(ref item);
+            NXUtilities.SyncUserDefAttrToCAD(ref newItem);
+            var attributes = stored.GetUserAttributes().ToDictionary(a => a.Title);
+            bool leftOver = fresh.GetUserAttributes().Any(a => a.Title == "Material");
+            stored.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+            fresh.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+
+            Assert.Equal("steel", attributes["Material"].StringValue);
+            Assert.Equal(40000, attributes["Weight"].IntegerValue);
+            Assert.False(leftOver);
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>A string that uniquely identifies the CAD object within this CAD client session.</returns>
         public string GetInternalKey(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedInternalKey == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedInternalKey == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 string cachedValueNullString = "not null";
                 if (_cachedInternalKey == null)
@@ -97,7 +97,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>A string with the CAD object's name.</returns>
         public string GetName(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedName == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedName == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -110,9 +110,9 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         public void UpdateCachedName(string name, bool updateCorrespondingLinkToPDM = false)
         {
             GetName(true);
-            ComponentAssembly(false, true).GetName(true);
+            ComponentAssembly(false, true)?.GetName(true);
 
-            if (ComponentAssembly(false, true).RootComponent(false) != null)
+            if (ComponentAssembly(false, true)?.RootComponent(false) != null)
             {
                 ComponentAssembly(false, true).RootComponent(false).GetName(true);
             }
@@ -271,7 +271,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>String.</returns>
         public string JournalIdentifier(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedJournalIdentifier == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedJournalIdentifier == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -288,7 +288,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>String.</returns>
         public string Leaf(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedLeaf == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedLeaf == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -339,7 +339,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>string representing the full path.</returns>
         public string FullPath(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedFullPath == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedFullPath == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -355,7 +355,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <param name="alwaysRetrieveCurrentValue"></param>
         public bool IsFullyLoaded(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedIsFullyLoaded == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedIsFullyLoaded == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -400,7 +400,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>bool</returns>
         public bool IsModified(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedIsModified == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedIsModified == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -427,7 +427,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <param name="alwaysRetrieveCurrentValue"></param>
         public bool Has3D(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedHas3D == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedHas3D == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -475,7 +475,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <param name="alwaysRetrieveCurrentValue"></param>
         public bool HasDrawing(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedHasDrawing == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedHasDrawing == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -492,7 +492,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>0 === false, 1 === true, -1 === cannot get, the part is not fully loaded</returns>
         public string HasDrawingStr(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedHasDrawingStr == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedHasDrawingStr == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -541,7 +541,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>An IComponentAssembly, null if one does not exist.</returns>
         public IComponentAssembly ComponentAssembly(bool alwaysRetrieveCurrentValue = false, bool doNotRetrieveIfPartIsNotYetFullyLoaded = true)
         {
-            if (_cachedComponentAssembly == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedComponentAssembly == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -561,7 +561,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>The <see cref="IComponent"/> associated with this <see cref="IBasePart"/>'s <see cref="IComponentAssembly"/>, null if one is not found.</returns>
         public IComponent GetComponentInSession(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedComponent == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedComponent == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
@@ -591,7 +591,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>A Dictionary of string and IBasePart, the strings are the parent parts' names.</returns>
         public Dictionary<string, IBasePart> GetInterpartParents(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedInterpartParents == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedInterpartParents == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 _cachedInterpartParents = new Dictionary<string, IBasePart>();
 
@@ -628,7 +628,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         {
             try
             {
-                if (_cachedFamilyMembers == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+                if (_cachedFamilyMembers == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
                 {
                     NXOpen.UF.UFSession theUFSession = NXOpen.UF.UFSession.GetUFSession();
                     Boolean template_p;
@@ -678,7 +678,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>A string with the template's leaf (or file name), or and empty string if the base part is not a part family template.</returns>
         public string GetFamilyTemplate(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedFamilyTemplate == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedFamilyTemplate == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 _cachedFamilyTemplate = "";
 
@@ -699,7 +699,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>A string value, "true" if this part is a part family template, "false" otherwise.</returns>
         public string IsFamilyTemplate(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedIsFamilyTemplate == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedIsFamilyTemplate == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 bool template_p = false;
                 NXOpen.UF.UFSession theUFSession = NXOpen.UF.UFSession.GetUFSession();
@@ -728,7 +728,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         /// <returns>A string value, "true" if this part is a part family instance, "false" otherwise.</returns>
         public string BelongsToPartFamily(bool alwaysRetrieveCurrentValue = false)
         {
-            if (_cachedBelongsToPartFamily == null | alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
+            if (_cachedBelongsToPartFamily == null || alwaysRetrieveCurrentValue && System.Threading.Thread.CurrentThread.ManagedThreadId == Settings.Instance.StartupThreadId)
             {
                 bool familyInstance_p = false;
                 NXOpen.UF.UFSession theUFSession = NXOpen.UF.UFSession.GetUFSession();

@@ -490,8 +490,15 @@ namespace TELDEVIA.PDM.NXCoreConnector
                     dialogOrigin.PDMAttributes.Add("key", "Primary");
 
                     NXCoreConnectorGetDynDialogEventArgs args2 = new NXCoreConnectorGetDynDialogEventArgs(EventType.GetDynDialogFromServer, dialogOrigin, EventContext.ContextAction, dialog, "DialogUpdate", relatedItems, displayName, menuEntry);
-                    GetDynDialogFromServer(dialogOrigin, args2);
-                    OpenShowDynDialogWindow(buttonEvent, args2);
+                    try
+                    {
+                        GetDynDialogFromServer(dialogOrigin, args2);
+                        OpenShowDynDialogWindow(buttonEvent, args2);
+                    }
+                    catch (Exception ex)
+                    {
+                        theUI.NXMessageBox.Show("Exception", NXMessageBox.DialogType.Warning, ex.Message);
+                    }
                 }
             }
             else

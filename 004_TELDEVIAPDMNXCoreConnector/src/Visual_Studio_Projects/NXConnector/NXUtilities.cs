@@ -861,9 +861,9 @@ namespace TELDEVIA.PDM.NXCoreConnector
                                     }
                                 case NXOpen.NXObject.AttributeType.Integer:
                                     {
-                                        if (!attrInfo[i].IntegerValue.Equals((int)short.Parse(newUDA.Value)))
+                                        if (!attrInfo[i].IntegerValue.Equals(int.Parse(newUDA.Value)))
                                         {
-                                            attrInfo[i].IntegerValue = short.Parse(newUDA.Value);
+                                            attrInfo[i].IntegerValue = int.Parse(newUDA.Value);
                                             arrtributeValueDiffers = true;
                                         }
                                         break;
@@ -1226,6 +1226,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
                 udpName = "";
                 udpValue = "";
                 udpUpdateDirection = "";
+                udpValues = null;
 
                 Message.Log("udpNameSetting:'" + udpNameSetting + "', udpDisplayNameSetting:'" + udpDisplayNameSetting + "'");
                 
@@ -1295,7 +1296,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
                     udpName = childItem.GetPwbInfoAttribute(attributeKey);
                     udpDisplayName = childItem.GetPwbInfoAttribute("CadUDPDisplayNames");
                     udpValue = childItem.GetPwbInfoAttribute("CadUDPValues");
-                    udpUpdateDirection = childItem.GetPwbInfoAttribute("CadUDPUpdateDirection");
+                    udpUpdateDirection = childItem.GetPwbInfoAttribute("CadUDPDirections");
                 }
 
                 Message.Log("udpName:'" + udpName + "', udpValue:'" + udpValue + "'");
@@ -1585,14 +1586,14 @@ namespace TELDEVIA.PDM.NXCoreConnector
 
             foreach (Item child in updateList)
             {
-                if (item.ModifyState.Equals(PDMBaseObject.ModifyStateType.FirstGeneration) && cadDocItem.BelongsToExternalAuthoringTool())
+                if (child.ModifyState.Equals(PDMBaseObject.ModifyStateType.FirstGeneration) && cadDocItem.BelongsToExternalAuthoringTool())
                 {
                     NXOpen.Part childPrt = GetPartInNX(child);
                     if (childPrt != null)
                     {
                         childPrt.Save(NXOpen.BasePart.SaveComponents.False, NXOpen.BasePart.CloseAfterSave.False);
                     }
-                    item.ModifyState = PDMBaseObject.ModifyStateType.Unchanged;
+                    child.ModifyState = PDMBaseObject.ModifyStateType.Unchanged;
                 }
             }
 

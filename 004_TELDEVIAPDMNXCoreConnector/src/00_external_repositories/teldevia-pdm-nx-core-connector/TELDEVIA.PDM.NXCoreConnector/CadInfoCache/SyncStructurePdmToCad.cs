@@ -123,7 +123,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                                 {
                                     doc = doc.CorrespondingCadDocument;
                                 }
-                                if (doc.BelongsToExternalAuthoringTool() && !doc.HasExternalFile())
+                                if (doc != null && doc.BelongsToExternalAuthoringTool() && !doc.HasExternalFile())
                                 {
                                     isOtherSideCadMaster = true;
                                     break;
@@ -328,6 +328,15 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                                 {
                                     cadPartNumberOfCurrentFittingNode = cadDoc.ImportedFilename;
                                 }
+                            }
+                        }
+                        // apply an auto-name rule if one is available, as the fitting nodes were found
+                        if (!string.IsNullOrEmpty(Settings.Instance.AutoNameRule) && contentCadObj.PdmAttr.ContainsKey("OBID"))
+                        {
+                            string nameFromPdmKey = CadPdmLinkContainerFactory.GetCadPdmLinkContainer().GetNameForPdmObjectKey(contentCadObj.PdmAttr["OBID"]);
+                            if (nameFromPdmKey != null && nameFromPdmKey.Count() > 0)
+                            {
+                                cadPartNumberOfCurrentFittingNode = nameFromPdmKey;
                             }
                         }
                     }
