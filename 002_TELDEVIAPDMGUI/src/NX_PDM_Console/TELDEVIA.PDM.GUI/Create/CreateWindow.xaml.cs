@@ -447,6 +447,7 @@ namespace TELDEVIA.PDM.GUI
                                 && basePartItfsInSessionByItemNumber.ContainsKey(sNewItemNumber))
                             {
                                 MessageWindow.ShowErrorWindow(new Exception("Document attributes could not be updated. Document number already exists in session."));
+                                return;
                             }
                             else
                             {
@@ -521,7 +522,8 @@ namespace TELDEVIA.PDM.GUI
                             Item correspondingPart = null;
                             if (correspondingPartAttr != null)
                             {
-                                if (correspondingPartAttr.Value.Equals("Create new Part"))
+                                if (correspondingPartAttr.Value.Equals("Create new Part")
+                                    && this.formAttributesAndControlsSecondDialog != null)
                                 {
                                     ICollection<FormAttribute> partFormAttributes = this.formAttributesAndControlsSecondDialog.Keys;
                                     if (item.IsCADDocument())
@@ -578,6 +580,7 @@ namespace TELDEVIA.PDM.GUI
                     catch (Exception ex)
                     {
                         MessageWindow.ShowErrorWindow(ex);
+                        return;
                     }
                     finally
                     {
