@@ -137,6 +137,7 @@ namespace TELDEVIA.PDM.GUI
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -144,6 +145,10 @@ namespace TELDEVIA.PDM.GUI
         {
             if (Settings.Instance.StartupThreadId == Thread.CurrentThread.ManagedThreadId)
             {
+                if (e.Error != null)
+                {
+                    MessageWindow.ShowErrorWindow(e.Error);
+                }
                 this.UpdateWindow();
             }
         }
@@ -656,7 +661,7 @@ namespace TELDEVIA.PDM.GUI
             }
             catch (Exception)
             {
-
+                throw;
             }
             return templateObjects;
         }
