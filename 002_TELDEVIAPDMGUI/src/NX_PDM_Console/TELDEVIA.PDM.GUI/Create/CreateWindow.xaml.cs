@@ -273,6 +273,10 @@ namespace TELDEVIA.PDM.GUI
                     {
                         this.formattributesSecondDialog = Settings.Instance.GetFormAttributes("Register", "Part");
                     }
+                    else
+                    {
+                        this.formattributesSecondDialog = new List<FormAttribute>();
+                    }
                 }
                 
                 double tempwidth = this.MainGrid.Width;
@@ -299,7 +303,8 @@ namespace TELDEVIA.PDM.GUI
                     }
                 }
                 
-                if (this.formattributesSecondDialog != null)
+                if (this.formattributesSecondDialog != null
+                    && this.formattributesSecondDialog.Count > 0)
                 {
                     FormAttribute labelCadAttr = new FormAttribute();
                     labelCadAttr.DisplayName = "CAD Document attributes:";
