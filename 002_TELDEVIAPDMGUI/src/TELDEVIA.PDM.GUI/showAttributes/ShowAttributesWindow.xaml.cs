@@ -159,7 +159,7 @@ namespace TELDEVIA.PDM.GUI
                         if (att.Value.CompareTo(" ") == 0)
                         {
                             //PWBInfo Atttribute
-                            _ = selectedItem.GetPwbInfoAttribute(att.Name, " ");
+                            att.Value = selectedItem.GetPwbInfoAttribute(att.Name, " ");
                         }
                     }
 
