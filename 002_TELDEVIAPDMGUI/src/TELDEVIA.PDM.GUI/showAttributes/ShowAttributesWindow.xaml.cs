@@ -52,6 +52,9 @@ namespace TELDEVIA.PDM.GUI
 
                 //Main Attributen Reiter Anzeige
                 AddPDMAttribute_Data();
+                AddPartAttribute_Data(ls_PartAttr, InputFieldsCellPartAttr);
+                AddPartAttribute_Data(ls_InstAttr, InputFieldsCellInstAttr, true);
+                AddPartAttribute_Data(ls_OccAttr, InputFieldsCellOccAttr);
 
             }
             catch (Exception ex)
