@@ -88,11 +88,11 @@ namespace TELDEVIA.PDM.GUI
             NXCoreConnector.Engine.AfterExpandAsSaved -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
             NXCoreConnector.Engine.AfterExpandCurrent -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
             NXCoreConnector.Engine.AfterExpandReleased -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterLock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterUnlock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterPromote -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
+            NXCoreConnector.Engine.AfterLock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.Refresh);
+            NXCoreConnector.Engine.AfterUnlock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.Refresh);
+            NXCoreConnector.Engine.AfterPromote -= new NXCoreConnector.NXCoreConnectorEventHandler(this.Refresh);
             NXCoreConnector.Engine.AfterRevise -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterDelete += new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
+            NXCoreConnector.Engine.AfterDelete -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
         }
         #endregion
 
