@@ -1450,6 +1450,10 @@ namespace TELDEVIA.PDM.GUI
             {
                 MessageWindow.ShowErrorWindow(ex, "");
             }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
         }
 
         private void LockAll_Click(object sender, RoutedEventArgs e)
@@ -1487,6 +1491,10 @@ namespace TELDEVIA.PDM.GUI
             catch (Exception ex)
             {
                 MessageWindow.ShowErrorWindow(ex, "");
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
             }
         }
 
