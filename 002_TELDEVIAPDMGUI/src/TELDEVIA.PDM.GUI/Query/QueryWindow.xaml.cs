@@ -2549,7 +2549,7 @@ namespace TELDEVIA.PDM.GUI
                     }
                     else
                     {
-                        System.Windows.MessageBox.Show(test,"'" + test + "' is not allowed.");
+                        System.Windows.MessageBox.Show("'" + test + "' is not allowed.");
                     }
                 }
             }
