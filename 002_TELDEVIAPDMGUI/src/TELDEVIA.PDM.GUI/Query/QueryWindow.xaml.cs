@@ -2600,7 +2600,8 @@ namespace TELDEVIA.PDM.GUI
             }
             else if (this.existingComponentPurpose == true)
             {
-                if (this.MyTreeList.SelectedNode.Tag.GetPdmClass().StartsWith("/Part"))
+                if (this.MyTreeList.SelectedNode != null
+                    && this.MyTreeList.SelectedNode.Tag.GetPdmClass().StartsWith("/Part"))
                 {
                     this.LinkPart_Click(sender, e);
                 }
