@@ -2768,7 +2768,7 @@ namespace TELDEVIA.PDM.GUI
         {
             try
             {
-                Item Part = this.MyTreeList.SelectedNode.Tag as Item;
+                Item Part = new Item(null, null, null, this.MyTreeList.SelectedNode.Tag, "/CAD/Mechanical/Part", null, true);
                 Item CADItem = null;
 
                 if (Part.HasCorrespondingPart)
