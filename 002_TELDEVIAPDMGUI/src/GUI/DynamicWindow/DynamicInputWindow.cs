@@ -61,7 +61,9 @@ namespace TELDEVIA.PDM.GUI.DynamicWindow {
 				}
 				if (formName.Equals("SetSessionConfig")) {
 					var autoname = attributes.Find(attr => attr.Name.Equals("pwbAutonameRule", StringComparison.InvariantCultureIgnoreCase));
-					autoname.Value = Settings.Instance.AutoNameRule;
+					if (autoname != null) {
+						autoname.Value = Settings.Instance.AutoNameRule;
+					}
 				}
 
 
