@@ -88,11 +88,11 @@ namespace TELDEVIA.PDM.GUI
             NXCoreConnector.Engine.AfterExpandAsSaved -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
             NXCoreConnector.Engine.AfterExpandCurrent -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
             NXCoreConnector.Engine.AfterExpandReleased -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterLock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterUnlock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterPromote -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
+            NXCoreConnector.Engine.AfterLock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.Refresh);
+            NXCoreConnector.Engine.AfterUnlock -= new NXCoreConnector.NXCoreConnectorEventHandler(this.Refresh);
+            NXCoreConnector.Engine.AfterPromote -= new NXCoreConnector.NXCoreConnectorEventHandler(this.Refresh);
             NXCoreConnector.Engine.AfterRevise -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
-            NXCoreConnector.Engine.AfterDelete += new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
+            NXCoreConnector.Engine.AfterDelete -= new NXCoreConnector.NXCoreConnectorEventHandler(this.UpdateResultGrid);
         }
         #endregion
 
@@ -1450,6 +1450,10 @@ namespace TELDEVIA.PDM.GUI
             {
                 MessageWindow.ShowErrorWindow(ex, "");
             }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
         }
 
         private void LockAll_Click(object sender, RoutedEventArgs e)
@@ -1487,6 +1491,10 @@ namespace TELDEVIA.PDM.GUI
             catch (Exception ex)
             {
                 MessageWindow.ShowErrorWindow(ex, "");
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
             }
         }
 
@@ -2541,7 +2549,7 @@ namespace TELDEVIA.PDM.GUI
                     }
                     else
                     {
-                        System.Windows.MessageBox.Show(test,"'" + test + "' is not allowed.");
+                        System.Windows.MessageBox.Show("'" + test + "' is not allowed.");
                     }
                 }
             }
@@ -2592,7 +2600,8 @@ namespace TELDEVIA.PDM.GUI
             }
             else if (this.existingComponentPurpose == true)
             {
-                if (this.MyTreeList.SelectedNode.Tag.GetPdmClass().StartsWith("/Part"))
+                if (this.MyTreeList.SelectedNode != null
+                    && this.MyTreeList.SelectedNode.Tag.GetPdmClass().StartsWith("/Part"))
                 {
                     this.LinkPart_Click(sender, e);
                 }
@@ -2759,7 +2768,7 @@ namespace TELDEVIA.PDM.GUI
         {
             try
             {
-                Item Part = this.MyTreeList.SelectedNode.Tag as Item;
+                Item Part = new Item(null, null, null, this.MyTreeList.SelectedNode.Tag, "/CAD/Mechanical/Part", null, true);
                 Item CADItem = null;
 
                 if (Part.HasCorrespondingPart)

@@ -52,6 +52,9 @@ namespace TELDEVIA.PDM.GUI
 
                 //Main Attributen Reiter Anzeige
                 AddPDMAttribute_Data();
+                AddPartAttribute_Data(ls_PartAttr, InputFieldsCellPartAttr);
+                AddPartAttribute_Data(ls_InstAttr, InputFieldsCellInstAttr, true);
+                AddPartAttribute_Data(ls_OccAttr, InputFieldsCellOccAttr);
 
             }
             catch (Exception ex)
@@ -159,7 +162,7 @@ namespace TELDEVIA.PDM.GUI
                         if (att.Value.CompareTo(" ") == 0)
                         {
                             //PWBInfo Atttribute
-                            _ = selectedItem.GetPwbInfoAttribute(att.Name, " ");
+                            att.Value = selectedItem.GetPwbInfoAttribute(att.Name, " ");
                         }
                     }
 

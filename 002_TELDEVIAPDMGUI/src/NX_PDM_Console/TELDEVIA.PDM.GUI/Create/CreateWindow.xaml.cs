@@ -137,6 +137,7 @@ namespace TELDEVIA.PDM.GUI
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -144,6 +145,10 @@ namespace TELDEVIA.PDM.GUI
         {
             if (Settings.Instance.StartupThreadId == Thread.CurrentThread.ManagedThreadId)
             {
+                if (e.Error != null)
+                {
+                    MessageWindow.ShowErrorWindow(e.Error);
+                }
                 this.UpdateWindow();
             }
         }
@@ -268,6 +273,10 @@ namespace TELDEVIA.PDM.GUI
                     {
                         this.formattributesSecondDialog = Settings.Instance.GetFormAttributes("Register", "Part");
                     }
+                    else
+                    {
+                        this.formattributesSecondDialog = new List<FormAttribute>();
+                    }
                 }
                 
                 double tempwidth = this.MainGrid.Width;
@@ -294,7 +303,8 @@ namespace TELDEVIA.PDM.GUI
                     }
                 }
                 
-                if (this.formattributesSecondDialog != null)
+                if (this.formattributesSecondDialog != null
+                    && this.formattributesSecondDialog.Count > 0)
                 {
                     FormAttribute labelCadAttr = new FormAttribute();
                     labelCadAttr.DisplayName = "CAD Document attributes:";
@@ -447,6 +457,7 @@ namespace TELDEVIA.PDM.GUI
                                 && basePartItfsInSessionByItemNumber.ContainsKey(sNewItemNumber))
                             {
                                 MessageWindow.ShowErrorWindow(new Exception("Document attributes could not be updated. Document number already exists in session."));
+                                return;
                             }
                             else
                             {
@@ -521,7 +532,8 @@ namespace TELDEVIA.PDM.GUI
                             Item correspondingPart = null;
                             if (correspondingPartAttr != null)
                             {
-                                if (correspondingPartAttr.Value.Equals("Create new Part"))
+                                if (correspondingPartAttr.Value.Equals("Create new Part")
+                                    && this.formAttributesAndControlsSecondDialog != null)
                                 {
                                     ICollection<FormAttribute> partFormAttributes = this.formAttributesAndControlsSecondDialog.Keys;
                                     if (item.IsCADDocument())
@@ -578,6 +590,7 @@ namespace TELDEVIA.PDM.GUI
                     catch (Exception ex)
                     {
                         MessageWindow.ShowErrorWindow(ex);
+                        return;
                     }
                     finally
                     {
@@ -653,7 +666,7 @@ namespace TELDEVIA.PDM.GUI
             }
             catch (Exception)
             {
-
+                throw;
             }
             return templateObjects;
         }
