@@ -264,7 +264,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                         string cadPartNumberOfCurrentFittingNode = pdmPartNumberOfCurrentFittingNode;
                         CadPdmLinkContainerFactory.GetCadPdmLinkContainer().SetLinkToPdmRelation(cadPartNumberOfInput, pdmPartNumberOfCurrentFittingNode, pdmNode);
 
-                        if (pdmNode.GetRightObject().Equals("/Part"))
+                        if (pdmNode.GetRightObject().GetPdmItemType().Equals("/Part"))
                         {
                             var cadRels = pdmNode.GetRightObject().GetRightRelations("Part CAD", ExpandMode.ConfiguredRevision);
                             if (cadRels != null && cadRels.Count > 0)
@@ -855,6 +855,10 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                             Message.Log("SyncStructurePdmToCad.ProcessSurplusPdmNodeInstances -> childCadRefNodeInSession is still 'null', continuing !");
                             continue;
                         }
+                    }
+                    else
+                    {
+                        continue;
                     }
                 }
 
