@@ -1252,12 +1252,12 @@ namespace TELDEVIA.PDM.NXCoreConnector
             }
             if (BeforeShowInNX != null)
             {
-                BeforeShowInNX(sender, items, true, false);
+                BeforeShowInNX(sender, items, display_in_nx, loadWithLinks);
             }
             DoShowInNX(sender, items, display_in_nx, loadWithLinks);
             if (AfterShowInNX != null)
             {
-                AfterShowInNX(sender, items, true, false);
+                AfterShowInNX(sender, items, display_in_nx, loadWithLinks);
             }
         }
         #endregion
@@ -1299,7 +1299,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
         public static event DownloadHandler AfterDownloadStructure;
         public static void DownLoadStructure(object sender, Item item, bool showInNX, bool display_in_nx = true, bool loadWithLinks = false)
         {
-            Engine.DownLoadStructure(sender, new Item[] { item }, showInNX, true, loadWithLinks);
+            Engine.DownLoadStructure(sender, new Item[] { item }, showInNX, display_in_nx, loadWithLinks);
         }
         public static void DownLoadStructure(object sender, IEnumerable<Item> items, bool showInNX, bool display_in_nx = true, bool loadWithLinks = false)
         {
