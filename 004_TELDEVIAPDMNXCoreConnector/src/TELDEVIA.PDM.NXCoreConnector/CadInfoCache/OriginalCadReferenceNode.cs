@@ -412,6 +412,10 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
             {
                 Message.Log("TELDEVIA.PDM.BL.Backend.NX.GetFamilyPartMembers -> caught exception '" + e.Message + "'", 1);
                 Message.Log(e.StackTrace, 1);
+                // the members read so far are returned, but not kept as if they were complete
+                Dictionary<string, Relation> readFamilyMemberNodes = _cachedFamilyMemberNodes;
+                _cachedFamilyMemberNodes = null;
+                return readFamilyMemberNodes;
             }
 
             return _cachedFamilyMemberNodes;
@@ -434,6 +438,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
             {
                 Message.Log("TELDEVIA.PDM.BL.Backend.NX.GetFamilyPartMembers -> caught exception '" + e.Message + "'", 1);
                 Message.Log(e.StackTrace, 1);
+                _cachedFamilyTemplate = null;
             }
 
             return _cachedFamilyTemplate;
