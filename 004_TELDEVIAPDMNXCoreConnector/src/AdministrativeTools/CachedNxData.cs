@@ -603,7 +603,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                     Part[] partParents = workPart.GetInterpartParents();
                     foreach (Part part in partParents)
                     {
-                        string sPartName = part.Name;
+                        string sPartName = part.Leaf;
                         IBasePart newObject = CadInfoUtil.ToIBasePart(part, false);
 
                         _cachedInterpartParents.Add(sPartName, newObject);
