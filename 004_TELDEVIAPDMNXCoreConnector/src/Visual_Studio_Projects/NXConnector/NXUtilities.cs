@@ -1128,6 +1128,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
             {
                 Message.Log("NXUtilities.GetUserDefindedAttributesFromSelectedPart -> caught exception '" + ex.Message + "'");
                 Message.Log(ex.StackTrace);
+                throw;
             }
 
         }
@@ -1507,8 +1508,10 @@ namespace TELDEVIA.PDM.NXCoreConnector
                     }
                     item.SetPwbInfoAttribute("Materials", materialString);
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                {
+                    Message.Log("NXUtilities.GetMaterialsFromNXPart -> caught exception: " + ex.Message);
+                }
             }
         }
 

@@ -151,8 +151,9 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                   CachedNxData.AddComponentAndChildrenToDictionaries(child, updateGlobalData);
                }
             }
-            catch
+            catch (Exception ex)
             {
+               Message.Log("CachedNxData.AddComponentAndChildrenToDictionaries -> caught exception '" + ex.Message + "' for '" + comp.DisplayName + "'", (int)Message.MessageLevel.Info);
             }
          }
       }
