@@ -165,5 +165,17 @@ namespace TELDEVIA.PDM.Tests
 
             Assert.Throws<PwbException>(() => graph.UpdateFromResponseXml(answer));
         }
+
+        [Fact]
+        public void RelationToRightObjectWithAsSavedIdIsCreated()
+        {
+            IPdmGraph graph = PdmGraphFactory.GetPdmGraph(true);
+            graph.UpdateFromResponseXml(Response("query", Obj(Parent, "100-0100"), Obj(Child1, "100-0001", PwbInfo(("PwbAsSavedID", Child1)))));
+            IPdmObj child = graph.GetObjectFromKey(Child1);
+
+            IPdmRel relation = graph.CreateNewRelation("/CAD Structure/Structure", graph.GetObjectFromKey(Parent), child);
+
+            Assert.Same(child, relation.GetRightObject(ExpandMode.asOpenedinCAD));
+        }
     }
 }

@@ -482,7 +482,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                 {
                     newPdmRel.SetRelatedObjects(leftObject, rightObject, ExpandMode.Released, false);
                 }
-                if (!rightObject.PwbInfoAttr.ContainsKey("PwbAsSavedID") || newPdmRel.PwbInfoAttr["PwbAsSavedID"].Equals(newPdmRel.GetRightObjectKey(ExpandMode.asOpenedinCAD)))
+                if (!rightObject.PwbInfoAttr.ContainsKey("PwbAsSavedID") || rightObject.PwbInfoAttr["PwbAsSavedID"].Equals(newPdmRel.GetRightObjectKey(ExpandMode.asOpenedinCAD)))
                 {
                     // only if the right object was retrieved from the PDM
                     if (rightObject.IsRetrievedFromPdm())
