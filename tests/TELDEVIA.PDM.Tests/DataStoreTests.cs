@@ -177,5 +177,23 @@ namespace TELDEVIA.PDM.Tests
 
             Assert.Same(child, relation.GetRightObject(ExpandMode.asOpenedinCAD));
         }
+
+        [Fact]
+        public void SupersedingRelationTakesOverTheLinkOfTheOldOne()
+        {
+            const string OldRel = "33333333333333333333333333333333", NewRel = "44444444444444444444444444444444";
+            IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
+            graph.Clear();
+            CadPdmLinkContainer links = CadPdmLinkContainerFactory.GetCadPdmLinkContainer();
+            graph.UpdateFromResponseXml(Response("expand", Obj(Parent, "100-0100"), Obj(Child1, "100-0001"),
+                Rel(OldRel, Parent, Child1, new[] { "BRACKET_1" }, new[] { ("0", "0", "0") })));
+            links.SetLinkToPdmRelation("100-0100", "100-0001", graph.GetRelationFromKey(OldRel));
+            XElement newRel = Rel(NewRel, Parent, Child1, new[] { "BRACKET_1" }, new[] { ("0", "0", "0") });
+            newRel.Elements("a").Last().Add(new XElement("v", new XAttribute("name", "PwbSupersedes"), OldRel));
+
+            graph.UpdateFromResponseXml(Response("checkIn", Obj(Parent, "100-0100"), Obj(Child1, "100-0001"), newRel));
+
+            Assert.Equal(NewRel, links.GetPdmRelation("100-0100", "100-0001").GetKey());
+        }
     }
 }

@@ -323,7 +323,7 @@ namespace TELDEVIA.PDM.DataStore
         {
             Message.Log("CadPdmLinkContainer.ChangeLinkToPdmRelation -> '" + oldPdmRelKey + "' -> '" + newPdmRelKey + "'");
 
-            Tuple<string, string> nameInfo = GetNamesForPdmRelationKey(oldPdmRelKey + "/" + objClass);
+            Tuple<string, string> nameInfo = GetNamesForPdmRelationKey(oldPdmRelKey);
 
             if (nameInfo == null)
             {
@@ -370,7 +370,7 @@ namespace TELDEVIA.PDM.DataStore
 
                 Message.Log("CadPdmLinkContainer.GetNamesForPdmRelationKey -> key '" + key + "' -> '" + combinedName + "'");
 
-                string[] relationNamesArray = combinedName.Split(new char[] { '/' });
+                string[] relationNamesArray = combinedName.Split(new char[] { '/' }, 2);
 
                 if (relationNamesArray.Length != 2)
                 {
