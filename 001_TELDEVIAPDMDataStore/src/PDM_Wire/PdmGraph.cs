@@ -58,7 +58,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
             var sContent = s.ReadToEnd();
             s.Close();
 
-            var xmlMemoryStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(sContent));
+            var xmlMemoryStream = new MemoryStream(File.ReadAllBytes(responseFilePath));
             var xmlDocTemp = XElement.Load(xmlMemoryStream);
 
             UpdateFromResponseXml(xmlDocTemp, newPdmObjs, newPdmRels);
