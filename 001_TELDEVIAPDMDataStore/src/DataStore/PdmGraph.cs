@@ -176,7 +176,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
         }
         public override string ToString()
         {
-            return CheckAndReturnPdmAttrVal(_pdmClassAttr) + "/" + _key + " (from PDM:" + _IsRetrievedFromPdm.ToString() + ")";
+            return (PdmAttr.ContainsKey(_pdmClassAttr) ? PdmAttr[_pdmClassAttr] : "") + "/" + _key + " (from PDM:" + _IsRetrievedFromPdm.ToString() + ")";
         }
         public bool IsRetrievedFromPdm()
         {
