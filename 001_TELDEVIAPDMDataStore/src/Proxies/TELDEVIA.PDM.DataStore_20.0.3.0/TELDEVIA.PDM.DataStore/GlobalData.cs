@@ -32,7 +32,7 @@ namespace TELDEVIA.PDM.DataStore
             if (cache != null && cache.ContainsKey(cadPartNumber))
             {
                 var myPair = cache[cadPartNumber];
-                if (myPair.Item2 != null)
+                if (myPair.Item1 != null)
                     ret = myPair.Item1;
             }
             return ret;
