@@ -28,7 +28,7 @@ namespace TELDEVIA.PDM.DataStore
         {
             if (!Settings.Instance.TraceLevel.TraceError)
                 return;
-            string state = ((ex.GetType() == typeof(MyException) || ex.GetType().BaseType == typeof(MyException)) ? "ERROR" : "UNEXPECTED ERROR");
+            string state = ((ex is MyException) ? "ERROR" : "UNEXPECTED ERROR");
             string errText = ("---------" + "\n"
                 + state + "! " + ex.Message + "\n"
                 + "(EXCEPTION: " + ex.GetType() + ")" + "\n");
