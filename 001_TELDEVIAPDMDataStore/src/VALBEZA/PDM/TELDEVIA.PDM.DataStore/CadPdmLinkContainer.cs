@@ -562,7 +562,7 @@ namespace TELDEVIA.PDM.DataStore
 
                 if (deleteTuple != null)
                 {
-                    item.Value.Remove(deleteTuple);
+                    item.Value.RemoveWhere(instance => instance.Item2.Equals(partName));
                 }
             }
         }
