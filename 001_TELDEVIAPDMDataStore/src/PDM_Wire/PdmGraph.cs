@@ -58,7 +58,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
             var sContent = s.ReadToEnd();
             s.Close();
 
-            var xmlMemoryStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(sContent));
+            var xmlMemoryStream = new MemoryStream(File.ReadAllBytes(responseFilePath));
             var xmlDocTemp = XElement.Load(xmlMemoryStream);
 
             UpdateFromResponseXml(xmlDocTemp, newPdmObjs, newPdmRels);
@@ -482,7 +482,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                 {
                     newPdmRel.SetRelatedObjects(leftObject, rightObject, ExpandMode.Released, false);
                 }
-                if (!rightObject.PwbInfoAttr.ContainsKey("PwbAsSavedID") || newPdmRel.PwbInfoAttr["PwbAsSavedID"].Equals(newPdmRel.GetRightObjectKey(ExpandMode.asOpenedinCAD)))
+                if (!rightObject.PwbInfoAttr.ContainsKey("PwbAsSavedID") || rightObject.PwbInfoAttr["PwbAsSavedID"].Equals(newPdmRel.GetRightObjectKey(ExpandMode.asOpenedinCAD)))
                 {
                     // only if the right object was retrieved from the PDM
                     if (rightObject.IsRetrievedFromPdm())
