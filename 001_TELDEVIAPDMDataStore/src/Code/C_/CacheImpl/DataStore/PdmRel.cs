@@ -317,7 +317,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                         retVal.Add(ExpandMode.Current, mainPdmObj);
                     }
                     if ((!PwbInfoAttr.ContainsKey("PwbExpandMode") && mainPdmObj.PdmAttr.ContainsKey("is_released") && mainPdmObj.PdmAttr["is_released"].Equals("1"))
-                        || (!PwbInfoAttr.ContainsKey("PwbExpandMode") || (PwbInfoAttr.ContainsKey("PwbExpandMode")&&PwbInfoAttr["PwbExpandMode"].Equals("Released"))))
+                        || (PwbInfoAttr.ContainsKey("PwbExpandMode")&&PwbInfoAttr["PwbExpandMode"].Equals("Released")))
                     {
                         retVal.Add(ExpandMode.Released, mainPdmObj);
                     }
