@@ -30,7 +30,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                 return;
             Message.Log("PdmInstance.SetName -> replacing '" + _name + "' with '" + name + "'", 1);
             var names = _correspondingReferenceRelation.PwbInfoAttr["CadInstanceNames"];
-            var names2 = names.Replace(_name, name);
+            var names2 = names.Replace("{" + _name + "}", "{" + name + "}");
             Message.Log(" '" + names + "' -> '" + names2 + "'", 1);
             if (names2 == names)
                 throw new PwbException("PdmInstance.SetName -> replacing '" + _name + "' with '" + name + "':\noriginal instance name not found !");
