@@ -165,5 +165,32 @@ namespace TELDEVIA.PDM.Tests
 
             Assert.Throws<PwbException>(() => graph.UpdateFromResponseXml(answer));
         }
+
+        [Fact]
+        public void ChildRelationsKeepReleaseStateNewestVersionAndOtherInstanceNames()
+        {
+            IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
+            graph.Clear();
+            XElement withoutMode = Rel("11111111111111111111111111111111", Parent, Child1, new[] { "BOLT", "BOLT_2" }, new[] { ("0", "0", "0"), ("1", "0", "0") });
+            withoutMode.Descendants("v").Single(v => (string)v.Attribute("name") == "PwbExpandMode").Remove();
+            graph.UpdateFromResponseXml(Response("expand", Obj(Parent, "100-0100", PwbInfo(("CadPartNumber", "100-0100"))),
+                Obj(Child1, "100-0001", new XElement("a", new XAttribute("name", "is_released"), "0"), PwbInfo(("CadPartNumber", "100-0001"))), withoutMode));
+            Item parent = new Item(correspondingPdmObject: graph.GetObjectFromKey(Parent));
+
+            Assert.Empty(parent.GetDirectPdmChildNodes("", ExpandMode.Released));
+            Relation bolts = parent.GetDirectPdmChildNodes("", ExpandMode.Current)["100-0001"];
+            bolts.GetPdmChildInstances()["BOLT"].SetName("NUT");
+            Assert.Equal(new[] { "BOLT_2", "NUT" }, bolts.GetPdmChildInstances().Keys.OrderBy(k => k));
+
+            graph.Clear();
+            graph.UpdateFromResponseXml(Response("expand", Obj(Parent, "100-0100", PwbInfo(("CadPartNumber", "100-0100"))),
+                Obj(Child1, "100-0001", PwbInfo(("CadPartNumber", "100-0001"), ("PwbVersion", "9"))),
+                Obj(Child2, "100-0001", PwbInfo(("CadPartNumber", "100-0001"), ("PwbVersion", "10"))),
+                Rel("11111111111111111111111111111111", Parent, Child1, new[] { "BOLT" }, new[] { ("0", "0", "0") }),
+                Rel("22222222222222222222222222222222", Parent, Child2, new[] { "BOLT" }, new[] { ("0", "0", "0") })));
+            parent = new Item(correspondingPdmObject: graph.GetObjectFromKey(Parent));
+
+            Assert.Equal(Child2, parent.GetDirectPdmChildNodes("", ExpandMode.Current)["100-0001"].RightItem.OBID);
+        }
     }
 }

@@ -295,7 +295,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                         if (rightObjNew != null && rightObjNew.PwbInfoAttr.ContainsKey(PWB_VERSION))
                             versionNew = rightObjNew.PwbInfoAttr[PWB_VERSION];
 
-                        var replacement = (versionNew.CompareTo(versionOld) > 0) ? pdmRelNew : pdmRelOld;
+                        var replacement = ((int.TryParse(versionNew, out int numberNew) && int.TryParse(versionOld, out int numberOld) ? numberNew.CompareTo(numberOld) : versionNew.CompareTo(versionOld)) > 0) ? pdmRelNew : pdmRelOld;
                         returnDict[name] = replacement;
                         Message.Log("PdmObj.GetRelations -> '" + name + "' -> '" + replacement.ToString(true, true) + "'", 1);
                     }
