@@ -271,7 +271,7 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                         if(retrieveLoadedRelIfNotUnique)
                         {
                             string baseNameEntry = entry.Value.GetRightObject(expandMode).PwbInfoAttr[PWB_CAD_PART_NUMBER_ATTR];
-                            var loadedRel = CadPdmLinkContainerFactory.GetCadPdmLinkContainer(false).GetPdmRelation(baseName, baseNameEntry, relationClass);
+                            var loadedRel = CadPdmLinkContainerFactory.GetCadPdmLinkContainer(false).GetPdmRelation(isLeftToRight ? baseName : name, isLeftToRight ? baseNameEntry : baseName, relationClass);
                             Message.Log("PdmObj.GetRelations -> '" + baseName + "'/'" + baseNameEntry + "': '" + entry.Value.GetKey() + "' / '" + (loadedRel?.GetKey()) + "'", 1);
                             if (loadedRel != null && entry.Value.GetKey() == loadedRel.GetKey())
                             {
@@ -283,14 +283,14 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                         //---
                         const string PWB_VERSION = "PwbVersion";
                         var pdmRelOld = returnDict[name];
-                        var rightObjOld = pdmRelOld.GetRightObject(expandMode);
+                        var rightObjOld = (isLeftToRight) ? pdmRelOld.GetRightObject(expandMode) : pdmRelOld.GetLeftObject();
                         var versionOld = "0";
                         //relation could exist whereas the right part is not saved anymore and does not exist anymore
                         if (rightObjOld != null && rightObjOld.PwbInfoAttr.ContainsKey(PWB_VERSION))
                              versionOld = rightObjOld.PwbInfoAttr[PWB_VERSION];
 
                         var pdmRelNew = entry.Value;
-                        var rightObjNew = pdmRelNew.GetRightObject(expandMode);
+                        var rightObjNew = (isLeftToRight) ? pdmRelNew.GetRightObject(expandMode) : pdmRelNew.GetLeftObject();
                         var versionNew = "0";
                         if (rightObjNew != null && rightObjNew.PwbInfoAttr.ContainsKey(PWB_VERSION))
                             versionNew = rightObjNew.PwbInfoAttr[PWB_VERSION];
