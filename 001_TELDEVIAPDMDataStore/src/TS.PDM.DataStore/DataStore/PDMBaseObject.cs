@@ -55,6 +55,10 @@ namespace TELDEVIA.PDM.DataStore
             {
                 _ownNode.PdmAttr[attr.Key] = attr.Value;
             }
+            foreach (var attr in other._ownNode.PwbInfoAttr)
+            {
+                _ownNode.PwbInfoAttr[attr.Key] = attr.Value;
+            }
         }
 
         protected abstract void FromXML(XElement o);
