@@ -192,5 +192,27 @@ namespace TELDEVIA.PDM.Tests
 
             Assert.Equal(Child2, parent.GetDirectPdmChildNodes("", ExpandMode.Current)["100-0001"].RightItem.OBID);
         }
+
+        [Fact]
+        public void ItemCopyKeepsPwbInfoAndRemoveDropsThePartLink()
+        {
+            Item template = new Item("100-0200");
+            template.SetPwbInfoAttribute("CadUDPValues", "{steel}");
+            Assert.Equal("{steel}", new Item(template).GetPwbInfoAttribute("CadUDPValues"));
+
+            IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
+            graph.Clear();
+            graph.UpdateFromResponseXml(Response("expand", Obj(Child1, "100-0001", PwbInfo(("CadPartNumber", "100-0001"))),
+                new XElement("o", new XElement("a", new XAttribute("name", "OBID"), Parent), new XElement("a", new XAttribute("name", "Class"), "/Part/Assembly"),
+                    new XElement("a", new XAttribute("name", "item_number"), "P-0001"), new XElement("a", new XAttribute("name", "is_current"), "1"), PwbInfo(("CadPartNumber", "P-0001"))),
+                new XElement("r", new XElement("a", new XAttribute("name", "OBID"), "33333333333333333333333333333333"), new XElement("a", new XAttribute("name", "Class"), "Part CAD"),
+                    new XElement("a", new XAttribute("name", "Left"), Parent), new XElement("a", new XAttribute("name", "Right"), Child1))));
+            Item document = new Item(correspondingPdmObject: graph.GetObjectFromKey(Child1));
+            Assert.Equal("P-0001", document.CorrespondingPart().ItemNumber);
+
+            document.Remove();
+            Assert.Null(document.CorrespondingPart());
+            Assert.Empty(new Item(correspondingPdmObject: graph.GetObjectFromKey(Parent)).PartRelations);
+        }
     }
 }

@@ -2768,9 +2768,9 @@ namespace TELDEVIA.PDM.DataStore
             {
                 // remove from the parents list of my children
                 Item PartParent = this.CorrespondingPart();
-                this.PartRelations.RemoveAll(delegate (Relation rela) { return rela.RightOBID.Equals(this.OBID); });
+                this.PartRelations.FindAll(delegate (Relation rela) { return rela.RightOBID.Equals(this.OBID); }).ForEach(delegate (Relation rela) { this.CorrespondingPdmObject.RemoveLeftRelation(rela.CorrespondingPdmRelation); });
                 // ... and remove from my children list of my parents
-                PartParent.PartRelations.RemoveAll(delegate (Relation rela) { return rela.LeftOBID.Equals(PartParent.OBID); });
+                PartParent.PartRelations.FindAll(delegate (Relation rela) { return rela.LeftOBID.Equals(PartParent.OBID); }).ForEach(delegate (Relation rela) { PartParent.CorrespondingPdmObject.RemoveRightRelation(rela.CorrespondingPdmRelation); });
             }
             if(this.HasParent)
             {
