@@ -214,5 +214,30 @@ namespace TELDEVIA.PDM.Tests
             Assert.Null(document.CorrespondingPart());
             Assert.Empty(new Item(correspondingPdmObject: graph.GetObjectFromKey(Parent)).PartRelations);
         }
+
+        [Fact]
+        public void ReferenceNodeOfAnotherPartIsRefused()
+        {
+            List<NXOpen.BasePart> parts = new[] { "DS-REF-A", "DS-REF-B" }.Select(name =>
+            {
+                NXOpen.FileNew fileNew = NXOpen.Session.GetSession().Parts.FileNew();
+                fileNew.NewFileName = System.IO.Path.Combine(Settings.Instance.XmapDir, name + ".prt");
+                return (NXOpen.BasePart)fileNew.Commit();
+            }).ToList();
+            try
+            {
+                parts.ForEach(part => TELDEVIA.PDM.NXCoreConnector.CadInfoCache.CachedNxData.AddBasePartToDictionaries(part, true));
+                Item item = new Item(null, null, null, null, "/CAD/Mechanical/Part", "DS-REF-A");
+                item.CorrespondingCadRefNode = GlobalData.GetCadRefInSessionForPartNumber("DS-REF-A");
+
+                Assert.Throws<PwbException>(() => item.CorrespondingCadRefNode = GlobalData.GetCadRefInSessionForPartNumber("DS-REF-B"));
+                Assert.Equal("DS-REF-A", item.CorrespondingCadRefNode.GetName());
+            }
+            finally
+            {
+                parts.ForEach(part => TELDEVIA.PDM.NXCoreConnector.CadInfoCache.CachedNxData.RemoveBasePartFromDictionaries(part));
+                parts.ForEach(part => part.Close(NXOpen.BasePart.CloseWholeTree.True, NXOpen.BasePart.CloseModified.CloseModified, null));
+            }
+        }
     }
 }

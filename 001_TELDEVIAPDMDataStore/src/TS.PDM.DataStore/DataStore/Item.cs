@@ -325,8 +325,8 @@ namespace TELDEVIA.PDM.DataStore
 
                 if (this._correspondingCadReferenceNode != null)
                 {
-                    ICadReferenceNode uptestedRefNode = GlobalData.GetCadRefInSessionForPartNumber(value.GetName());
-                    if (!this._correspondingCadReferenceNode.Equals(uptestedRefNode))
+                    ICadReferenceNode uptestedRefNode = GlobalData.GetCadRefInSessionForPartNumber(this._correspondingCadReferenceNode.GetName());
+                    if (uptestedRefNode != null && !this._correspondingCadReferenceNode.Equals(uptestedRefNode))
                     {
                         this._correspondingCadReferenceNode = uptestedRefNode;
                     }
