@@ -1798,7 +1798,7 @@ namespace TELDEVIA.PDM.DataStore
             }
             private set
             {
-                string dt = value.ToString("yyyy-mm-ddThh:mm:ss");
+                string dt = value.ToString("yyyy-MM-ddTHH:mm:ss");
                 SetPwbInfoAttribute("PwbLastUpdate", dt);
             }
         }
