@@ -2597,7 +2597,7 @@ namespace TELDEVIA.PDM.DataStore
                 checksumAttribut = "PwbFileChecksum";
             }
             //MD5 Checksum for File
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
 
             try
             {
@@ -2607,7 +2607,7 @@ namespace TELDEVIA.PDM.DataStore
                     return true;
                 }
 
-                FileStream fs = File.Open(localFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using FileStream fs = File.Open(localFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 string localFileChecksum = System.BitConverter.ToString(md5.ComputeHash(fs)).Replace("-", string.Empty);
                 fs.Close();
