@@ -195,5 +195,79 @@ namespace TELDEVIA.PDM.Tests
 
             Assert.Equal(NewRel, links.GetPdmRelation("100-0100", "100-0001").GetKey());
         }
+
+        [Fact]
+        public void ChildRelationsKeepReleaseStateNewestVersionAndOtherInstanceNames()
+        {
+            IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
+            graph.Clear();
+            XElement withoutMode = Rel("11111111111111111111111111111111", Parent, Child1, new[] { "BOLT", "BOLT_2" }, new[] { ("0", "0", "0"), ("1", "0", "0") });
+            withoutMode.Descendants("v").Single(v => (string)v.Attribute("name") == "PwbExpandMode").Remove();
+            graph.UpdateFromResponseXml(Response("expand", Obj(Parent, "100-0100", PwbInfo(("CadPartNumber", "100-0100"))),
+                Obj(Child1, "100-0001", new XElement("a", new XAttribute("name", "is_released"), "0"), PwbInfo(("CadPartNumber", "100-0001"))), withoutMode));
+            Item parent = new Item(correspondingPdmObject: graph.GetObjectFromKey(Parent));
+
+            Assert.Empty(parent.GetDirectPdmChildNodes("", ExpandMode.Released));
+            Relation bolts = parent.GetDirectPdmChildNodes("", ExpandMode.Current)["100-0001"];
+            bolts.GetPdmChildInstances()["BOLT"].SetName("NUT");
+            Assert.Equal(new[] { "BOLT_2", "NUT" }, bolts.GetPdmChildInstances().Keys.OrderBy(k => k));
+
+            graph.Clear();
+            graph.UpdateFromResponseXml(Response("expand", Obj(Parent, "100-0100", PwbInfo(("CadPartNumber", "100-0100"))),
+                Obj(Child1, "100-0001", PwbInfo(("CadPartNumber", "100-0001"), ("PwbVersion", "9"))),
+                Obj(Child2, "100-0001", PwbInfo(("CadPartNumber", "100-0001"), ("PwbVersion", "10"))),
+                Rel("11111111111111111111111111111111", Parent, Child1, new[] { "BOLT" }, new[] { ("0", "0", "0") }),
+                Rel("22222222222222222222222222222222", Parent, Child2, new[] { "BOLT" }, new[] { ("0", "0", "0") })));
+            parent = new Item(correspondingPdmObject: graph.GetObjectFromKey(Parent));
+
+            Assert.Equal(Child2, parent.GetDirectPdmChildNodes("", ExpandMode.Current)["100-0001"].RightItem.OBID);
+        }
+
+        [Fact]
+        public void ItemCopyKeepsPwbInfoAndRemoveDropsThePartLink()
+        {
+            Item template = new Item("100-0200");
+            template.SetPwbInfoAttribute("CadUDPValues", "{steel}");
+            Assert.Equal("{steel}", new Item(template).GetPwbInfoAttribute("CadUDPValues"));
+
+            IPdmGraph graph = PdmGraphFactory.GetPdmGraph();
+            graph.Clear();
+            graph.UpdateFromResponseXml(Response("expand", Obj(Child1, "100-0001", PwbInfo(("CadPartNumber", "100-0001"))),
+                new XElement("o", new XElement("a", new XAttribute("name", "OBID"), Parent), new XElement("a", new XAttribute("name", "Class"), "/Part/Assembly"),
+                    new XElement("a", new XAttribute("name", "item_number"), "P-0001"), new XElement("a", new XAttribute("name", "is_current"), "1"), PwbInfo(("CadPartNumber", "P-0001"))),
+                new XElement("r", new XElement("a", new XAttribute("name", "OBID"), "33333333333333333333333333333333"), new XElement("a", new XAttribute("name", "Class"), "Part CAD"),
+                    new XElement("a", new XAttribute("name", "Left"), Parent), new XElement("a", new XAttribute("name", "Right"), Child1))));
+            Item document = new Item(correspondingPdmObject: graph.GetObjectFromKey(Child1));
+            Assert.Equal("P-0001", document.CorrespondingPart().ItemNumber);
+
+            document.Remove();
+            Assert.Null(document.CorrespondingPart());
+            Assert.Empty(new Item(correspondingPdmObject: graph.GetObjectFromKey(Parent)).PartRelations);
+        }
+
+        [Fact]
+        public void ReferenceNodeOfAnotherPartIsRefused()
+        {
+            List<NXOpen.BasePart> parts = new[] { "DS-REF-A", "DS-REF-B" }.Select(name =>
+            {
+                NXOpen.FileNew fileNew = NXOpen.Session.GetSession().Parts.FileNew();
+                fileNew.NewFileName = System.IO.Path.Combine(Settings.Instance.XmapDir, name + ".prt");
+                return (NXOpen.BasePart)fileNew.Commit();
+            }).ToList();
+            try
+            {
+                parts.ForEach(part => TELDEVIA.PDM.NXCoreConnector.CadInfoCache.CachedNxData.AddBasePartToDictionaries(part, true));
+                Item item = new Item(null, null, null, null, "/CAD/Mechanical/Part", "DS-REF-A");
+                item.CorrespondingCadRefNode = GlobalData.GetCadRefInSessionForPartNumber("DS-REF-A");
+
+                Assert.Throws<PwbException>(() => item.CorrespondingCadRefNode = GlobalData.GetCadRefInSessionForPartNumber("DS-REF-B"));
+                Assert.Equal("DS-REF-A", item.CorrespondingCadRefNode.GetName());
+            }
+            finally
+            {
+                parts.ForEach(part => TELDEVIA.PDM.NXCoreConnector.CadInfoCache.CachedNxData.RemoveBasePartFromDictionaries(part));
+                parts.ForEach(part => part.Close(NXOpen.BasePart.CloseWholeTree.True, NXOpen.BasePart.CloseModified.CloseModified, null));
+            }
+        }
     }
 }

@@ -325,8 +325,8 @@ namespace TELDEVIA.PDM.DataStore
 
                 if (this._correspondingCadReferenceNode != null)
                 {
-                    ICadReferenceNode uptestedRefNode = GlobalData.GetCadRefInSessionForPartNumber(value.GetName());
-                    if (!this._correspondingCadReferenceNode.Equals(uptestedRefNode))
+                    ICadReferenceNode uptestedRefNode = GlobalData.GetCadRefInSessionForPartNumber(this._correspondingCadReferenceNode.GetName());
+                    if (uptestedRefNode != null && !this._correspondingCadReferenceNode.Equals(uptestedRefNode))
                     {
                         this._correspondingCadReferenceNode = uptestedRefNode;
                     }
@@ -1798,7 +1798,7 @@ namespace TELDEVIA.PDM.DataStore
             }
             private set
             {
-                string dt = value.ToString("yyyy-mm-ddThh:mm:ss");
+                string dt = value.ToString("yyyy-MM-ddTHH:mm:ss");
                 SetPwbInfoAttribute("PwbLastUpdate", dt);
             }
         }
@@ -2597,7 +2597,7 @@ namespace TELDEVIA.PDM.DataStore
                 checksumAttribut = "PwbFileChecksum";
             }
             //MD5 Checksum for File
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
 
             try
             {
@@ -2607,7 +2607,7 @@ namespace TELDEVIA.PDM.DataStore
                     return true;
                 }
 
-                FileStream fs = File.Open(localFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using FileStream fs = File.Open(localFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 string localFileChecksum = System.BitConverter.ToString(md5.ComputeHash(fs)).Replace("-", string.Empty);
                 fs.Close();
@@ -2768,9 +2768,9 @@ namespace TELDEVIA.PDM.DataStore
             {
                 // remove from the parents list of my children
                 Item PartParent = this.CorrespondingPart();
-                this.PartRelations.RemoveAll(delegate (Relation rela) { return rela.RightOBID.Equals(this.OBID); });
+                this.PartRelations.FindAll(delegate (Relation rela) { return rela.RightOBID.Equals(this.OBID); }).ForEach(delegate (Relation rela) { this.CorrespondingPdmObject.RemoveLeftRelation(rela.CorrespondingPdmRelation); });
                 // ... and remove from my children list of my parents
-                PartParent.PartRelations.RemoveAll(delegate (Relation rela) { return rela.LeftOBID.Equals(PartParent.OBID); });
+                PartParent.PartRelations.FindAll(delegate (Relation rela) { return rela.LeftOBID.Equals(PartParent.OBID); }).ForEach(delegate (Relation rela) { PartParent.CorrespondingPdmObject.RemoveRightRelation(rela.CorrespondingPdmRelation); });
             }
             if(this.HasParent)
             {
