@@ -164,17 +164,24 @@ namespace TELDEVIA.PDM.Tests
         }
 
         [Fact]
-        public void PartValuesAreReadOnAWorkerThreadBeforeTheyAreCached()
+        public void PartlyLoadedPartValuesAreReadOnAWorkerThreadBeforeTheyAreCachedAndItsNameIsUpdated()
         {
-            Part part = NewPart(Path.Combine(NewFolder("worker"), "WORKER1.prt"));
+            string dir = NewFolder("worker");
+            NewAssembly(dir, "WORKER1", "WORKER2").Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
+            session.Parts.LoadOptions.ComponentsToLoad = NXOpen.LoadOptions.LoadComponents.None;
+            Part part = (Part)session.Parts.Open(Path.Combine(dir, "WORKER1.prt"), out _);
+            session.Parts.LoadOptions.ComponentsToLoad = NXOpen.LoadOptions.LoadComponents.All;
             var values = System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 OriginalBasePart wrapper = new OriginalBasePart(part);
                 return (wrapper.IsFullyLoaded(), wrapper.HasDrawing());
             }, System.Threading.Tasks.TaskCreationOptions.LongRunning).Result;
+            OriginalBasePart named = new OriginalBasePart(part);
+            named.UpdateCachedName("WORKER1");
             part.Close(BasePart.CloseWholeTree.True, BasePart.CloseModified.CloseModified, null);
 
-            Assert.Equal((true, false), values);
+            Assert.Equal((false, false), values);
+            Assert.Equal("WORKER1", named.GetName());
         }
 
         [Fact]
