@@ -53,11 +53,6 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
             var xmlDoc = new System.Xml.XmlDocument();
             xmlDoc.Load(responseFilePath);
 
-            // Open the file to read from.
-            var s = new StreamReader(responseFilePath);
-            var sContent = s.ReadToEnd();
-            s.Close();
-
             var xmlMemoryStream = new MemoryStream(File.ReadAllBytes(responseFilePath));
             var xmlDocTemp = XElement.Load(xmlMemoryStream);
 

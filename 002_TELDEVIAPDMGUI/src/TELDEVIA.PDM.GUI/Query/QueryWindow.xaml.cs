@@ -1441,9 +1441,6 @@ namespace TELDEVIA.PDM.GUI
                     
                     // Lock selected tag on server, get return list of objects
                     NXCoreConnector.Engine.Lock(sender, new NXCoreConnectorEventArgs(EventType.CLAIM, ResultItems));
-
-                    // mouse cursor to default
-                    Mouse.OverrideCursor = null;
                 }
             }
             catch (Exception ex)
@@ -1484,8 +1481,6 @@ namespace TELDEVIA.PDM.GUI
                     }
 
                     NXCoreConnector.Engine.Lock(sender, new NXCoreConnectorEventArgs(EventType.CLAIM, ResultItems));
-
-                    Mouse.OverrideCursor = null;
                 }
             }
             catch (Exception ex)
