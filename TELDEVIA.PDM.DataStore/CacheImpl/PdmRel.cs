@@ -208,13 +208,13 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
         //-----------------------------------------------------------------------------------------
         public string GetClass()
         {
-            string retorRetVal = CheckAndReturnPdmAttrVal(_pdmClassAttr);
+            string relationClass = CheckAndReturnPdmAttrVal(_pdmClassAttr);
 
-            if (retorRetVal != null && retorRetVal.Count() > 0 && retorRetVal.StartsWith("/Part"))
+            if (relationClass != null && relationClass.Count() > 0 && relationClass.StartsWith("/Part"))
             {
-                retorRetVal = retorRetVal.Substring(1, retorRetVal.Length - 1);
+                relationClass = relationClass.Substring(1, relationClass.Length - 1);
             }
-            return retorRetVal;
+            return relationClass;
         }
         //-----------------------------------------------------------------------------------------
         public string GetLeftObjectKey()
