@@ -333,11 +333,11 @@ namespace TELDEVIA.PDM.DataStore
                     );
 
 
-                XElement insAdd, insRm;
-                InstCompOtherRel.GetModifiedCadInstancesInfo(out insAdd, out insRm);
+                XElement cadMatrixElement, cadPropertiesElement;
+                InstCompOtherRel.GetModifiedCadInstancesInfo(out cadMatrixElement, out cadPropertiesElement);
 
-                rel_r.Add(insAdd);
-                rel_r.Add(insRm);
+                rel_r.Add(cadMatrixElement);
+                rel_r.Add(cadPropertiesElement);
             }
             return rel_r;
         }
