@@ -248,11 +248,11 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
             // evaluated when file is opened without BOM info)
             try
             {
-                var x = pdmNodeOnOldNode as IPdmRel;
-                var y = pdmNodeOnNewNode as IPdmRel;
-                if (x != null && y != null)
+                var oldRel = pdmNodeOnOldNode as IPdmRel;
+                var newRel = pdmNodeOnNewNode as IPdmRel;
+                if (oldRel != null && newRel != null)
                 {
-                    CopyRightIDs(y, x);
+                    CopyRightIDs(newRel, oldRel);
                 }
 
             }
