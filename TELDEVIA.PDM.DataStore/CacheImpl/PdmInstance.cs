@@ -30,11 +30,11 @@ namespace TELDEVIA.PDM.DataStore.CacheImpl
                 return;
             Message.Log("PdmInstance.SetName -> replacing '" + _name + "' with '" + name + "'", 1);
             var names = _correspondingReferenceRelation.PwbInfoAttr["CadInstanceNames"];
-            var names2 = names.Replace("{" + _name + "}", "{" + name + "}");
-            Message.Log(" '" + names + "' -> '" + names2 + "'", 1);
-            if (names2 == names)
+            var newNames = names.Replace("{" + _name + "}", "{" + name + "}");
+            Message.Log(" '" + names + "' -> '" + newNames + "'", 1);
+            if (newNames == names)
                 throw new PwbException("PdmInstance.SetName -> replacing '" + _name + "' with '" + name + "':\noriginal instance name not found !");
-            _correspondingReferenceRelation.PwbInfoAttr["CadInstanceNames"] = names2;
+            _correspondingReferenceRelation.PwbInfoAttr["CadInstanceNames"] = newNames;
             Message.Log("PdmInstance.SetName -> new instance names string:'" + _correspondingReferenceRelation.PwbInfoAttr["CadInstanceNames"] + "'", 1);
             _name = name;
         }
