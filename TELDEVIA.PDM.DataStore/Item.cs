@@ -2653,12 +2653,12 @@ namespace TELDEVIA.PDM.DataStore
         #region - generic methods
         protected override void FromXML(XElement o)
         {
-            foreach (XElement wtpart in o.Descendants("a"))
+            foreach (XElement attributeElement in o.Descendants("a"))
             {
-                if ((string)wtpart.Attribute("name") == "OBID")
+                if ((string)attributeElement.Attribute("name") == "OBID")
                 {
                     IPdmGraph pdmGraph = PdmGraphFactory.GetPdmGraph();
-                    IPdmObj pdmObject = pdmGraph.GetObjectFromKey((string)wtpart);
+                    IPdmObj pdmObject = pdmGraph.GetObjectFromKey((string)attributeElement);
                     this.SetCorrespondingPdmObject(pdmObject);
                     this._origin |= BaseObjectOrigin.PDM;
                     return;
