@@ -1872,81 +1872,81 @@ namespace TELDEVIA.PDM.NXCoreConnector
                         {
                             if (stepFileVersion.Equals("242"))
                             {
-                                NXOpen.Step242Importer retpotner2 = session1.DexManager.CreateStep242Importer();
+                                NXOpen.Step242Importer step242Importer = session1.DexManager.CreateStep242Importer();
 
-                                retpotner2.SimplifyGeometry = true;
+                                step242Importer.SimplifyGeometry = true;
 
-                                retpotner2.ImportTo = NXOpen.Step242Importer.ImportToOption.NewPart;
+                                step242Importer.ImportTo = NXOpen.Step242Importer.ImportToOption.NewPart;
 
-                                retpotner2.OutputFile = Settings.Instance.XmapDir + "\\" + pdmObj.BaseFilename + ".prt";
-                                retpotner2.ObjectTypes.Curves = true;
-                                retpotner2.ObjectTypes.Surfaces = true;
-                                retpotner2.ObjectTypes.Solids = true;
-                                retpotner2.ObjectTypes.ProductData = false;
-                                retpotner2.ObjectTypes.PmiData = true;
+                                step242Importer.OutputFile = Settings.Instance.XmapDir + "\\" + pdmObj.BaseFilename + ".prt";
+                                step242Importer.ObjectTypes.Curves = true;
+                                step242Importer.ObjectTypes.Surfaces = true;
+                                step242Importer.ObjectTypes.Solids = true;
+                                step242Importer.ObjectTypes.ProductData = false;
+                                step242Importer.ObjectTypes.PmiData = true;
 
-                                retpotner2.SetMode(NXOpen.BaseImporter.Mode.NativeFileSystem);
+                                step242Importer.SetMode(NXOpen.BaseImporter.Mode.NativeFileSystem);
 
-                                retpotner2.InputFile = Settings.Instance.XmapDir + "\\" + pdmObj.PdmAttr[Settings.Instance.ImportExternalCadFormatAttribut];
+                                step242Importer.InputFile = Settings.Instance.XmapDir + "\\" + pdmObj.PdmAttr[Settings.Instance.ImportExternalCadFormatAttribut];
 
-                                retpotner2.FileOpenFlag = false;
+                                step242Importer.FileOpenFlag = false;
 
-                                retpotner2.ProcessHoldFlag = true;
+                                step242Importer.ProcessHoldFlag = true;
 
-                                retpotner2.Commit();
-                                retpotner2.Destroy();
+                                step242Importer.Commit();
+                                step242Importer.Destroy();
                             }
                             else if(stepFileVersion.Equals("214"))
                             {
-                                NXOpen.Step214Importer retpotner214 = session1.DexManager.CreateStep214Importer();
+                                NXOpen.Step214Importer step214Importer = session1.DexManager.CreateStep214Importer();
 
-                                retpotner214.SimplifyGeometry = true;
+                                step214Importer.SimplifyGeometry = true;
 
-                                retpotner214.ImportTo = NXOpen.Step214Importer.ImportToOption.NewPart;
+                                step214Importer.ImportTo = NXOpen.Step214Importer.ImportToOption.NewPart;
 
-                                retpotner214.OutputFile = Settings.Instance.XmapDir + "\\" + pdmObj.BaseFilename + ".prt";
-                                retpotner214.ObjectTypes.Curves = true;
-                                retpotner214.ObjectTypes.Surfaces = true;
-                                retpotner214.ObjectTypes.Solids = true;
-                                retpotner214.ObjectTypes.ProductData = true;
-                                retpotner214.ObjectTypes.PmiData = true;
+                                step214Importer.OutputFile = Settings.Instance.XmapDir + "\\" + pdmObj.BaseFilename + ".prt";
+                                step214Importer.ObjectTypes.Curves = true;
+                                step214Importer.ObjectTypes.Surfaces = true;
+                                step214Importer.ObjectTypes.Solids = true;
+                                step214Importer.ObjectTypes.ProductData = true;
+                                step214Importer.ObjectTypes.PmiData = true;
 
-                                retpotner214.SetMode(NXOpen.BaseImporter.Mode.NativeFileSystem);
+                                step214Importer.SetMode(NXOpen.BaseImporter.Mode.NativeFileSystem);
 
-                                retpotner214.InputFile = Settings.Instance.XmapDir + "\\" + pdmObj.PdmAttr[Settings.Instance.ImportExternalCadFormatAttribut];
+                                step214Importer.InputFile = Settings.Instance.XmapDir + "\\" + pdmObj.PdmAttr[Settings.Instance.ImportExternalCadFormatAttribut];
 
-                                retpotner214.FileOpenFlag = false;
+                                step214Importer.FileOpenFlag = false;
 
-                                retpotner214.ProcessHoldFlag = true;
+                                step214Importer.ProcessHoldFlag = true;
 
-                                retpotner214.Commit();
-                                retpotner214.Destroy();
+                                step214Importer.Commit();
+                                step214Importer.Destroy();
                             }
                             else if (stepFileVersion.Equals("203"))
                             {
-                                NXOpen.Step203Importer retpotner2 = session1.DexManager.CreateStep203Importer();
+                                NXOpen.Step203Importer step203Importer = session1.DexManager.CreateStep203Importer();
 
-                                retpotner2.SimplifyGeometry = true;
+                                step203Importer.SimplifyGeometry = true;
 
-                                retpotner2.ImportTo = NXOpen.Step203Importer.ImportToOption.NewPart;
+                                step203Importer.ImportTo = NXOpen.Step203Importer.ImportToOption.NewPart;
 
-                                retpotner2.OutputFile = Settings.Instance.XmapDir + "\\" + pdmObj.BaseFilename + ".prt";
-                                retpotner2.ObjectTypes.Curves = true;
-                                retpotner2.ObjectTypes.Surfaces = true;
-                                retpotner2.ObjectTypes.Solids = true;
-                                retpotner2.ObjectTypes.ProductData = true;
-                                retpotner2.ObjectTypes.PmiData = true;
+                                step203Importer.OutputFile = Settings.Instance.XmapDir + "\\" + pdmObj.BaseFilename + ".prt";
+                                step203Importer.ObjectTypes.Curves = true;
+                                step203Importer.ObjectTypes.Surfaces = true;
+                                step203Importer.ObjectTypes.Solids = true;
+                                step203Importer.ObjectTypes.ProductData = true;
+                                step203Importer.ObjectTypes.PmiData = true;
 
-                                retpotner2.SetMode(NXOpen.BaseImporter.Mode.NativeFileSystem);
+                                step203Importer.SetMode(NXOpen.BaseImporter.Mode.NativeFileSystem);
 
-                                retpotner2.InputFile = Settings.Instance.XmapDir + "\\" + pdmObj.PdmAttr[Settings.Instance.ImportExternalCadFormatAttribut];
+                                step203Importer.InputFile = Settings.Instance.XmapDir + "\\" + pdmObj.PdmAttr[Settings.Instance.ImportExternalCadFormatAttribut];
 
-                                retpotner2.FileOpenFlag = false;
+                                step203Importer.FileOpenFlag = false;
 
-                                retpotner2.ProcessHoldFlag = true;
+                                step203Importer.ProcessHoldFlag = true;
 
-                                retpotner2.Commit();
-                                retpotner2.Destroy();
+                                step203Importer.Commit();
+                                step203Importer.Destroy();
                             }
                             else
                             {
