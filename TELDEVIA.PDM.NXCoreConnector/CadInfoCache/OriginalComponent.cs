@@ -267,7 +267,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                 string strValidity = ValidForIDCalculation(alwaysRetrieveCurrentValue);
                 uint subFileIdNumber;
                 theUfSession.Tag.AskHandleFromTag(_component.Tag, out string handleString);
-                theUfSession.Tag.DecomposeHandle(handleString, out string junk1, out subFileIdNumber, out uint junk2);
+                theUfSession.Tag.DecomposeHandle(handleString, out string fileData, out subFileIdNumber, out uint version);
 
                 if (strValidity != null && strValidity == "true")
                 {
