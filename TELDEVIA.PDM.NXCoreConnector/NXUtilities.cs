@@ -2645,13 +2645,13 @@ namespace TELDEVIA.PDM.NXCoreConnector
         {
             NXOpen.UF.UFSession ufSess = NXOpen.UF.UFSession.GetUFSession();
 
-            string fileString;
-            ufSess.Tag.AskHandleFromTag(((NXOpen.Assemblies.Component)NXOpen.Utilities.NXObjectManager.Get((NXOpen.Tag)tag)).Tag, out fileString);
+            string handle;
+            ufSess.Tag.AskHandleFromTag(((NXOpen.Assemblies.Component)NXOpen.Utilities.NXObjectManager.Get((NXOpen.Tag)tag)).Tag, out handle);
 
-            string typeString;
+            string fileData;
             uint instanceID;
-            uint proxyID;
-            ufSess.Tag.DecomposeHandle(fileString, out typeString, out instanceID, out proxyID);
+            uint version;
+            ufSess.Tag.DecomposeHandle(handle, out fileData, out instanceID, out version);
             return instanceID;
         }
 
