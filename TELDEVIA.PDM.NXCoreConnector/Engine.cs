@@ -745,7 +745,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
             bool hasCheckouts = false;
             bool hasNonChecedOuts = false;
             bool hasBaugruppen = false;
-            bool containsPartsOfBelgian = false;
+            bool hasCorrespondingParts = false;
 
             bool allParentsAreClaimed = true;
             bool allItemsBelongToPartFamily = true;
@@ -791,7 +791,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
 
                     if (item.HasCorrespondingPart)
                     {
-                        containsPartsOfBelgian = true;
+                        hasCorrespondingParts = true;
                     }
 
                     if (!item.GetPdmAttribute("external_owner", "").Equals("CyteNo.Mechanical.NX"))
@@ -885,7 +885,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
                             }
                         }
                     }
-                    if (hasBaugruppen && containsPartsOfBelgian && !Settings.Instance.UseBomPartStructure && !Settings.Instance.RemoveAction("SyncStructureToPart") && Settings.Instance.IsConfiguredContextAction("SyncStructureToPart", "AssemblyDialog", items[0].Class))
+                    if (hasBaugruppen && hasCorrespondingParts && !Settings.Instance.UseBomPartStructure && !Settings.Instance.RemoveAction("SyncStructureToPart") && Settings.Instance.IsConfiguredContextAction("SyncStructureToPart", "AssemblyDialog", items[0].Class))
                     {
                         Message.Log("TELDEVIA.PDM.NXCoreConnector.Engine.CustomizeMenu -> adding action 'SyncStructureToPart'");
                         NXOpen.MenuBar.MenuButton aButton = theUI.MenuBarManager.GetButtonFromName("PDM_WORKBENCH_SYNC_STRUCTURE_TO_PART");
