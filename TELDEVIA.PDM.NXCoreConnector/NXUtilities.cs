@@ -2246,21 +2246,21 @@ namespace TELDEVIA.PDM.NXCoreConnector
         public static void CloseFile(Item toClose)
         {
             Message.Log("Closing file: " + toClose.Filename);
-            NXOpen.Part toCheckParter = null;
+            NXOpen.Part partToClose = null;
             NXOpen.Session session1 = NXOpen.Session.GetSession();
 
             foreach (NXOpen.Part prtInSession in session1.Parts)
             {
                 if (prtInSession.FullPath.Equals(toClose.NativeFileInfo.FullName))
                 {
-                    toCheckParter = prtInSession;
+                    partToClose = prtInSession;
                     break;
                 }
             }
 
-            if (toCheckParter != null)
+            if (partToClose != null)
             {
-                toCheckParter.Close(NXOpen.BasePart.CloseWholeTree.True, NXOpen.BasePart.CloseModified.CloseModified, null);
+                partToClose.Close(NXOpen.BasePart.CloseWholeTree.True, NXOpen.BasePart.CloseModified.CloseModified, null);
             }
         }
 
