@@ -533,12 +533,12 @@ namespace TELDEVIA.PDM.NXCoreConnector
 
         public static void DoOpenInAras(List<Item> openList)
         {
-            string indent = "CAD";
+            string itemType = "CAD";
 
             //  Check MTIO files
             if (openList[0].IsPart())
             {
-                indent = "Part";
+                itemType = "Part";
             }
 
             string itemID = openList[0].OBID;
@@ -548,7 +548,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
             {
                 webServerURL = Environment.GetEnvironmentVariable("PWB_SOAP_TARGET_URL");
             }
-            string url = webServerURL + "/?StartItem=" + indent + ":" + itemID;
+            string url = webServerURL + "/?StartItem=" + itemType + ":" + itemID;
             string browser = Environment.GetEnvironmentVariable("PWB_WEBBROWSER");
             if (!String.IsNullOrEmpty(browser))
             {
