@@ -525,8 +525,8 @@ namespace TELDEVIA.PDM.NXCoreConnector
         {
             foreach (var item in items)
             {
-                Item removeItem = item;
-                SyncUserDefAttrToCAD(ref removeItem);
+                Item itemToSync = item;
+                SyncUserDefAttrToCAD(ref itemToSync);
             } 
         }
         #endregion Public Methods
