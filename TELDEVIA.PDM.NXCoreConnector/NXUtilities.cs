@@ -1406,33 +1406,33 @@ namespace TELDEVIA.PDM.NXCoreConnector
                     if (bodyCounter > 0)
                     {
                         int i = 0;
-                        NXOpen.IBody[] itemArray = new NXOpen.IBody[bodyCounter];
+                        NXOpen.IBody[] bodies = new NXOpen.IBody[bodyCounter];
                         enumerator.Reset();
                         enumerator.MoveNext();
                         while (enumerator.Current != null)
                         {
-                            itemArray[i] = (NXOpen.IBody)enumerator.Current;
+                            bodies[i] = (NXOpen.IBody)enumerator.Current;
                             enumerator.MoveNext();
                             i++;
                         }
 
                         Message.Log("TELDEVIA.PDM.NXCoreConnector.NXUtilities.GetInertiaAttributes  -> found " + bodyCounter + " bodies in " + displayedPart.Leaf);
 
-                        NXOpen.Unit[] attrObj = new NXOpen.Unit[3];
+                        NXOpen.Unit[] massUnits = new NXOpen.Unit[3];
 
                         NXOpen.Unit area = displayedPart.UnitCollection.GetBase("Area");
                         if (area != null)
-                            attrObj[0] = area;
+                            massUnits[0] = area;
                         NXOpen.Unit volume = displayedPart.UnitCollection.GetBase("Volume");
                         if (volume != null)
-                            attrObj[1] = volume;
+                            massUnits[1] = volume;
                         NXOpen.Unit mass = displayedPart.UnitCollection.GetBase("Mass");
                         if (mass != null)
-                            attrObj[2] = mass;
+                            massUnits[2] = mass;
 
-                        if (attrObj[0] != null && attrObj[1] != null && attrObj[2] != null)
+                        if (massUnits[0] != null && massUnits[1] != null && massUnits[2] != null)
                         {
-                            NXOpen.MeasureBodies unitAnalysis = displayedPart.MeasureManager.NewMassProperties(attrObj, 0.10, itemArray);
+                            NXOpen.MeasureBodies unitAnalysis = displayedPart.MeasureManager.NewMassProperties(massUnits, 0.10, bodies);
 
                             double convValue = 1; //  length unit to meter
                             double convKg = 1;  // mass unit to kilogram
