@@ -229,14 +229,13 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       ///<param name="itemNumber"> the TELDEVIA.PDM.DataStore Item number</param>
       public static IBasePart GetPartItfFromItemNumber(string itemNumber)
       {
-         var retVal = itemNumber;
-         if (!_basePartItfsInSessionByLeafString.ContainsKey(retVal))
+         if (!_basePartItfsInSessionByLeafString.ContainsKey(itemNumber))
          {
 
             return null;
          }
 
-         return _basePartItfsInSessionByLeafString[retVal];
+         return _basePartItfsInSessionByLeafString[itemNumber];
       }
 
       ///<summary>
@@ -245,13 +244,12 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       ///<param name="itemNumber"> the TELDEVIA.PDM.DataStore Item number</param>
       public static ICadReferenceNode GetRefItfFromItemNumber(string itemNumber)
       {
-         var tupl = itemNumber;
-         if (!_cadOccAndRefItfsInSessionByLeafString.ContainsKey(tupl))
+         if (!_cadOccAndRefItfsInSessionByLeafString.ContainsKey(itemNumber))
          {
             return null;
          }
 
-         return _cadOccAndRefItfsInSessionByLeafString[tupl].Item2;
+         return _cadOccAndRefItfsInSessionByLeafString[itemNumber].Item2;
       }
 
       ///<summary>
@@ -260,19 +258,17 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       ///<param name="itemNumber"> the TELDEVIA.PDM.DataStore Item number</param>
       public static ICadOccurrenceNode GetOccItfFromItemNumber(string itemNumber)
       {
-         var tupl = itemNumber;
-         if (!_cadOccAndRefItfsInSessionByLeafString.ContainsKey(tupl))
+         if (!_cadOccAndRefItfsInSessionByLeafString.ContainsKey(itemNumber))
          {
             return null;
          }
 
-         return _cadOccAndRefItfsInSessionByLeafString[tupl].Item1;
+         return _cadOccAndRefItfsInSessionByLeafString[itemNumber].Item1;
       }
 
       public static bool IsPartInSession(string ItemNumber)
       {
-         var retVal = ItemNumber;
-         if (!_basePartItfsInSessionByLeafString.ContainsKey(retVal))
+         if (!_basePartItfsInSessionByLeafString.ContainsKey(ItemNumber))
          {
             return false;
          }
