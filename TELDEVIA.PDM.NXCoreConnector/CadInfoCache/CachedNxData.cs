@@ -206,21 +206,21 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
       ///<param name="itm"> the TELDEVIA.PDM.DataStore Item</param>
       public static IBasePart GetPartItfFromItem(Item itm)
       {
-         var retVal = itm.BaseFilename;
+         var baseFilename = itm.BaseFilename;
          var corDoc = itm.CorrespondingCADDocument(true);
 
          if (itm.IsPart() && corDoc != null &&
             corDoc.PDMAttributes.ContainsKey("item_number"))
          {
-            retVal = itm.CorrespondingCADDocument(false).BaseFilename;
+            baseFilename = itm.CorrespondingCADDocument(false).BaseFilename;
          }
 
-         if (!_basePartItfsInSessionByLeafString.ContainsKey(retVal))
+         if (!_basePartItfsInSessionByLeafString.ContainsKey(baseFilename))
          {
             return null;
          }
 
-         return _basePartItfsInSessionByLeafString[retVal];
+         return _basePartItfsInSessionByLeafString[baseFilename];
       }
 
       ///<summary>
