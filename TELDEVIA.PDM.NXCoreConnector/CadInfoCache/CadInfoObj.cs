@@ -52,12 +52,12 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
 
       public List<CadInfoLink> GetLinks(string linkType)
       {
-         var leftRelations = _pdmObject.GetRightRelations(linkType, ExpandMode.ExpandAttributesOnly);
-         if (leftRelations.Count == 0)
+         var rightRelations = _pdmObject.GetRightRelations(linkType, ExpandMode.ExpandAttributesOnly);
+         if (rightRelations.Count == 0)
             return new List<CadInfoLink>();
 
          var retVal = new List<CadInfoLink>();
-         foreach (var pdmRel in leftRelations)
+         foreach (var pdmRel in rightRelations)
          {
             retVal.Add(new CadInfoLink(pdmRel));
          }
