@@ -185,21 +185,21 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
                         {
                             leftObject = leftObject.CorrespondingCadDocument;
                         }
-                        string cadPartNumberOfCurrentFittingNode2 = leftObject.BaseFilename;
+                        string cadPartNumberOfLeftObject = leftObject.BaseFilename;
                         if (leftObject.BelongsToExternalAuthoringTool())
                         {
-                            cadPartNumberOfCurrentFittingNode2 = leftObject.ImportedFilename;
+                            cadPartNumberOfLeftObject = leftObject.ImportedFilename;
                         }
                         if (!string.IsNullOrEmpty(Settings.Instance.AutoNameRule) && leftObject.PdmAttr.ContainsKey("OBID"))
                         {
                             string nameFromPdmKey = CadPdmLinkContainerFactory.GetCadPdmLinkContainer().GetNameForPdmObjectKey(leftObject.PdmAttr["OBID"]);
                             if (nameFromPdmKey != null && nameFromPdmKey.Count() > 0)
                             {
-                                cadPartNumberOfCurrentFittingNode2 = nameFromPdmKey;
+                                cadPartNumberOfLeftObject = nameFromPdmKey;
                             }
                         }
 
-                        CadPdmLinkContainerFactory.GetCadPdmLinkContainer().SetLinkToPdmRelation(cadPartNumberOfCurrentFittingNode2, pdmPartNumberOfCurrentFittingNode, pdmNode);
+                        CadPdmLinkContainerFactory.GetCadPdmLinkContainer().SetLinkToPdmRelation(cadPartNumberOfLeftObject, pdmPartNumberOfCurrentFittingNode, pdmNode);
                         InstanceComparisonInfo instanceInfoOfCurrentFittingNode = instanceInfoOfFittingNodesDict[pdmPartNumberOfCurrentFittingNode];
                         if (isCadMaster)
                         {
