@@ -322,7 +322,7 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
         {
             try
             {
-                NXOpen.Utilities.NXObjectManager.Get((NXOpen.Tag)Convert.ToInt64(Tag()));
+                NXOpen.Utilities.NXObjectManager.Get(Tag());
             }
             catch (Exception)
             {
