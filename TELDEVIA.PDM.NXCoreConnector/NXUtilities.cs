@@ -225,7 +225,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
                                     {
                                         Message.Log("NXUtilities.GetSelectedItemsFromNX -> " + mySelection.GetSelectedTaggedObject(i).GetType().ToString() + ": found corresponding PDM object:'" + pdmObj.ToString(false) + "'");
 
-                                        Item it = new Item(null, cadOccNodeItf, (ICadReferenceNode)null, pdmObj, "/CAD/Mechanical/Part");
+                                        Item it = new Item(null, cadOccNodeItf, null, pdmObj, "/CAD/Mechanical/Part");
 
                                         if (itemList.Exists(delegate (Item item)
                                         {
@@ -255,7 +255,7 @@ namespace TELDEVIA.PDM.NXCoreConnector
                                     {
                                         Message.Log("NXUtilities.GetSelectedItemsFromNX -> " + mySelection.GetSelectedTaggedObject(i).GetType().ToString() + ": found corresponding PDM object:'" + pdmObj.ToString(false) + "'");
 
-                                        Item it = new Item(null, (ICadOccurrenceNode)null, (ICadReferenceNode)null, pdmObj, "/CAD/Mechanical/Part");
+                                        Item it = new Item(null, null, null, pdmObj, "/CAD/Mechanical/Part");
 
                                         if (!itemList.Exists(delegate (Item item)
                                         {
