@@ -489,11 +489,11 @@ namespace TELDEVIA.PDM.NXCoreConnector
                     dialogOrigin.PDMAttributes.Add("form", dialog);
                     dialogOrigin.PDMAttributes.Add("key", "Primary");
 
-                    NXCoreConnectorGetDynDialogEventArgs args2 = new NXCoreConnectorGetDynDialogEventArgs(EventType.GetDynDialogFromServer, dialogOrigin, EventContext.ContextAction, dialog, "DialogUpdate", relatedItems, displayName, menuEntry);
+                    NXCoreConnectorGetDynDialogEventArgs args = new NXCoreConnectorGetDynDialogEventArgs(EventType.GetDynDialogFromServer, dialogOrigin, EventContext.ContextAction, dialog, "DialogUpdate", relatedItems, displayName, menuEntry);
                     try
                     {
-                        GetDynDialogFromServer(dialogOrigin, args2);
-                        OpenShowDynDialogWindow(buttonEvent, args2);
+                        GetDynDialogFromServer(dialogOrigin, args);
+                        OpenShowDynDialogWindow(buttonEvent, args);
                     }
                     catch (Exception ex)
                     {
