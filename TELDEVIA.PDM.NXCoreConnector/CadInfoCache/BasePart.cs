@@ -565,13 +565,13 @@ namespace TELDEVIA.PDM.NXCoreConnector.CadInfoCache
             {
                 Message.LogIfNotInStartupThread("id:'" + _cachedInternalKey + "'/'" + _wrapperId + "', thread:'" + System.Threading.Thread.CurrentThread.ManagedThreadId + "' -> API ('" + _basePart.ToString() + "'/'" + _basePart.Leaf + "')");
 
-                Part workPart = Session.GetSession().Parts.Display;
-                if (workPart == null)
+                Part displayPart = Session.GetSession().Parts.Display;
+                if (displayPart == null)
                     return _cachedComponent;
 
-                if (workPart.ComponentAssembly.RootComponent != null)
+                if (displayPart.ComponentAssembly.RootComponent != null)
                 {
-                    Dictionary<string, IComponent> compDictionary = CadInfoUtil.ToIComponent(workPart.ComponentAssembly.RootComponent, false).GetAllChildComponents(alwaysRetrieveCurrentValue);
+                    Dictionary<string, IComponent> compDictionary = CadInfoUtil.ToIComponent(displayPart.ComponentAssembly.RootComponent, false).GetAllChildComponents(alwaysRetrieveCurrentValue);
 
                     if (compDictionary.ContainsKey(_basePart.Leaf) &&
                         compDictionary[_basePart.Leaf].CompExistsInSession)
