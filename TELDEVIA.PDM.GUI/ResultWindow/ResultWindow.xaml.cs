@@ -14,9 +14,9 @@ namespace TELDEVIA.PDM.GUI
 
         public ResultWindow(string message, Result.ResultValue msgType, string itemNumber = "")
         {
-            List<Result> Results = new List<Result>();
-            Results.Add(new Result { ItemNumber = itemNumber, ResValue = msgType, Description = message });
-            Setup(Results);
+            List<Result> results = new List<Result>();
+            results.Add(new Result { ItemNumber = itemNumber, ResValue = msgType, Description = message });
+            Setup(results);
         }
 
         public ResultWindow(List<Result> results)
