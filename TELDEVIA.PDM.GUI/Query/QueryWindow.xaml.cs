@@ -2797,10 +2797,10 @@ namespace TELDEVIA.PDM.GUI
                 if (corrCAItem.CorrespondingPdmObject == null ||
                     !corrCAItem.CorrespondingPdmObject.IsRetrievedFromPdm())
                 {
-                    var asd = this.Expand(EventType.LOAD_TYPE_TCVIS);
-                    if (asd.Count == 1)
+                    var expandedItems = this.Expand(EventType.LOAD_TYPE_TCVIS);
+                    if (expandedItems.Count == 1)
                     {
-                        Part = asd[0];
+                        Part = expandedItems[0];
                     }
                 }
 
