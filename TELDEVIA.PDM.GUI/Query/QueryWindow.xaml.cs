@@ -760,7 +760,7 @@ namespace TELDEVIA.PDM.GUI
                     contextMenu = this.MyTreeList.Resources["ItemContextMenu"] as ContextMenu;
                 }
 
-                TreeListItem Object = sender as TreeListItem;
+                TreeListItem treeListItem = sender as TreeListItem;
 
                 if (this.MyTreeList.SelectedNodes.Count == 1 && !(this.addcomponentPurpose || this.replacePurpose || this.existingComponentPurpose))
                 {
@@ -946,9 +946,9 @@ namespace TELDEVIA.PDM.GUI
                     }
                 }
 
-                if (Object != null)
+                if (treeListItem != null)
                 {
-                    Object.ContextMenu = contextMenu;
+                    treeListItem.ContextMenu = contextMenu;
 
                     foreach (var item in contextMenu.Items)
                     {
@@ -961,9 +961,9 @@ namespace TELDEVIA.PDM.GUI
                         }
                     }
 
-                    Object.ContextMenu.PlacementTarget = Object;
-                    Object.ContextMenu.IsOpen = true;
-                    Object.ContextMenu.StaysOpen = false;
+                    treeListItem.ContextMenu.PlacementTarget = treeListItem;
+                    treeListItem.ContextMenu.IsOpen = true;
+                    treeListItem.ContextMenu.StaysOpen = false;
                 }
             }
             catch (Exception ex)
