@@ -976,11 +976,10 @@ namespace TELDEVIA.PDM.GUI
         {
             string ItemTag = entryCandidate.Name;
             Message.Log("TELDEVIA.PDM.GUI.QueryWindow.IsValidMenuEntry -> checking entry '" + ItemTag + "'", 1);
-            string test = ItemTag;
 
-            if (!test.Equals("") && Settings.Instance.RemoveAction(test))
+            if (!ItemTag.Equals("") && Settings.Instance.RemoveAction(ItemTag))
             {
-                Message.Log("TELDEVIA.PDM.GUI.QueryWindow.IsValidMenuEntry -> action '" + test + "' is removed, action is invalid", 1);
+                Message.Log("TELDEVIA.PDM.GUI.QueryWindow.IsValidMenuEntry -> action '" + ItemTag + "' is removed, action is invalid", 1);
                 return false;
             }
 
