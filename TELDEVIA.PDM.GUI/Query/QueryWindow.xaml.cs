@@ -974,12 +974,12 @@ namespace TELDEVIA.PDM.GUI
 
         private bool IsValidMenuEntry(MenuItem entryCandidate)
         {
-            string ItemTag = entryCandidate.Name;
-            Message.Log("TELDEVIA.PDM.GUI.QueryWindow.IsValidMenuEntry -> checking entry '" + ItemTag + "'", 1);
+            string entryName = entryCandidate.Name;
+            Message.Log("TELDEVIA.PDM.GUI.QueryWindow.IsValidMenuEntry -> checking entry '" + entryName + "'", 1);
 
-            if (!ItemTag.Equals("") && Settings.Instance.RemoveAction(ItemTag))
+            if (!entryName.Equals("") && Settings.Instance.RemoveAction(entryName))
             {
-                Message.Log("TELDEVIA.PDM.GUI.QueryWindow.IsValidMenuEntry -> action '" + ItemTag + "' is removed, action is invalid", 1);
+                Message.Log("TELDEVIA.PDM.GUI.QueryWindow.IsValidMenuEntry -> action '" + entryName + "' is removed, action is invalid", 1);
                 return false;
             }
 
@@ -997,7 +997,7 @@ namespace TELDEVIA.PDM.GUI
                     return false;
                 }
 
-                string lowerItemTag = entryCandidate.Name.ToLower();
+                string lowerEntryName = entryCandidate.Name.ToLower();
                 string lockStatus = null;
                 if (poItem.PdmAttr.ContainsKey("locked_by_id"))
                 {
@@ -1038,7 +1038,7 @@ namespace TELDEVIA.PDM.GUI
                     state = poItem.PdmAttr["state"];
                 }
 
-                switch (lowerItemTag)
+                switch (lowerEntryName)
                 {
                     case "lock":
                         return string.IsNullOrEmpty(lockStatus) && !isFamilyMember;
