@@ -2509,14 +2509,14 @@ namespace TELDEVIA.PDM.GUI
         {
             try
             {
-                string test = "OpenInAras";
-                if (!Settings.Instance.RemoveAction(test))
+                string action = "OpenInAras";
+                if (!Settings.Instance.RemoveAction(action))
                 {
                     NXUtilities.DoOpenInAras(this.MyTreeList.SelectedNodes.ConvertAll<Item>(node => new Item(null, null, null, node.Tag, "/CAD/Mechanical/Part", null, true)));//is_standard
                 }
                 else
                 {
-                    System.Windows.MessageBox.Show("'" + test + "' is not allowed.");
+                    System.Windows.MessageBox.Show("'" + action + "' is not allowed.");
                 }
             }
             catch (Exception ex)
@@ -2534,8 +2534,8 @@ namespace TELDEVIA.PDM.GUI
             {
                 if (NXCoreConnector.Engine.License.LicenseChecked)
                 {
-                    string test = "SyncStructureToPart";
-                    if (!Settings.Instance.RemoveAction(test))
+                    string action = "SyncStructureToPart";
+                    if (!Settings.Instance.RemoveAction(action))
                     {
                         NXCoreConnectorEventArgs args = new NXCoreConnectorEventArgs(EventType.SYNCSTRUCTURETOPART, NXUtilities.GetSelectedItemsFromNX());
                         this.LoadStructure(sender, e, EventType.LOAD_TYPE_EXPAND_CURRENT);
@@ -2543,7 +2543,7 @@ namespace TELDEVIA.PDM.GUI
                     }
                     else
                     {
-                        System.Windows.MessageBox.Show("'" + test + "' is not allowed.");
+                        System.Windows.MessageBox.Show("'" + action + "' is not allowed.");
                     }
                 }
             }
