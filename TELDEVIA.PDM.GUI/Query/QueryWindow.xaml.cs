@@ -1912,7 +1912,7 @@ namespace TELDEVIA.PDM.GUI
                         itemsToDelete = allItemsToDelete;
                     }
 
-                    NXCoreConnectorEventArgs e2 = null;
+                    NXCoreConnectorEventArgs deleteArgs = null;
                     if (newestVersion)
                     {
                         bool isOpenInCad = false;
@@ -1945,22 +1945,22 @@ namespace TELDEVIA.PDM.GUI
 
                         if (processDelete)
                         {
-                            e2 = new NXCoreConnectorEventArgs(EventType.DELETE_NEWESTVERSION);
-                            NXCoreConnector.Engine.DeleteNewestVersion(sender, itemsToDelete, e2);
+                            deleteArgs = new NXCoreConnectorEventArgs(EventType.DELETE_NEWESTVERSION);
+                            NXCoreConnector.Engine.DeleteNewestVersion(sender, itemsToDelete, deleteArgs);
                         }
                     }
                     else
                     {
-                        e2 = new NXCoreConnectorEventArgs(EventType.DELETE);
-                        NXCoreConnector.Engine.Delete(sender, itemsToDelete, e2);
+                        deleteArgs = new NXCoreConnectorEventArgs(EventType.DELETE);
+                        NXCoreConnector.Engine.Delete(sender, itemsToDelete, deleteArgs);
                     }
 
                     QueryResultModel model = this.MyTreeList.Model as QueryResultModel;
-                    if (e2 != null)
+                    if (deleteArgs != null)
                     {
-                        if (e2.ResultItems != null)
+                        if (deleteArgs.ResultItems != null)
                         {
-                            foreach (Item item in e2.ResultItems)
+                            foreach (Item item in deleteArgs.ResultItems)
                             {
                                 if (item != null)
                                 {
@@ -1991,9 +1991,9 @@ namespace TELDEVIA.PDM.GUI
                             }
                         }
 
-                        if (e2.DeletedOBIDs != null)
+                        if (deleteArgs.DeletedOBIDs != null)
                         {
-                            foreach (var entry in e2.DeletedOBIDs)
+                            foreach (var entry in deleteArgs.DeletedOBIDs)
                             {
                                 model.Remove(entry);
                             }
