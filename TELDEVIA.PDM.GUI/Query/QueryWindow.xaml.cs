@@ -545,9 +545,9 @@ namespace TELDEVIA.PDM.GUI
                                     Message.Log("TELDEVIA.PDM.GUI.QueryWindow.UpdateResultGrid -> compFatherItem != null && show_item == true", 1);
                                     if (compFatherItem.OBID == responseItem.OBID
                                         || (compFatherItem.IsCADDocument() && compFatherItem.HasCorrespondingPart &&
-                                        responseItem.OBID.Equals(((PDMBaseObject)compFatherItem.CorrespondingPart()).OBID))
+                                        responseItem.OBID.Equals(compFatherItem.CorrespondingPart().OBID))
                                         || (compFatherItem.IsPart() && compFatherItem.HasCorrespondingCADDocument &&
-                                        responseItem.OBID.Equals(((PDMBaseObject)compFatherItem.CorrespondingCADDocument(false)).OBID))
+                                        responseItem.OBID.Equals(compFatherItem.CorrespondingCADDocument(false).OBID))
                                         )
                                     {
                                         Message.Log("TELDEVIA.PDM.GUI.QueryWindow.UpdateResultGrid -> compFatherItem.OBID == responseItem.OBID", 1);
