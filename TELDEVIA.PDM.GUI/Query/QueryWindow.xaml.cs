@@ -603,7 +603,7 @@ namespace TELDEVIA.PDM.GUI
                                     {
                                         foreach (TreeNode treeNode in this.MyTreeList.Rows.ToList())
                                         {
-                                            IPdmObj po = treeNode.Tag as IPdmObj;
+                                            IPdmObj po = treeNode.Tag;
                                             if (po.ItemNumber.Equals(respItem.ItemNumber) &&
                                                 po.GetPdmClass().Equals(respItem.Class))
                                             {
@@ -617,7 +617,7 @@ namespace TELDEVIA.PDM.GUI
                                         {
                                             if (treeNode.Parent != null && treeNode.Parent.Parent == null)//first generation
                                             {
-                                                IPdmObj po = treeNode.Tag as IPdmObj;
+                                                IPdmObj po = treeNode.Tag;
                                                 if (po.ItemNumber.Equals(respItem.ItemNumber) &&
                                                     po.GetPdmClass().Equals(respItem.Class))
                                                 {
@@ -991,7 +991,7 @@ namespace TELDEVIA.PDM.GUI
                     return false;
                 }
 
-                IPdmObj poItem = node.Tag as IPdmObj;
+                IPdmObj poItem = node.Tag;
                 if (poItem == null)
                 {
                     return false;
