@@ -2739,15 +2739,15 @@ namespace TELDEVIA.PDM.GUI
         {
             try
             {
-                Item Part = new Item(null, null, null, this.MyTreeList.SelectedNode.Tag, "/CAD/Mechanical/Part", null, true);
-                Item CADItem = null;
+                Item cadDocItem = new Item(null, null, null, this.MyTreeList.SelectedNode.Tag, "/CAD/Mechanical/Part", null, true);
+                Item partItem = null;
 
-                if (Part.HasCorrespondingPart)
+                if (cadDocItem.HasCorrespondingPart)
                 {
-                    CADItem = Part.CorrespondingPart();
+                    partItem = cadDocItem.CorrespondingPart();
                 }
              
-                NXCoreConnector.Engine.SetPDMType(sender, new NXCoreConnector.NXCoreConnectorSetPDMTypeEventArgs(NXCoreConnector.EventType.SET_PDM_TYPE, CADItem, Part, true));
+                NXCoreConnector.Engine.SetPDMType(sender, new NXCoreConnector.NXCoreConnectorSetPDMTypeEventArgs(NXCoreConnector.EventType.SET_PDM_TYPE, partItem, cadDocItem, true));
                 
                 Mouse.OverrideCursor = null;
             }
@@ -2762,15 +2762,15 @@ namespace TELDEVIA.PDM.GUI
         {
             try
             {
-                Item Part = new Item(null, null, null, this.MyTreeList.SelectedNode.Tag, "/CAD/Mechanical/Part", null, true);
-                Item CADItem = null;
+                Item cadDocItem = new Item(null, null, null, this.MyTreeList.SelectedNode.Tag, "/CAD/Mechanical/Part", null, true);
+                Item partItem = null;
 
-                if (Part.HasCorrespondingPart)
+                if (cadDocItem.HasCorrespondingPart)
                 {
-                    CADItem = Part.CorrespondingPart();
+                    partItem = cadDocItem.CorrespondingPart();
                 }
 
-                NXCoreConnector.Engine.SetPDMType(sender, new NXCoreConnector.NXCoreConnectorSetPDMTypeEventArgs(NXCoreConnector.EventType.SET_PDM_TYPE, CADItem, Part, false));
+                NXCoreConnector.Engine.SetPDMType(sender, new NXCoreConnector.NXCoreConnectorSetPDMTypeEventArgs(NXCoreConnector.EventType.SET_PDM_TYPE, partItem, cadDocItem, false));
 
                 Mouse.OverrideCursor = null;
             }
