@@ -1698,12 +1698,12 @@ namespace TELDEVIA.PDM.GUI
                         foreach (var resultItem in ResultItems)
                         {
                             resultItem.FolderName = Settings.Instance.XmapDir;
-                            var listU = resultItem.GetListOfRelatedCADItemsFromPDM(this.loadWithLinks, true);
-                            foreach (var element in listU)
+                            var relatedCadItems = resultItem.GetListOfRelatedCADItemsFromPDM(this.loadWithLinks, true);
+                            foreach (var element in relatedCadItems)
                             {
                                 element.FolderName = Settings.Instance.XmapDir;
                             }
-                            this.DoLoadAction(resultItem, listU);
+                            this.DoLoadAction(resultItem, relatedCadItems);
                             tt.Log("after this.DoLoadAction inside loop");
                         }
                         tt.Log("after load loop");
