@@ -1783,8 +1783,8 @@ namespace TELDEVIA.PDM.GUI
                     if (Settings.Instance.CreatePart)
                     {
 
-                        NXCoreConnectorEventArgs args4 = new NXCoreConnectorEventArgs(EventType.SEND_RC_ATTS, ResultItems);
-                        NXCoreConnector.Engine.ExpandCurrent(this, args4);
+                        NXCoreConnectorEventArgs rcAttsArgs = new NXCoreConnectorEventArgs(EventType.SEND_RC_ATTS, ResultItems);
+                        NXCoreConnector.Engine.ExpandCurrent(this, rcAttsArgs);
                     }
                     tt.Log("after expanding part");
                     #endregion
@@ -1792,8 +1792,8 @@ namespace TELDEVIA.PDM.GUI
                     if (rootItem.IsFamilyTemplate())
                     {
                         tt.Log("before expanding family members");
-                        NXCoreConnectorEventArgs args2 = new NXCoreConnectorEventArgs(EventType.LOAD_TYPE_FAMILY_EXPAND, ResultItems);
-                        NXCoreConnector.Engine.ExpandCurrent(this, args2);
+                        NXCoreConnectorEventArgs familyExpandArgs = new NXCoreConnectorEventArgs(EventType.LOAD_TYPE_FAMILY_EXPAND, ResultItems);
+                        NXCoreConnector.Engine.ExpandCurrent(this, familyExpandArgs);
                         tt.Log("after expanding family members");
                     }
 
