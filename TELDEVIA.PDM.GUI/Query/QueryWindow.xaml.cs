@@ -2122,9 +2122,9 @@ namespace TELDEVIA.PDM.GUI
                         }
 
                     }
-                    var parents2 = currentRightChildItem.GetPdmParents("/CAD Structure/Reference");
+                    var referenceParents = currentRightChildItem.GetPdmParents("/CAD Structure/Reference");
 
-                    foreach (Relation reference in parents2)
+                    foreach (Relation reference in referenceParents)
                     {
                         if (!includedIds.Contains(reference.LeftItem.OBID))
                         {
@@ -2160,9 +2160,9 @@ namespace TELDEVIA.PDM.GUI
                     {
                         rightChildGetpdm = currentRightChildItem.CorrespondingCADDocument(false);
                     }
-                    var parents2 = rightChildGetpdm.GetPdmParents("/CAD Structure/Reference");
+                    var referenceParents = rightChildGetpdm.GetPdmParents("/CAD Structure/Reference");
 
-                    foreach (Relation reference in parents2)
+                    foreach (Relation reference in referenceParents)
                     {
                         Item iparent = reference.LeftItem;
                         reference.LeftItem.GetPdmChildren("/CAD Structure/Reference", ExpandMode.DYNAMIC, false);
