@@ -109,23 +109,23 @@ namespace TELDEVIA.PDM.GUI
             {
 
                 String indAssem = selectedItem.GetPdmAttribute("classification", " ");//Check if its Assy
-                int t = indAssem.CompareTo("Assembly");
-                int s = indAssem.CompareTo("Standard");
-                int l = indAssem.CompareTo("Mechanical/Partfamily");
+                int cmpAssembly = indAssem.CompareTo("Assembly");
+                int cmpStandard = indAssem.CompareTo("Standard");
+                int cmpFamily = indAssem.CompareTo("Mechanical/Partfamily");
 
                 string partType = Settings.GetDisplayNameByName(
                                         Settings.Instance.ItemTypes,
                                         selectedItem.Class);
 
-                if (t == 0)
+                if (cmpAssembly == 0)
                 {
                     AttributeTab.Header = "BOM Part Attributes";
                 }
-                else if (l == 0)
+                else if (cmpFamily == 0)
                 {
                     AttributeTab.Header = "CAD Document Family Template Attributes";
                 }
-                else if (s == 0)
+                else if (cmpStandard == 0)
                 {
                     AttributeTab.Header = "Standard BOM Part Attributes";
                 }
