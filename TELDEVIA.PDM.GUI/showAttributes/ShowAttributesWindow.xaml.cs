@@ -318,7 +318,7 @@ namespace TELDEVIA.PDM.GUI
         }
         #endregion
 
-        private void TabControl_SelectionChanged_1(object sender, SelectionChangedEventArgs e)
+        private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
         }
     }
