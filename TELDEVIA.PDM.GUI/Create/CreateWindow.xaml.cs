@@ -473,8 +473,8 @@ namespace TELDEVIA.PDM.GUI
                                 //
                                 // Create a new instance and connect!
                                 //
-                                FormAttribute itemNumberAttr = (from FormAttribute attr in this.formAttributesAndControls.Keys where attr.Name.Equals("item_number") select attr).FirstOrDefault();
-                                FormAttribute correspondingPartAttr = (from FormAttribute attr in this.formAttributesAndControls.Keys where attr.Name.Equals("PwbCorrespondingPart") select attr).FirstOrDefault();
+                                FormAttribute itemNumberAttr = (from attr in this.formAttributesAndControls.Keys where attr.Name.Equals("item_number") select attr).FirstOrDefault();
+                                FormAttribute correspondingPartAttr = (from attr in this.formAttributesAndControls.Keys where attr.Name.Equals("PwbCorrespondingPart") select attr).FirstOrDefault();
                                 Item correspondingPart = null;
                                 if (correspondingPartAttr != null)
                                 {
@@ -485,7 +485,7 @@ namespace TELDEVIA.PDM.GUI
                                         if (tempItem.IsCADDocument())
                                         {
                                             string newItemNumber = "default";
-                                            FormAttribute newItemNumberAttr = (from FormAttribute attr in partFormAttributes where attr.Name.Equals("item_number") select attr).FirstOrDefault();
+                                            FormAttribute newItemNumberAttr = (from attr in partFormAttributes where attr.Name.Equals("item_number") select attr).FirstOrDefault();
                                             if (itemNumberAttr != null && newItemNumberAttr != null)
                                             {
                                                 newItemNumber = newItemNumberAttr.Value;
@@ -515,7 +515,7 @@ namespace TELDEVIA.PDM.GUI
                             ICollection<FormAttribute> formAttributes = this.formAttributesAndControls.Keys;
 
                             string docNumber = "default";
-                            FormAttribute docNumberAttr = (from FormAttribute attr in formAttributes where attr.Name.Equals("item_number") select attr).FirstOrDefault();
+                            FormAttribute docNumberAttr = (from attr in formAttributes where attr.Name.Equals("item_number") select attr).FirstOrDefault();
                             if (docNumberAttr != null)
                             {
                                 docNumber = docNumberAttr.Value;
@@ -528,7 +528,7 @@ namespace TELDEVIA.PDM.GUI
 
                             Response response = null;
 
-                            FormAttribute correspondingPartAttr = (from FormAttribute attr in formAttributes where attr.Name.Equals("PwbCorrespondingPart") select attr).FirstOrDefault();
+                            FormAttribute correspondingPartAttr = (from attr in formAttributes where attr.Name.Equals("PwbCorrespondingPart") select attr).FirstOrDefault();
                             Item correspondingPart = null;
                             if (correspondingPartAttr != null)
                             {
@@ -539,7 +539,7 @@ namespace TELDEVIA.PDM.GUI
                                     if (item.IsCADDocument())
                                     {
                                         string newItemNumber = "default";
-                                        FormAttribute newItemNumberAttr = (from FormAttribute attr in partFormAttributes where attr.Name.Equals("item_number") select attr).FirstOrDefault();
+                                        FormAttribute newItemNumberAttr = (from attr in partFormAttributes where attr.Name.Equals("item_number") select attr).FirstOrDefault();
                                         if (docNumberAttr != null && newItemNumberAttr != null)
                                         {
                                             newItemNumber = newItemNumberAttr.Value;
