@@ -22,9 +22,8 @@ namespace TELDEVIA.PDM.GUI
             {
                 InitializeComponent();
                 
-                foreach (var b in buttons)
+                foreach (ButtonTemplate bt in buttons)
                 {
-                    ButtonTemplate bt = b;
                     Button newButton = new Button
                     {
                         Content = string.Format("{0}",bt.Identifier),
