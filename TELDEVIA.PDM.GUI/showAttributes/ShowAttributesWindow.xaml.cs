@@ -28,12 +28,12 @@ namespace TELDEVIA.PDM.GUI
 
         public ShowAttributesWindow(List<UserDefindedAttributes> ls_NXAttr, List<UserDefindedAttributes> ls_PartAttr, List<UserDefindedAttributes> ls_InstAttr, List<UserDefindedAttributes> ls_OccAttr, Item selItem)
         {
-            Item i = new Item(null, null, null, null, "/CAD/Mechanical/Part", null, true);
-            i.ItemNumber = selItem.ItemNumber;
-            i.Class = selItem.Class;
-            i.Generation = selItem.Generation;
-            i.SetPdmAttribute("external_owner", "CyteNo.Mechanical.NX");//matching on NX external owner attribute
-            List<Item> items = Backend.Instance.DoFindItems(i);
+            Item queryItem = new Item(null, null, null, null, "/CAD/Mechanical/Part", null, true);
+            queryItem.ItemNumber = selItem.ItemNumber;
+            queryItem.Class = selItem.Class;
+            queryItem.Generation = selItem.Generation;
+            queryItem.SetPdmAttribute("external_owner", "CyteNo.Mechanical.NX");//matching on NX external owner attribute
+            List<Item> items = Backend.Instance.DoFindItems(queryItem);
 
             try
             {
