@@ -261,11 +261,10 @@ namespace TELDEVIA.PDM.GUI
                             {
                                 id = NXUtilities.GetInstanceIDbyTag(instsID[0]);
                             }
-                            string d = id.ToString();
 
                             grid.RowDefinitions.Add(new RowDefinition());
                             FormAttribute fa = new FormAttribute();
-                            fa.Value = d;
+                            fa.Value = id.ToString();
                             fa.WidgetType = "SingleLineEditor";
                             fa.Name = "Instance ID";
                             fa.DisplayName = "ID Instance";
