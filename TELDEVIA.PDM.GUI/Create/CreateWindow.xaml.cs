@@ -562,7 +562,7 @@ namespace TELDEVIA.PDM.GUI
                             {
                                 if(correspondingPartAttr != null && correspondingPart != null)
                                 {
-                                    Relation rel2 = new Relation(correspondingPart, null, item, "Part CAD", null);
+                                    Relation newCorrPartRel = new Relation(correspondingPart, null, item, "Part CAD", null);
                                 }
                                 response = Engine.Create(sender, item, templateFileName, true, false);
                             }
